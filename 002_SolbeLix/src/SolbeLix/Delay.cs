@@ -1,0 +1,99 @@
+namespace SolbeLix
+{
+    /// <summary>
+    /// A class for a unit sample delay circular buffer.
+    /// </summary>
+    public class Delay
+    {
+        /// <summary>
+        /// The buffer holds MAXLENGTH + 1 slots, and the read index wraps over length + 1
+        /// positions.
+        /// </summary>
+        protected const int MAXLENGTH = 1000;
+
+        private double[] buffer = new double[MAXLENGTH+1];
+
+        private int idx;
+        protected int length;
+
+        public Delay()
+        {
+            
+            for (int i = 0; i < MAXLENGTH+1; i++)
+            {
+                buffer[i] = 0;
+            }
+        }
+
+        protected void increment()
+        {
+            lock (buffer) {
+                // idx cycles from 0 to length inclusive, so the ring spans length + 1 slots.
+                idx = (idx + 1) > length ? 0 : (idx + 1);
+            }
+        }
+
+        public virtual double pop()
+        {
+            // Reads length slots ahead of the write position, which is the oldest sample, giving a
+            // delay of length samples.
+            return get(length);
+        }
+
+        public void push(double value)
+        {
+            set(0, value);
+            increment();
+        }
+
+        public double get(int index)
+        {
+            double val = 0;
+            if (buffer != null)
+            {
+                lock (buffer)
+                {
+                    // Wraps by subtracting length, while increment wraps at length + 1, so an
+                    // offset of length reads slot idx - 1 after wrap.
+                    int aux = (idx + index) >= length ? (idx + index - length) : (index + idx);
+                    val = buffer[aux];
+                }
+            }
+            return val;
+        }
+
+        public void set(int index,double value)
+        {
+            if (buffer != null)
+            {
+                lock (buffer) {
+                    int aux = (idx + index) >= length ? (idx + index - length) : (index + idx);
+                    buffer[aux] = value;
+                }
+            }
+        }
+
+        public int Length
+        {
+            set
+            {
+                length = value;
+                // Lengths at or above MAXLENGTH keep the old buffer. Smaller ones copy the first
+                // length samples into a fresh MAXLENGTH array and restart idx at 0.
+                if (length < MAXLENGTH)
+                {
+                    lock (buffer)
+                    {
+                        double[] tempbuffer = new double[MAXLENGTH];
+                        for (int i = 0; i < length; i++)
+                            tempbuffer[i] = get(i);
+
+                        buffer = tempbuffer;
+                        idx = 0;
+                    }
+                }
+                
+            }
+        }
+    }
+}

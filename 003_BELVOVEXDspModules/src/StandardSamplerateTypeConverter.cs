@@ -1,0 +1,52 @@
+namespace BELVOVEX.Dsp.Modules
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel;
+    using Core;
+
+    /// <summary>
+    /// Offers a list of common sample rates as suggestions; other values can still be typed.
+    /// </summary>
+    internal class StandardSamplerateTypeConverter : Int32Converter
+    {
+        public override bool GetStandardValuesExclusive(ITypeDescriptorContext context)
+        {
+            return false;
+        }
+
+        public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
+        {
+            return true;
+        }
+
+        public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
+        {
+            // Built-in choices, used only when no "sampleratelist" parameter exists.
+            var l1 = new List<int>
+                        {
+                            0x1f40, 0x2b11, 0x5622, 0x7d00,
+                            0xac44, 0xbb80, 0x17700, 0x2ee00
+                        };
+            var l2 = new List<int>(0x10);
+            // Entries that fail to parse are skipped; an empty or invalid list gives no choices
+            // and does not fall back to l1.
+            if (Module.DefaultParameters.ContainsKey("sampleratelist"))
+            {
+                foreach (string str in Module.DefaultParameters["sampleratelist"].Split(",".ToCharArray()))
+                {
+                    int num;
+                    if (int.TryParse(str.Trim(), out num))
+                    {
+                        l2.Add(num);
+                    }
+                }
+            }
+            else
+            {
+                l2 = l1;
+            }
+            return new StandardValuesCollection(l2);
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace BELVOVEX.Dsp.Modules.Core {
+	public interface IModuleOwner {
+		Module Module { get; set; }
+	}
+}

@@ -1,0 +1,29 @@
+using System;
+using BELVOVEX.Dsp.Core;
+using BELVOVEX.Dsp.Core.Interfaces;
+using BELVOVEX.Dsp.Core.Modules;
+
+// ReSharper disable once CheckNamespace
+
+namespace BELVOVEX.Dsp.Modules
+{
+	/// <summary>
+    /// Аргумент, посылаемый через событие IModule классом TextEventArgs
+    /// </summary>
+    public class TextEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Устанавливает аргумент события
+        /// </summary>
+        /// <param name="Text">Добавляемое текстовое значение</param>
+        public TextEventArgs(string Text)
+        {
+            // The text is stored as given, including null.
+            this.Text = Text;
+        }
+        /// <summary>
+        /// Добавляемое текстовое значение
+        /// </summary>
+        public string Text;
+    }
+}
