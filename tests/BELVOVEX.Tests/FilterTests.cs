@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Numerics;
+using BELVOVEX.Dsp.IIR;
+using SolbeLix;
+using Xunit;
+
+public class FilterTests
+{
+    const double Fs = 44100;
+
+    /// <summary>Steady-state amplitude of a unit sine at f after running it through tick.</summary>
+    public static double Gain(Func<double, double> tick, double f, double fs = Fs)
+    {
+        int n = 20000, settle = 10000;
+        double re = 0, im = 0;
+        for (int i = 0; i < n; i++)
+        {
+            double w = 2 * Math.PI * f * i / fs;
+            double y = tick(Math.Sin(w));
+            if (i < settle) continue;
+            re += y * Math.Cos(w);
+            im += y * Math.Sin(w);
+        }
+        return 2 * Math.Sqrt(re * re + im * im) / (n - settle);
+    }
+
+    public static double DcGain(Func<double, double> tick)
+    {
+        double y = 0;
+        for (int i = 0; i < 20000; i++) y = tick(1);
+        return y;
+    }
+
+    static double Gain(SolbeLix.Iir f, double freq) { f.Reset(); return Gain(f.tick, freq); }
+    static double DcGain(SolbeLix.Iir f) { f.Reset(); return DcGain(f.tick); }
+
+    [Fact]
+    public void ButterworthLowHighBandAndStop()
+    {
+        var f = new SolbeLix.Butterworth();
+        f.lpf(1000, 4);
+        Assert.Equal(1, DcGain(f), 6);
+        Assert.Equal(Math.Sqrt(0.5), Gain(f, 1000), 3);
+        Assert.True(Gain(f, 8000) < 1e-3);
+
+        f.hpf(1000, 4);
+        Assert.Equal(Math.Sqrt(0.5), Gain(f, 1000), 3);
+        Assert.Equal(1, Gain(f, 15000), 2);
+        Assert.True(Gain(f, 100) < 1e-3);
+
+        f.bpf(1000, 2000, 2);
+        Assert.Equal(1, Gain(f, 1420), 2);
+        Assert.True(Gain(f, 100) < 0.05 && Gain(f, 10000) < 0.05);
+
+        f.bsf(1000, 2000, 2);
+        Assert.Equal(1, DcGain(f), 3);
+        Assert.True(Gain(f, 1420) < 0.05);
+    }
+
+    [Fact]
+    public void ChebyshevOneEvenOrderHasItsRippleInThePassband()
+    {
+        var f = new Cheby1();
+        f.lpf(1000, -1, 4);
+        Assert.Equal(1, DcGain(f), 4);
+        double max = 0;
+        for (double fr = 100; fr < 1000; fr += 50) max = Math.Max(max, Gain(f, fr));
+        Assert.Equal(Math.Pow(10, 1 / 20.0), max, 2);
+        Assert.Equal(1, Gain(f, 1000), 2);
+        Assert.True(Gain(f, 5000) < 0.01);
+
+        f.hpf(1000, -1, 4);
+        Assert.Equal(1, Gain(f, 1000), 2);
+        Assert.True(Gain(f, 200) < 0.01);
+    }
+
+    [Fact]
+    public void BesselLowPassIsUnityAtDcAndFallsMonotonically()
+    {
+        var f = new Bessel();
+        f.lpf(1000, 4);
+        Assert.Equal(1, DcGain(f), 6);
+        double last = 1;
+        foreach (var fr in new double[] { 200, 500, 1000, 2000, 4000 })
+        {
+            double g = Gain(f, fr);
+            Assert.True(g < last);
+            last = g;
+        }
+        Assert.True(last < 0.1);
+    }
+
+    [Fact]
+    public void IirAndFirRunTheirCoefficients()
+    {
+        var fir = new Fir(new List<double> { 0.5, 0.25, -0.125 });
+        var iir = new SolbeLix.Iir(new List<double> { 1, 0.5 }, new List<double> { 1, -0.5 });
+        var x = new double[] { 1, 0, 0, 2, 0, 0 };
+        var yf = new double[] { 0.5, 0.25, -0.125, 1, 0.5, -0.25 };
+        double prevX = 0, prevY = 0;
+        for (int i = 0; i < x.Length; i++)
+        {
+            Assert.Equal(yf[i], fir.tick(x[i]), 12);
+            double y = x[i] + 0.5 * prevX + 0.5 * prevY;
+            Assert.Equal(y, iir.tick(x[i]), 12);
+            prevX = x[i]; prevY = y;
+        }
+    }
+
+    static Rbj NewRbj(Action<Rbj> set) { var f = new Rbj(); set(f); return f; }
+
+    [Fact]
+    public void RbjLowHighAndBandPass()
+    {
+        double q = Math.Sqrt(0.5);
+        Assert.Equal(1, DcGain(NewRbj(f => f.setLpf(1000, q)).tick), 6);
+        Assert.Equal(q, Gain(NewRbj(f => f.setLpf(1000, q)).tick, 1000), 3);
+        Assert.Equal(q, Gain(NewRbj(f => f.setHpf(1000, q)).tick, 1000), 3);
+        Assert.True(Gain(NewRbj(f => f.setHpf(1000, q)).tick, 50) < 0.01);
+        Assert.Equal(1, Gain(NewRbj(f => f.setBpf2(1000, 2)).tick, 1000), 3);
+        Assert.True(Gain(NewRbj(f => f.setBpf2(1000, 2)).tick, 100) < 0.1);
+    }
+
+    [Fact]
+    public void OnePoleOneZeroPoleZeroAndAverager()
+    {
+        var op = new OnePole();
+        op.setPole(0.9);
+        Assert.Equal(0.1, op.tick(1), 12);
+        Assert.Equal(0.09, op.tick(0), 12);
+        Assert.Equal(1, DcGain(new OnePole().tick), 6);
+
+        var oz = new OneZero();
+        oz.setZero(0.5);
+        Assert.Equal(1 / 1.5, oz.tick(1), 12);
+        Assert.Equal(-0.5 / 1.5, oz.tick(0), 12);
+        Assert.Equal(0, oz.tick(0), 12);
+
+        var pz = new PoleZero();
+        pz.setAllpass(0.5);
+        Assert.Equal(1, Gain(pz.tick, 3000), 3);
+        var block = new PoleZero();
+        block.setBlockZero(0.99);
+        Assert.True(Math.Abs(DcGain(block.tick)) < 1e-6);
+
+        var av = new Averager();
+        Assert.Equal(0.5, av.tick(1), 12);
+        Assert.Equal(0.75, av.tick(1), 12);
+        Assert.Equal(1, DcGain(av.tick), 9);
+    }
+
+    static BiQuadProcessor Biquad(FilterType type) =>
+        new BiQuadProcessor(new BiQuadKernel(type, Fs, 1000, 2));
+
+    [Fact]
+    public void BiQuadKernelWithProcessorGivesLowHighBandAndNotch()
+    {
+        Assert.Equal(1, DcGain(Biquad(FilterType.LP).Process), 6);
+        Assert.True(Gain(Biquad(FilterType.LP).Process, 10000) < 0.02);
+        Assert.Equal(1, Gain(Biquad(FilterType.HP).Process, 15000), 2);
+        Assert.True(Math.Abs(DcGain(Biquad(FilterType.HP).Process)) < 1e-6);
+        Assert.Equal(1, Gain(Biquad(FilterType.BP).Process, 1000), 3);
+        Assert.True(Gain(Biquad(FilterType.Notch).Process, 1000) < 1e-3);
+        Assert.Equal(1, Gain(Biquad(FilterType.Notch).Process, 5000), 1);
+        var custom = new BiQuadKernel { b0 = 0.5 };
+        custom.Calculate(FilterType.Custom, Fs, 1000);
+        Assert.Equal(0.5, new BiQuadProcessor(custom).Process(1), 12);
+    }
+
+    [Fact]
+    public void StaticButterworthRootsExpandToAUnityLowPass()
+    {
+        var rr = BELVOVEX.Dsp.IIR.Butterworth.LowPass(3, 1000, Fs);
+        Assert.Equal(3, rr.Poles.Count);
+        foreach (var z in rr.Zeros.data) Assert.Equal(-1, z.Real, 12);
+        var b = rr.Zeros.Expand().data;
+        var a = rr.Poles.Expand().data;
+        foreach (var p in rr.Poles.data)
+        {
+            Assert.True(p.Magnitude < 1);
+            Complex v = 0;
+            foreach (var c in a) v = v * p + c;
+            Assert.True(v.Magnitude < 1e-9);
+        }
+        var bd = new List<double>(); var ad = new List<double>();
+        foreach (var c in b) bd.Add(c.Real);
+        foreach (var c in a) ad.Add(c.Real);
+        double dc = 0, den = 0;
+        foreach (var c in bd) dc += c;
+        foreach (var c in ad) den += c;
+        for (int i = 0; i < bd.Count; i++) bd[i] *= den / dc;
+        var iir = new SolbeLix.Iir(bd, ad);
+        Assert.Equal(Math.Sqrt(0.5), Gain(iir.tick, 1000), 3);
+        Assert.Null(BELVOVEX.Dsp.IIR.Butterworth.LowPass(3, 0, Fs));
+    }
+}
