@@ -675,7 +675,7 @@ namespace BELVOVEX.MathExtensions
         /// </summary>
         public static double ArcCoth(double x)
         {
-            return 0.5 * (Math.Log(x + 1d) - Math.Log(x - 1d));
+            return 0.5 * Math.Log((x + 1d) / (x - 1d));
         }
 
         /// <summary>

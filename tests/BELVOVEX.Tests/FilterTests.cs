@@ -194,4 +194,91 @@ public class FilterTests
         Assert.Equal(Math.Sqrt(0.5), Gain(iir.tick, 1000), 3);
         Assert.Null(BELVOVEX.Dsp.IIR.Butterworth.LowPass(3, 0, Fs));
     }
+
+    [Fact]
+    public void DelayLinesGiveExactIntegerAndFractionalDelays()
+    {
+        foreach (int n in new[] { 1, 3, 5 })
+        {
+            var dn = new DelayN { Delay = n };
+            for (int i = 0; i < 12; i++) Assert.Equal(i == n ? 1 : 0, dn.tick(i == 0 ? 1 : 0));
+        }
+        var d = new Delay { Length = 3 };
+        for (int i = 0; i < 20; i++)
+        {
+            double y = d.pop();
+            d.push(i);
+            Assert.Equal(Math.Max(0, i - 3), y);
+        }
+        foreach (double delay in new[] { 3.25, 10.5 })
+        {
+            var dl = new DelayL { Delay = delay };
+            var da = new DelayA { Delay = delay };
+            for (int i = 0; i < 200; i++)
+            {
+                double yl = dl.tick(i), ya = da.tick(i);
+                if (i < 100) continue;
+                Assert.Equal(i - delay, yl, 9);
+                Assert.Equal(i - delay, ya, 6);
+            }
+        }
+    }
+
+    [Fact]
+    public void ChebyshevTwoReachesItsStopbandAttenuation()
+    {
+        var f = new Cheby2();
+        f.lpf(1000, -40, 4);
+        Assert.Equal(1, DcGain(f), 4);
+        Assert.Equal(0.01, Gain(f, 1000), 3);
+        for (double fr = 1200; fr < 20000; fr += 700) Assert.True(Gain(f, fr) < 0.0105);
+        f.hpf(1000, -40, 4);
+        Assert.Equal(1, Gain(f, 20000), 2);
+        Assert.True(Gain(f, 300) < 0.001);
+        for (double fr = 1000; fr < 20000; fr += 1000) Assert.True(Gain(f, fr) < 1.2);
+    }
+
+    [Fact]
+    public void ChebyshevOneOddOrderKeepsItsRealPole()
+    {
+        var f = new Cheby1();
+        Assert.Equal(5, f.getPoles(5, -1).Count);
+        f.lpf(1000, -1, 5);
+        Assert.Equal(1, DcGain(f), 4);
+        Assert.Equal(Math.Pow(10, -1 / 20.0), Gain(f, 1000), 2);
+        Assert.True(Gain(f, 5000) < 0.001);
+        f.hpf(1000, -1, 3);
+        Assert.Equal(1, Gain(f, 20000), 2);
+        Assert.True(Gain(f, 200) < 0.01);
+        f.bpf(1000, 2000, -1, 3);
+        f.bsf(1000, 2000, -1, 3);
+        Assert.True(Gain(f, 1420) < 0.01);
+    }
+
+    [Fact]
+    public void ShelvesAndPeakGiveTheRequestedGain()
+    {
+        double q = Math.Sqrt(0.5);
+        Assert.Equal(1, DcGain(NewRbj(f => f.setLowShelf(1000, q, 1)).tick), 9);
+        Assert.Equal(1, Gain(NewRbj(f => f.setHighShelf(1000, q, 1)).tick, 20000), 3);
+        Assert.Equal(4, DcGain(NewRbj(f => f.setLowShelf(1000, q, 2)).tick), 4);
+        Assert.Equal(1, Gain(NewRbj(f => f.setLowShelf(1000, q, 2)).tick, 20000), 2);
+        Assert.Equal(4, Gain(NewRbj(f => f.setHighShelf(1000, q, 2)).tick, 20000), 2);
+        Assert.Equal(1, DcGain(NewRbj(f => f.setHighShelf(1000, q, 2)).tick), 4);
+
+        double g12 = Math.Pow(10, 12 / 20.0);
+        Assert.Equal(g12, Gain(new BiQuadProcessor(new BiQuadKernel(FilterType.Peak, Fs, 1000, 1, 12)).Process, 1000), 3);
+        Assert.Equal(g12, DcGain(new BiQuadProcessor(new BiQuadKernel(FilterType.LowShelf, Fs, 1000, q, 12)).Process), 3);
+        Assert.Equal(g12, Gain(new BiQuadProcessor(new BiQuadKernel(FilterType.HighShelf, Fs, 1000, q, 12)).Process, 20000), 2);
+    }
+
+    [Fact]
+    public void MagnitudeReadsTheFrequencyResponse()
+    {
+        var f = new SolbeLix.Butterworth();
+        f.lpf(1000, 2);
+        Assert.Equal(Math.Sqrt(0.5), f.magnitude(1000), 6);
+        Assert.Equal(Gain(f, 3000), f.magnitude(3000), 4);
+        Assert.Throws<Exception>(() => f.magnitude(0));
+    }
 }

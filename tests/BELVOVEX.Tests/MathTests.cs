@@ -49,4 +49,11 @@ public class MathTests
         Assert.Equal(c.A, r.A, 12);
         Assert.Equal(c.X, r.X, 12);
     }
+
+    [Fact]
+    public void ArcCothCoversBothBranches()
+    {
+        Assert.Equal(0.5493061443, MathPlus.ArcCoth(2), 9);
+        Assert.Equal(-0.5493061443, MathPlus.ArcCoth(-2), 9);
+    }
 }

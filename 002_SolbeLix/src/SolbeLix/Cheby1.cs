@@ -26,8 +26,7 @@ namespace SolbeLix
             double cosh_v0 = Math.Cosh(v0);
 
             List<Complex> poles = new List<Complex>();
-            // Poles are produced in conjugate pairs, so an odd order drops its real pole and
-            // returns order - 1 poles.
+            // Poles are produced in conjugate pairs; an odd order adds its real pole below.
             for (int k = 0; k < order/2;k++)
             {
                 // pointer runs over odd values from 1 - order, placing the poles on an ellipse; v0
@@ -39,6 +38,9 @@ namespace SolbeLix
                 poles.Add(pole);
                 poles.Add(Complex.Conjugate(pole));
             }
+            // The middle index, pointer 0, gives the real pole of an odd order.
+            if (order % 2 != 0)
+                poles.Add(new Complex(sinh_v0, 0));
             return poles;
         }
 
@@ -68,7 +70,6 @@ namespace SolbeLix
             double wN = 2 * Math.PI*Math.Tan(Math.PI * fNorm) / Math.PI;
             ComplexPlane ctPlane = new ComplexPlane();
             ctPlane.zeros = new List<Complex>();
-            // Indexes order poles, so an odd order with only order - 1 prototype poles throws.
             ctPlane.poles = new List<Complex>(new Complex[order]);
             for (int i = 0; i < order; i++)
             {

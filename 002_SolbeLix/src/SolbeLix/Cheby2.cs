@@ -29,9 +29,9 @@ namespace SolbeLix
             // 1 and the root is of a negative number, giving NaN. Example: ripple = -40 gives
             // sqrt(10^4 - 1), about 99.995.
             double eps = Math.Sqrt(Math.Pow(10,-ripple/10)-1);
-            // The same zeta as a Type 1 design; the Type 2 poles are the reciprocals of the Type 1
-            // poles built from it.
-            double zeta = asinh(1/eps)/order;
+            // The Type 2 poles are the reciprocals of Type 1 shaped poles built from this zeta,
+            // which takes eps itself, so the stopband edge lands at the given attenuation.
+            double zeta = asinh(eps)/order;
             double sigma = -Math.Sinh(zeta);
             double omega = Math.Cosh(zeta);
             List<Complex> poles = new List<Complex>();

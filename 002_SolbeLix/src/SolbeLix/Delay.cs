@@ -6,8 +6,7 @@ namespace SolbeLix
     public class Delay
     {
         /// <summary>
-        /// The buffer holds MAXLENGTH + 1 slots, and the read index wraps over length + 1
-        /// positions.
+        /// The buffer holds MAXLENGTH + 1 slots, and the read index wraps over length positions.
         /// </summary>
         protected const int MAXLENGTH = 1000;
 
@@ -28,8 +27,8 @@ namespace SolbeLix
         protected void increment()
         {
             lock (buffer) {
-                // idx cycles from 0 to length inclusive, so the ring spans length + 1 slots.
-                idx = (idx + 1) > length ? 0 : (idx + 1);
+                // idx cycles from 0 to length - 1, the same ring that get and set wrap on.
+                idx = (idx + 1) >= length ? 0 : (idx + 1);
             }
         }
 
@@ -53,8 +52,8 @@ namespace SolbeLix
             {
                 lock (buffer)
                 {
-                    // Wraps by subtracting length, while increment wraps at length + 1, so an
-                    // offset of length reads slot idx - 1 after wrap.
+                    // Wraps by subtracting length, as increment does, so an offset of length
+                    // reads slot idx, the oldest sample.
                     int aux = (idx + index) >= length ? (idx + index - length) : (index + idx);
                     val = buffer[aux];
                 }

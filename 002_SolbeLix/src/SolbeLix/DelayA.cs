@@ -49,7 +49,7 @@ namespace SolbeLix
                 }
                 // coeff = (1 - alpha)/(1 + alpha); alpha 1.5 gives -0.2.
                 coeff = (1.0 - alpha) / (1.0 + alpha);
-                base.Delay = length;
+                base.Delay = length - 1;
             }
         }
        

@@ -8,7 +8,7 @@ namespace SolbeLix
     public class DelayN : Filter
     {
         /// <summary>
-        /// Same ring layout as Delay: MAXLENGTH + 1 slots, with the index wrapping over length + 1.
+        /// Same ring layout as Delay: MAXLENGTH + 1 slots, with the index wrapping over length.
         /// </summary>
         protected const int MAXLENGTH = 1000;
 
@@ -30,7 +30,7 @@ namespace SolbeLix
         {
             lock (buffer)
             {
-                idx = (idx + 1) > length ? 0 : (idx + 1);
+                idx = (idx + 1) >= length ? 0 : (idx + 1);
             }
         }
 

@@ -105,9 +105,7 @@ namespace SolbeLix
                 throw new Exception();
 
             double omega = 2 * Math.PI * frequency / SampleRate;
-            // reNum starts at 1 while the loop also adds a[0], so A(e^jw) is counted with an extra
-            // 1.
-            double reNum = 1.0;
+            double reNum = 0.0;
             double imNum = 0.0;
             double reDenom = 0;
             double imDenom = 0;

@@ -175,10 +175,10 @@ namespace SolbeLix
             // Shelving filters use sqrt(A) for the slope terms. A = 1 reduces both shelves to a
             // flat response.
             b[0] = A * ((A + 1) - (A - 1) * Math.Cos(w0) + 2 * Math.Sqrt(A) * alpha);
-            b[1] = 2 * A * ((A + 1) - (A + 1) * Math.Cos(w0));
+            b[1] = 2 * A * ((A - 1) - (A + 1) * Math.Cos(w0));
             b[2] = A * ((A + 1) - (A - 1) * Math.Cos(w0) - 2 * Math.Sqrt(A) * alpha);
             a[0] = (A + 1) + (A - 1) * Math.Cos(w0) + 2 * Math.Sqrt(A) * alpha;
-            a[1] = -2 * ((A + 1) + (A + 1) * Math.Cos(w0));
+            a[1] = -2 * ((A - 1) + (A + 1) * Math.Cos(w0));
             a[2] = (A + 1) + (A - 1) * Math.Cos(w0) - 2 * Math.Sqrt(A) * alpha;
             Normalise();
         }
@@ -196,10 +196,10 @@ namespace SolbeLix
             // The high shelf is the low shelf with the sign of cos w0 swapped and A's role
             // mirrored.
             b[0] = A * ((A + 1) + (A - 1) * Math.Cos(w0) + 2 * Math.Sqrt(A) * alpha);
-            b[1] = -2 * A * ((A + 1) + (A + 1) * Math.Cos(w0));
+            b[1] = -2 * A * ((A - 1) + (A + 1) * Math.Cos(w0));
             b[2] = A * ((A + 1) + (A - 1) * Math.Cos(w0) - 2 * Math.Sqrt(A) * alpha);
             a[0] = (A + 1) - (A - 1) * Math.Cos(w0) + 2 * Math.Sqrt(A) * alpha;
-            a[1] = -2 * ((A + 1) - (A + 1) * Math.Cos(w0));
+            a[1] = 2 * ((A - 1) - (A + 1) * Math.Cos(w0));
             a[2] = (A + 1) - (A - 1) * Math.Cos(w0) - 2 * Math.Sqrt(A) * alpha;
             Normalise();
         }

@@ -97,9 +97,9 @@ namespace BELVOVEX.Dsp.IIR
 					a2 = 1 - alpha;
 					break;
 				case FilterType.Peak:
-					// A is 10^(gain/40) after the square root, so 0 dB gives A = 1 and the peak
-					// filter reduces to unity gain.
-					A = Math.Sqrt( Math.Pow(10, gain / 40 ));
+					// A is 10^(gain/40), so 0 dB gives A = 1 and the peak filter reduces to unity
+					// gain.
+					A = Math.Pow(10, gain / 40 );
 					b0 = 1 + alpha * A;
 					b1 = -2 * cs;
 					b2 = 1 - alpha * A;
@@ -108,7 +108,7 @@ namespace BELVOVEX.Dsp.IIR
 					a2 = 1 - alpha / A;
 					break;
 				case FilterType.LowShelf:
-					A = Math.Sqrt( Math.Pow(10, gain / 40 ));
+					A = Math.Pow(10, gain / 40 );
 					beta = Math.Sqrt( A );
 					b0 = A * ( (A+1) - (A-1)*cs + 2*beta*alpha );
 					b1 = 2*A*( (A-1) - (A+1)*cs );
@@ -118,7 +118,7 @@ namespace BELVOVEX.Dsp.IIR
 					a2 = (A+1) + (A-1)*cs - 2*beta*alpha;
 					break;
 				case FilterType.HighShelf:
-					A = Math.Sqrt( Math.Pow(10, gain / 40 ));
+					A = Math.Pow(10, gain / 40 );
 					beta = Math.Sqrt( A );
 					b0 = A*( (A+1) + (A-1)*cs + 2*beta*alpha );
 					b1 = -2*A*( (A-1) + (A+1)*cs );
