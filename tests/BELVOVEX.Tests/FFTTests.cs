@@ -127,4 +127,36 @@ public class FFTTests
         Assert.Equal(1, b[8], 9);
         Assert.True(b[1] < b[4] && b[4] < b[8]);
     }
+
+    [Fact]
+    public void FhthdAgreesWithHartleyAndSurvivesDisposeAndFinalizer()
+    {
+        int n = 256;
+        var x = RandomVector(n, 5);
+        var expected = (double[])x.Clone();
+        var ht = new Hartley(n);
+        ht.Transform(expected);
+        var f = new FHTHD(n);
+        var inPlace = (double[])x.Clone();
+        f.Transform(inPlace);
+        var copy = new double[n];
+        f.Transform(x, copy);
+        for (int i = 0; i < n; i++)
+        {
+            Assert.Equal(expected[i], inPlace[i], 10);
+            Assert.Equal(expected[i], copy[i], 10);
+        }
+        var back = new double[n];
+        f.BackTransform(copy, back);
+        f.BackTransform(inPlace);
+        for (int i = 0; i < n; i++)
+        {
+            Assert.Equal(x[i], back[i], 10);
+            Assert.Equal(x[i], inPlace[i], 10);
+        }
+        f.Dispose();
+        f = null;
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+    }
 }
