@@ -31,7 +31,7 @@ namespace BELVOVEX.Dsp.Modules
             }
         }
 
-        public BiQuadFilter() : this(FilterType.LPF) { }
+        public BiQuadFilter() : this(FilterType.LP) { }
 
         /// <summary>
         /// Starting as AllPass, different from the LPF default, makes a mismatch likely if Process

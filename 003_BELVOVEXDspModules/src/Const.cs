@@ -13,7 +13,7 @@ namespace BELVOVEX.Dsp.Modules
     {
         public double value;
 
-        [RefreshProperties( RefreshProperties.All )]
+        [RefreshProperties( System.ComponentModel.RefreshProperties.All )]
         public double Value
         {
             get

@@ -15,7 +15,7 @@ namespace BELVOVEX.Dsp.Modules
         double value = 1;
 
         [PropertyOrder(3)]
-        [RefreshProperties(RefreshProperties.All)]
+        [RefreshProperties(System.ComponentModel.RefreshProperties.All)]
         public double Value
         {
             get
@@ -32,7 +32,7 @@ namespace BELVOVEX.Dsp.Modules
         }
 
         [PropertyOrder(1)]
-        [RefreshProperties(RefreshProperties.All)]
+        [RefreshProperties(System.ComponentModel.RefreshProperties.All)]
         public int Numerator
         {
             get { return this.numerator; }
@@ -43,7 +43,7 @@ namespace BELVOVEX.Dsp.Modules
             }
         }
         [PropertyOrder(2)]
-        [RefreshProperties(RefreshProperties.All)]
+        [RefreshProperties(System.ComponentModel.RefreshProperties.All)]
         public int Denominator
         {
             get { return this.denominator; }

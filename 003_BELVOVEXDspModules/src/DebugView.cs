@@ -9,7 +9,7 @@ namespace BELVOVEX.Dsp.Modules
     public class DebugView : Module, IValue
     {
         private double old_value = 0;
-        [RefreshProperties(RefreshProperties.All)]
+        [RefreshProperties(System.ComponentModel.RefreshProperties.All)]
         public string Format { get; set; } = "0.#######";
 
         public DebugView()

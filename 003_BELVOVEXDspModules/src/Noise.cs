@@ -150,7 +150,7 @@ namespace BELVOVEX.Dsp.Modules
                 // that factor is 64/9.
                 pinkfilka_kernel[i] *= (1.0 / energy) * Math.Sqrt(sz) / 9.0;
             }
-            PinkKernel = new SpectralKernel(pinkfilka_kernel, SpectralKernel.Format.Hartley);
+            PinkKernel = new SpectralKernel(pinkfilka_kernel, SpectralKernel.Format.HARTLEY);
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace BELVOVEX.Dsp.Modules
         /// <summary>
         /// Name of the output variable
         /// </summary>
-        [RefreshProperties(RefreshProperties.All)]
+        [RefreshProperties(System.ComponentModel.RefreshProperties.All)]
         [TypeConverter(typeof(VarTypeConverter))]
         public string Source
         {

@@ -14,7 +14,7 @@ namespace BELVOVEX.Dsp.Modules {
             Output[1].Value = Container.SampleRate;
         }
         public override void Process() {
-            Output[0].Value = ModuleContainer.Position;
+            Output[0].Value = Container.Position;
         }
     }
 }

@@ -1,7 +1,4 @@
 using System;
-using BELVOVEX.Dsp.Core;
-using BELVOVEX.Dsp.Core.Interfaces;
-using BELVOVEX.Dsp.Core.Modules;
 
 // ReSharper disable once CheckNamespace
 

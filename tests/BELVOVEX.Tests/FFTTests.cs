@@ -70,7 +70,7 @@ public class FFTTests
         for (int i = 2 * size; i < x.Length; i++) Assert.Equal(x[i - size], y[i], 6);
     }
 
-    static double Period(double[] y, int from)
+    public static double Period(double[] y, int from)
     {
         int first = -1, last = -1, count = 0;
         for (int i = from; i < y.Length - 1; i++)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BELVOVEX.Dsp.Core.Modules;
 
 // ReSharper disable once CheckNamespace
 namespace BELVOVEX.Dsp.Modules.Core

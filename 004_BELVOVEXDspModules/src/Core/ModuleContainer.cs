@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using BELVOVEX.Dsp.Core.Modules;
 
 // ReSharper disable once CheckNamespace
 namespace BELVOVEX.Dsp.Modules.Core

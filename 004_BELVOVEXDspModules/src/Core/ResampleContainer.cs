@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BELVOVEX.Dsp.Core.Modules;
 
 namespace BELVOVEX.Dsp.Modules.Core
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using BELVOVEX.Dsp.Core;
-using BELVOVEX.Dsp.Core.Modules;
 
 // ReSharper disable once CheckNamespace
 namespace BELVOVEX.Dsp.Modules.Core
@@ -142,9 +140,6 @@ namespace BELVOVEX.Dsp.Modules.Core
 		public RuntimeContainer()
 			: this(0, 0)
 		{
-			// The chained constructor has already run Init, so a second worker thread is created
-			// and started here, and the first thread keeps running.
-			Init();
 		}
 		/// <summary>
 		/// Создает runtime-контейнер
@@ -242,6 +237,9 @@ namespace BELVOVEX.Dsp.Modules.Core
 		/// </summary>
 		public void Stop(bool wait = false)
 		{
+			// Drops the signal the idle STOPPED state left, so the wait below sees only a stop
+			// that happens after this request.
+			evt_stop_waiter.Reset();
 			must_started = false;
 			must_stopped = true;
 			Started = false;
@@ -403,8 +401,8 @@ namespace BELVOVEX.Dsp.Modules.Core
 							Status = ThreadState.STOPPED;
 						break;
 					case ThreadState.STOPPED:
-						// Set on every pass while stopped, so Stop also returns at once when the
-						// thread is already idle.
+						// Set on every pass while stopped, so Stop also returns soon when the thread
+						// is already idle.
 						evt_stop_waiter.Set();
 						if (must_exit)
 							in_work = false;
