@@ -8,12 +8,14 @@ namespace BELVOVEX.Dsp.Modules
     /// Feeds a ramp through an OverlapSequence copy-through path to check that overlapped output
     /// lines up with the delayed input.
     /// </summary>
+    [Serializable]
     public class OverlapTest : Core.Module
     {
         public int Size { get; set; }
 
         public int OverlapDivider { get; set; }
 
+        [NonSerialized]
         BELVOVEX.Dsp.FFT.OverlapSequence os;        
 
         public OverlapTest() : base(0, 2)
@@ -21,6 +23,11 @@ namespace BELVOVEX.Dsp.Modules
             // An odd size of 99 with divider 3 exercises a non-power-of-two overlap of 33 samples.
             Size = 99;
             OverlapDivider = 3;
+            Init();
+        }
+
+        public override void Init()
+        {
             os = new OverlapSequence(Size, OverlapDivider, 1, 1);
             os.ProcessBuffers = Os_ProcessBuffers;
         }

@@ -18,6 +18,7 @@ namespace BELVOVEX.Dsp.Modules
 		/// A null generator after deserialization is rebuilt in Reset, and Process calls Reset when
 		/// it finds it null.
 		/// </summary>
+		[NonSerialized]
 		private global::Rnd.Xoroshiro128PlusRNG rnd = new global::Rnd.Xoroshiro128PlusRNG();
 
 		public Rnd()

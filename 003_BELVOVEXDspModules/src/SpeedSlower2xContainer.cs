@@ -125,6 +125,7 @@ namespace BELVOVEX.Dsp.Modules
             {
                 module.Process();
             }
+            this.Position++;
 
             for (var i = 0; i < this.PortOut.Count; i++)
             {

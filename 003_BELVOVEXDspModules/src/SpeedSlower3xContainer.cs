@@ -124,6 +124,7 @@ namespace BELVOVEX.Dsp.Modules
             {
                 // A change in port count or Size rebuilds both sequences, losing their history,
                 // and recomputes the delay from the new sizes.
+                this.dly.Count = count;
                 this.ov = new Overlap3xSlowerSequence(this.size, count);
                 this.size = ov.Size;
                 this.ov2 = new Overlap3xSlowerSequence(this.size * 3/2, count);
@@ -170,6 +171,7 @@ namespace BELVOVEX.Dsp.Modules
             {
                 module.Process();
             }
+            this.Position++;
 
             for (var i = 0; i < count; i++)
             {
@@ -183,7 +185,7 @@ namespace BELVOVEX.Dsp.Modules
              for (var i = 0; i < count; i++)
             {
                 this.ov2.InputValues[i] = this.PortOut[i].Input[0].Value;
-                this.ov.InputValues[i] = this.dly.Input[i].Value;
+                this.ov.InputValues[i] = this.dly.Output[i].Value;
             }
 
             this.ov.Process();

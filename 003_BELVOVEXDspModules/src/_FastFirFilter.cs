@@ -16,6 +16,7 @@ namespace BELVOVEX.Dsp.Modules
         private double[] out_buffer;
         private int write_pos;
         private int read_pos;
+        [NonSerialized]
         private Hartley ht;
 
         int size;
@@ -63,6 +64,15 @@ namespace BELVOVEX.Dsp.Modules
             ht.Transform(fir_data, true);
             // Output goes block_size samples behind input, and this value reports that latency.
             Output[1].Value = block_size; // Delay info.
+        }
+
+        /// <summary>
+        /// The transform is not saved with the module; a loaded one makes it again.
+        /// </summary>
+        public override void Init()
+        {
+            if (ht == null)
+                ht = new Hartley(size);
         }
 
         /// <summary>

@@ -100,6 +100,7 @@ namespace BELVOVEX.Dsp.Modules.Core
             {
                 event_wait = new AutoResetEvent(false);
             }
+            base.Init();
         }
         
         public bool Master
@@ -190,6 +191,7 @@ namespace BELVOVEX.Dsp.Modules.Core
 					buffers[i][j] = 0;
 				}
 			}
+			base.Reset();
 		}
     
         /// <summary>
@@ -210,11 +212,13 @@ namespace BELVOVEX.Dsp.Modules.Core
                     // считаем сэмплы
                     for (int i = 0; i < ss; i++)
                     {
-                        // все
+                        // all but the PortOut modules: only Process writes the container's outputs
                         foreach (Module m in Modules)
                         {
-                            m.Process();
+                            if (!(m is PortOut))
+                                m.Process();
                         }
+                        Position++;
 
                         // запишем их в буфер
                         for (int j = 0; j < Output.Length; j++)
@@ -222,7 +226,7 @@ namespace BELVOVEX.Dsp.Modules.Core
                             // The value is stored at writepos before the position advances, so the
                             // reader never sees a slot counted in written_samples before it is
                             // filled.
-                            buffers[j][writepos] = Output[j].Value;
+                            buffers[j][writepos] = PortOut[j].Input[0].Value;
                         }
                         
                         // и сдвинемся
@@ -256,7 +260,12 @@ namespace BELVOVEX.Dsp.Modules.Core
             // выходные данные берем из буфера, а не из моделей
             while (written_samples < 1 && !thread_must_exit)
             {
-                Thread.Sleep(1);
+                // A caller holding GlobalLocker (the runtime thread) gives it up while waiting,
+                // so the worker can compute under it.
+                if (Monitor.IsEntered(GlobalLocker))
+                    Monitor.Wait(GlobalLocker, 1);
+                else
+                    Thread.Sleep(1);
             }
 
             // output

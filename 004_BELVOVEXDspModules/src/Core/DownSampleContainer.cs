@@ -129,6 +129,7 @@ namespace BELVOVEX.Dsp.Modules.Core
 				{
 					m.Process();
 				}
+				Position++;
 			}
 		}
 

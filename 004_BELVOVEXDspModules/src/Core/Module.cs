@@ -425,6 +425,9 @@ namespace BELVOVEX.Dsp.Modules.Core {
 			using (var stream = new FileStream(filename, FileMode.Open)) {
 				var sf = new BinaryFormatter();
 				var module = sf.Deserialize(stream) as Module;
+				// The saved copy of the default container is not the live one.
+				if (module.Container is DefaultContainer)
+					module.Container = ModuleContainer.Default;
 				module.Init();
 				return module;
 			}

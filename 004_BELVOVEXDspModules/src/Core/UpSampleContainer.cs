@@ -99,9 +99,12 @@ namespace BELVOVEX.Dsp.Modules.Core
 			// Runs the children factor times for each outer sample; the container inputs stay the
 			// same during those passes.
 			for (int i=0; i < factor; i++)
+			{
 				foreach (var m in Modules)
 				{
 					m.Process();
+				}
+				Position++;
 			}
 		}
 
