@@ -43,6 +43,9 @@ namespace BELVOVEX.Dsp.FFT
                 in_buffer = new double[kernel.Size];
                 out_buffer = new double[kernel.Size];
                 ht = new Hartley(kernel.Size);
+                // The positions belong to the old buffers.
+                write_pos = 0;
+                read_pos = 0;
             }
         }
 

@@ -69,6 +69,7 @@ namespace BELVOVEX.Dsp.Modules
             prev_Q = Input[ 2 ].Value;
             prev_gain = Input[ 3 ].Value;
             kernel.Calculate( Filter, Container.SampleRate, prev_freq, prev_Q, prev_gain );
+            biquad_processor.Reset();
         }
 
         public override void Process()

@@ -39,6 +39,7 @@ namespace BELVOVEX.Dsp.Modules
         public CAdd(int count)
             : base(count, 1, ":+:")
         {
+            this.count = Math.Max(1, Math.Min(256, count));
             this.Scheme.Compact = true;
             this.Reset();
         }

@@ -161,7 +161,7 @@ namespace BELVOVEX.Dsp.Modules
                 // RAvgU plus RAvgD taken n samples back gives a triangular weighted sum whose
                 // weights total n*n. With f = 0 and constant input c, the two settle at c·n(n+1)/2
                 // and c·n(n−1)/2, so Tri settles at c.
-                var y2 = (this.RAvgU + z3) / (n * n);
+                var y2 = (this.RAvgU + z3) / (n * (double)n);
                 this.Output[1].Value = y2.Real;
                 this.Output[1].Imaginary = y2.Imaginary;
             }

@@ -37,6 +37,7 @@ namespace BELVOVEX.Dsp.Modules
         public CMul(int count = 2)
             : base(count, 1, ":*:")
         {
+            this.count = Math.Max(2, Math.Min(256, count));
             this.Scheme.Compact = true;
             this.Init();
         }

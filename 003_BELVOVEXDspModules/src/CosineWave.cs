@@ -68,13 +68,14 @@ namespace BELVOVEX.Dsp.Modules
             this.vx = a;
             this.vy = b;
 
-            this.Output[0].Value = this.vx;
-            this.Output[1].Value = this.vy;
+            var amp = this.Input[1].Value;
+            this.Output[0].Value = this.vx * amp;
+            this.Output[1].Value = this.vy * amp;
 
             // Output 0 carries cos + i·sin and output 1 carries sin − i·cos, which is the same
             // phasor turned back a quarter turn.
-            this.Output[0].Imaginary = this.vy;
-            this.Output[1].Imaginary = -this.vx;
+            this.Output[0].Imaginary = this.vy * amp;
+            this.Output[1].Imaginary = -this.vx * amp;
         }
     }
 }

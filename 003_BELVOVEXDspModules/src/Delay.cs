@@ -105,7 +105,12 @@ namespace BELVOVEX.Dsp.Modules
                 // restored afterwards, so changing Count does not disconnect it.
                 var dly = Input[Input.Length - 1];
                 UnWireInput(Input.Length - 1);
+                // The unwired delay value moves to the new last input; its old pin may become a
+                // channel input.
+                var dlyvalue = DefaultInput[Input.Length - 1].Value;
+                DefaultInput[Input.Length - 1].Value = 0;
                 RecreateInputs(count + 1);
+                DefaultInput[Input.Length - 1].Value = dlyvalue;
                 if (dly.Module != this)
                 {
                     Input[Input.Length - 1] = dly;

@@ -21,7 +21,7 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Process()
         {
-            if (this.counter == 0)
+            if (this.counter <= 0)
             {
                 this.Output[0].Value = 1.0;
                 // The period is truncated to an int. A width of 1 or less fires on every sample,
@@ -38,9 +38,9 @@ namespace BELVOVEX.Dsp.Modules
         public override void Reset()
         {
             // After reset the output shows an impulse, and the next Process fires at once.
+            base.Reset();
             this.Output[0].Value = 1.0;
             this.counter = 0;
-            base.Reset();
         }
     }
 }

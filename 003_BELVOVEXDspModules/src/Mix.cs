@@ -37,6 +37,7 @@ namespace BELVOVEX.Dsp.Modules
         public Mix(int count)
             : base(count, 1, "mix")
         {
+            this.count = Math.Max(2, Math.Min(256, count));
             this.Scheme.Compact = true;
             this.Reset();
         }

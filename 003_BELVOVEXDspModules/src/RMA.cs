@@ -105,6 +105,8 @@ namespace BELVOVEX.Dsp.Modules
                 Avg = 0;
                 RAvgU = 0;
                 RAvgD = 0;
+                Array.Clear(delayline, 0, delayline.Length);
+                Array.Clear(delaylineRAvgD, 0, delaylineRAvgD.Length);
             }
 
             // Reading N samples behind the write position. A result at or past the end means N is

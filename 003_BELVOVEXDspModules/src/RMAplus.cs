@@ -96,6 +96,7 @@ namespace BELVOVEX.Dsp.Modules
                 RErru = 0;
                 RAvgd = 0;
                 RErrd = 0;
+                Array.Clear(delayline, 0, delayline.Length);
             }
 
             readpos = writepos - dly + delayline.Length;

@@ -65,6 +65,7 @@ namespace BELVOVEX.Dsp.Modules
 		public RationalScaler(int count = 1)
 			: base(count, count, "*1/1")
 		{
+			this.count = Math.Max(1, Math.Min(256, count));
 			Scheme.Compact = true;
 			Init();
 		}

@@ -109,9 +109,9 @@ namespace BELVOVEX.Dsp.Modules
             delayline.Reset();
             delaylineB.Reset();
             delaylineC.Reset();
-            // Two cascaded boxcars of length dly give a gain of dly², so this factor normalises
-            // the triangle output to unity gain at DC.
-            dlydiv = 1.0 / ((double)dly * dly);
+            // Two cascaded boxcars of lengths dly and dlyB give a gain of dly·dlyB, so this factor
+            // normalises the triangle output to unity gain at DC.
+            dlydiv = 1.0 / ((double)dly * dlyB);
             Avg = new LongComplex(0);
             AvgB = new LongComplex(0);
             AvgC = new LongComplex(0);
@@ -189,7 +189,7 @@ namespace BELVOVEX.Dsp.Modules
             // Im and Re of Value·conj(pv); their atan2 is the phase advance per sample, i.e. the
             // instantaneous frequency offset in radians per sample.
             var i = a * d - b * c;
-            var r = c * b + d * a;
+            var r = a * c + b * d;
 
             Output[2].Value = Math.Atan2(i,r);
             pv = Value;

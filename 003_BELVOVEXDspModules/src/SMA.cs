@@ -78,6 +78,7 @@ namespace BELVOVEX.Dsp.Modules
                 // Err is not cleared here, so residual compensation from the old window carries
                 // over.
                 Avg = 0;
+                Array.Clear(delayline, 0, delayline.Length);
             }
 
             // Reads `delay` samples behind the write position. Out-of-range lengths wrap and raise

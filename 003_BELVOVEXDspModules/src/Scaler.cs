@@ -49,6 +49,7 @@ namespace BELVOVEX.Dsp.Modules
 		public Scaler(int count = 1)
 			: base(count, count, "×1")
 		{
+			this.count = Math.Max(1, Math.Min(256, count));
 			Scheme.Compact = true;
 			Init();
 		}

@@ -36,6 +36,7 @@ namespace BELVOVEX.Dsp.Modules
         public Sub(int count)
             : base(count, 1, "-")
         {
+            this.count = Math.Max(1, Math.Min(256, count));
             this.Scheme.Compact = true;
             this.Reset();
         }

@@ -120,6 +120,9 @@ namespace BELVOVEX.Dsp.Modules
           // Uses the convolver built by Calculate; Init runs Calculate, so this works after
           // construction.
           convolver.Load(FilterKernel);
+          // The loaded kernel stands for the current inputs, so Process does not recalculate it.
+          last_freq = Input[1].Value;
+          last_width = Input[2].Value;
         }
 
         public override void Reset()
@@ -130,8 +133,9 @@ namespace BELVOVEX.Dsp.Modules
 
             base.Reset();
 
-            // Reports the convolver latency so other paths can be aligned to it.
-            Output[2].Value = convolver.Delay;
+            // Reports the latency of the LP and HP outputs: the convolver's block plus the centre
+            // of the symmetric kernel, 1.5·size in all.
+            Output[2].Value = convolver.Delay + size / 2;
         }
 
         public override void Process()

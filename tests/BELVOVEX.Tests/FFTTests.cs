@@ -51,6 +51,9 @@ public class FFTTests
             for (int k = 0; k < fir.Length && k <= i - d; k++) sum += fir[k] * x[i - d - k];
             Assert.Equal(sum, y[i], 9);
         }
+        // a kernel of another size: the output starts over from the new buffers
+        conv.Load(new SpectralKernel(new double[] { 1 }));
+        for (int i = 0; i < 200; i++) Assert.Equal(i < 63 ? 0 : x[i - 63], conv.Process(x[i]), 9);
     }
 
     [Fact]

@@ -113,9 +113,9 @@ namespace Rnd
         /// <summary>
         /// Converts value in the range [0, 1) into a range [0, f), where f is arbitrary.
         /// </summary>
-        private float fracture(float f)
+        private double fracture(double f)
         {
-            return (float)(this.Sample() * f);
+            return this.Sample() * f;
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace Rnd
         public override int Next(int maxValue)
         {
             // Floors the scaled sample: a sample of 0.75 with maxValue 10 gives 7.
-            return (int)Math.Floor(this.fracture((float)maxValue));
+            return (int)Math.Floor(this.fracture(maxValue));
         }
 
         /// <summary>

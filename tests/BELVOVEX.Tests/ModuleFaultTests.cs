@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using BELVOVEX.Dsp.Modules;
+using BELVOVEX.Dsp.Modules.Core;
+using Xunit;
+using static GraphTests;
+using static ModuleFilterTests;
+using Delay = BELVOVEX.Dsp.Modules.Delay;
+
+public class ModuleFaultTests
+{
+    static double[] Dc(int n, double v = 1) => Enumerable.Repeat(v, n).ToArray();
+    static double[] Sine(int n, double f) => Enumerable.Range(0, n).Select(i => Math.Sin(2 * Math.PI * f * i / 48000)).ToArray();
+
+    [Fact]
+    public void CosineWaveTakesItsAmplitude()
+    {
+        var cw = new CosineWave();
+        cw["Hz"] = 1000;
+        cw["A"] = 0.5;
+        Assert.Equal(0.5, GeneratorTests.Run(cw, 480).Max(Math.Abs), 6);
+        Assert.Equal(0.5, GeneratorTests.Run(cw, 480, 1).Max(Math.Abs), 6);
+    }
+
+    [Fact]
+    public void DiracCombFiresEverySampleBelowWidthOneAndAfterReset()
+    {
+        var comb = new DiracComb();
+        comb["width"] = 0.5;
+        Assert.All(GeneratorTests.Run(comb, 10), v => Assert.Equal(1, v));
+        comb["width"] = 3;
+        var c = Host(comb);
+        Assert.Equal(1, comb[0]);
+        Assert.Equal(new double[] { 1, 0, 0, 1, 0, 0 }, Enumerable.Range(0, 6).Select(i => { c.Process(); return comb[0]; }));
+    }
+
+    [Fact]
+    public void RandomIntegersStayBelowTheirBoundAndCoverIt()
+    {
+        // a state whose first double is 1 − 2⁻⁵³
+        Assert.Equal(9, new Rnd.Xoroshiro128PlusRNG(0xFFFFFFFFFFFFF800UL, 0UL).Next(10));
+        Assert.Equal(14, new Rnd.Xoroshiro128PlusRNG(0xFFFFFFFFFFFFF800UL, 0UL).Next(5, 15));
+        var rng = new Rnd.Xoroshiro128PlusRNG(12345UL);
+        int odd = Enumerable.Range(0, 20000).Count(i => rng.Next(100000001) % 2 == 1);
+        Assert.InRange(odd, 9500, 10500);
+    }
+
+    [Fact]
+    public void MovingAveragesAtFullLengthAndAfterALengthChange()
+    {
+        var cma = new CMA();
+        cma["freq"] = 0;
+        Assert.Equal(1, Feed(cma, Dc(100000), 1).Last(), 6);
+
+        var sma = new SMA();
+        var rma = new RMA();
+        var plus = new RMAplus();
+        var c = Host(sma, rma, plus);
+        foreach (int len in new[] { 4, 8 })
+        {
+            foreach (var m in new Module[] { sma, rma, plus }) { m[0] = 1; m[1] = len; }
+            for (int i = 0; i < 30; i++) c.Process();
+            Assert.Equal(1, sma[0], 12);
+            Assert.All(rma.Output, p => Assert.Equal(1, p.Value, 12));
+            Assert.Equal(new double[] { len, len * (len + 1) / 2, len * (len - 1) / 2 }, plus.Output.Select(p => p.Value));
+        }
+    }
+
+    [Fact]
+    public void SineBasedProcessorMeasuresUnityAndFrequency()
+    {
+        var dc = new SBP();
+        dc["freq"] = 0;
+        dc["length"] = 100;
+        Assert.Equal(1, Feed(dc, Dc(1000)).Last(), 6);
+        var tone = new SBP();
+        tone["freq"] = 1000;
+        tone["length"] = 480;
+        var mf = Feed(tone, Sine(4000, 1000), 2);
+        Assert.All(mf.Skip(2000), v => Assert.Equal(2 * Math.PI * 1000 / 48000, v, 6));
+    }
+
+    [Fact]
+    public void SymmetricFilterKeepsALoadedKernelAndReportsItsDelay()
+    {
+        var sf = new SymmetricFilter();
+        var c = Host(sf);
+        sf[0] = 1;
+        c.Process();
+        int delay = (int)sf["delay"];
+        var impulse = new double[3 * delay];
+        impulse[0] = 1;
+        c.Reset();
+        var lp = impulse.Select(x => { sf[0] = x; c.Process(); return sf["LP"]; }).ToArray();
+        // the kernel is symmetric: its peak is at the reported delay
+        Assert.Equal(lp.Max(), lp[delay], 9);
+        Assert.True(lp[delay] > 10 * Math.Abs(lp[delay - 100]));
+
+        var gain2 = new double[sf.Size];
+        gain2[0] = 2;
+        sf.Load(gain2);
+        var y = Dc(2 * sf.Size).Select(x => { sf[0] = x; c.Process(); return sf["LP"]; }).ToArray();
+        Assert.Equal(2, y.Last(), 9);
+    }
+
+    [Fact]
+    public void BiQuadFilterResetClearsItsHistory()
+    {
+        var lp = new BiQuadFilter();
+        var c = Host(lp);
+        for (int i = 0; i < 100; i++) { lp[0] = 1; c.Process(); }
+        c.Reset();
+        lp[0] = 0;
+        c.Process();
+        Assert.Equal(0, lp[0]);
+    }
+
+    [Fact]
+    public void DelayKeepsItsDelayValueWhenItsInputsAreRebuilt()
+    {
+        var dly = new Delay();
+        Func<string, double> input = name => dly.Input[dly.CommentIn[name]].Value;
+        Assert.Equal(48000, input("dly"));
+        dly.Input[1].Value = 5;
+        dly.Count = 2;
+        Assert.Equal(5, input("dly"));
+        Assert.Equal(0, input("R"));
+        dly.Count = 1;
+        Assert.Equal(5, input("dly"));
+    }
+
+    [Fact]
+    public void CountConstructorsMakeThatManyPins()
+    {
+        Assert.Equal(3, new Scaler(3).Output.Length);
+        Assert.Equal(3, new RationalScaler(3).Output.Length);
+        Assert.Equal(3, new CAdd(3).Input.Length);
+        Assert.Equal(3, new CMul(3).Input.Length);
+        Assert.Equal(3, new Sub(3).Input.Length);
+        var mix = new Mix(3);
+        Assert.Equal(3, mix.Input.Length);
+        var c = Host(mix);
+        mix[0] = 3; mix[1] = 3; mix[2] = 3;
+        c.Process();
+        Assert.Equal(3, mix[0]);
+    }
+}
