@@ -196,7 +196,7 @@ namespace BELVOVEX.Dsp.Modules
 			// disconnect pins beyond the device's input channels
 			for (int i = device.InputChannelCount; i < Output.Length; i++)
 			{
-				Output[i].PinType = Pin.Type.Unplugged;
+				Output[i].PinType = Pin.Type.None;
 				Output[i].Name = "";
 			}
 

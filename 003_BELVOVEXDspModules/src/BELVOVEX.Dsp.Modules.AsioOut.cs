@@ -164,6 +164,8 @@ namespace BELVOVEX.Dsp.Modules
                 devicesamplerate = 0;
                 last_exception = e;
             }
+            if (device == null)
+                return;
 
             // Pins never drop below the device's channel count; extra pins beyond the device's
             // outputs are hidden below.

@@ -224,7 +224,7 @@ namespace BELVOVEX.Dsp.Modules
             }
             for (int i = 0; i < Math.Min(Output.Length, DeviceChannelCount); i++)
             {
-                Output[i].PinType = Pin.Type.Variable;
+                Output[i].PinType = Pin.Type.Analog;
                 Output[i].Name = (i < channelnames.Count) ? channelnames[i] : "";
             }
             for (int i = DeviceChannelCount; i < Output.Length; i++)
@@ -383,10 +383,10 @@ namespace BELVOVEX.Dsp.Modules
         int framesPadding;
         int frames;
         nint devicebuffer;
-        unsafe float* pb32f;
-        unsafe int* pb32;
-        unsafe short* pb16;
-        unsafe byte* pb8 = null;
+        [NonSerialized] unsafe float* pb32f;
+        [NonSerialized] unsafe int* pb32;
+        [NonSerialized] unsafe short* pb16;
+        [NonSerialized] unsafe byte* pb8 = null;
         AudioClientBufferFlags flags;
         Int64 devicePosition;
         Int64 qpcPosition;

@@ -16,6 +16,7 @@ namespace BELVOVEX.Dsp.Modules
 		}
 
 		private List<string> txts;
+		[NonSerialized]
 		private List<Interval> intervals;
 
 		private string filename = "";
@@ -115,7 +116,9 @@ namespace BELVOVEX.Dsp.Modules
 			// attach tick to microseconds of one quarter note
 			ticklength = (double)MicrosecondsPerQuarterNote / DeltaTicksPerQuarterNote;
 
-			// reset oscs and core
+			// reset oscs and core; they run at the player's rate
+			sin1.Container = Container;
+			sin2.Container = Container;
 			sin1.Reset();
 			sin2.Reset();
 			base.Reset();
@@ -139,7 +142,7 @@ namespace BELVOVEX.Dsp.Modules
 				if (interval.notes.Count == 1)
 				{
 					// single note
-					var freq1 = Math.Pow(2, (interval.notes[0].NoteNumber - 69) / 12.0);
+					var freq1 = 440 * Math.Pow(2, (interval.notes[0].NoteNumber - 69) / 12.0);
 					sin1.Input[0].Value = freq1;
 					sin2.Input[0].Value = 0;
 				}

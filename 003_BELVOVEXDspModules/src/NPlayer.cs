@@ -19,9 +19,19 @@ namespace BELVOVEX.Dsp.Modules {
         /// and R.
         /// </summary>
         public override void Process() {
-            file.Read(buffer, 0, 2);
+            // At the end of the file the output falls silent.
+            if (file.Read(buffer, 0, 2) < 2)
+                buffer[0] = buffer[1] = 0;
             Output[0].Value = buffer[0];
             Output[1].Value = buffer[1];
+        }
+
+        /// <summary>
+        /// The reader is not saved with the module; a loaded player opens its file again.
+        /// </summary>
+        public override void Init() {
+            if (!string.IsNullOrEmpty(filename))
+                Load(filename);
         }
         /// <summary>
         /// The previous reader is disposed before the new file opens, so its file handle is

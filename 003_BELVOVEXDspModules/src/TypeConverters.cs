@@ -5,8 +5,6 @@ using System.ComponentModel;
 using BELVOVEX.Dsp.Modules.Core;
 using NAudio.Wave;
 using NAudio.Wave.Asio;
-using NAudio.Wave.SampleProviders;
-using NAudio.Wave.WaveOutputs;
 using NAudio.CoreAudioApi;
 
 namespace BELVOVEX.Dsp.Modules
@@ -60,5 +58,43 @@ namespace BELVOVEX.Dsp.Modules
 			}
 			return new StandardValuesCollection(list);
 		}
+	}
+
+	/// <summary>
+	/// Offers the friendly names of the active endpoints of one direction as the only allowed
+	/// values.
+	/// </summary>
+	class MMDeviceTypeConverter : StringConverter
+	{
+		private readonly DataFlow flow;
+		protected MMDeviceTypeConverter(DataFlow flow)
+		{
+			this.flow = flow;
+		}
+		public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
+		{
+			return true;
+		}
+		public override bool GetStandardValuesExclusive(System.ComponentModel.ITypeDescriptorContext context)
+		{
+			return true;
+		}
+		public override StandardValuesCollection GetStandardValues(System.ComponentModel.ITypeDescriptorContext context)
+		{
+			var list = new List<string>();
+			foreach (MMDevice device in new MMDeviceEnumerator().EnumerateAudioEndPoints(flow, DeviceState.Active))
+			{
+				list.Add(device.FriendlyName);
+			}
+			return new StandardValuesCollection(list);
+		}
+	}
+	class RenderMMDeviceTypeConverter : MMDeviceTypeConverter
+	{
+		public RenderMMDeviceTypeConverter() : base(DataFlow.Render) { }
+	}
+	class CaptureMMDeviceTypeConverter : MMDeviceTypeConverter
+	{
+		public CaptureMMDeviceTypeConverter() : base(DataFlow.Capture) { }
 	}
 }

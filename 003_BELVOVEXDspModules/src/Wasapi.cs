@@ -9,8 +9,6 @@ using NAudio.CoreAudioApi;
 
 using NAudio.Wave;
 using NAudio.Wave.Asio;
-using NAudio.Wave.SampleProviders;
-using NAudio.Wave.WaveOutputs;
 
 using BELVOVEX.Dsp.Modules.Core;
 using BELVOVEX.Dsp.Modules.Wave;
@@ -253,12 +251,12 @@ namespace BELVOVEX.Dsp.Modules
 			// The rest become plain sound pins with no name.
 			for (int i = 0; i < Math.Min(Input.Length, DeviceChannelCount); ++i)
 			{
-				DefaultInput[i].PinType = Pin.Type.Event;
+				DefaultInput[i].PinType = Pin.Type.Analog;
 				DefaultInput[i].Name = i < ch_names.Count ? ch_names[i] : "";
 			}
 			for (int i = DeviceChannelCount; i < Input.Length; ++i)
 			{
-				DefaultInput[i].PinType = Pin.Type.Sound;
+				DefaultInput[i].PinType = Pin.Type.None;
 				DefaultInput[i].Name = "";
 			}
 		}
@@ -396,10 +394,10 @@ namespace BELVOVEX.Dsp.Modules
 		}
 
 		IntPtr devicebuffer;
-		unsafe float* pb32f;
-		unsafe int* pb32;
-		unsafe short* pb16;
-		unsafe byte* pb8;
+		[NonSerialized] unsafe float* pb32f;
+		[NonSerialized] unsafe int* pb32;
+		[NonSerialized] unsafe short* pb16;
+		[NonSerialized] unsafe byte* pb8;
 
 		bool isBufferAvailable = false;
 		int SamplesLeft = 0;
@@ -692,12 +690,12 @@ namespace BELVOVEX.Dsp.Modules
 				RecreateInputs(inputs_count);
 			for (int i = 0; i < Math.Min(Input.Length, DeviceChannelCount); ++i)
 			{
-				DefaultInput[i].PinType = Pin.Type.Event;
+				DefaultInput[i].PinType = Pin.Type.Analog;
 				DefaultInput[i].Name = i < ch_names.Count ? ch_names[i] : "";
 			}
 			for (int i = DeviceChannelCount; i < Input.Length; ++i)
 			{
-				DefaultInput[i].PinType = Pin.Type.Sound;
+				DefaultInput[i].PinType = Pin.Type.None;
 				DefaultInput[i].Name = "";
 			}
 			first_init = false;
@@ -836,10 +834,10 @@ namespace BELVOVEX.Dsp.Modules
 		}
 
 		IntPtr devicebuffer;
-		unsafe float* pb32f;
-		unsafe int* pb32;
-		unsafe short* pb16;
-		unsafe byte* pb8;
+		[NonSerialized] unsafe float* pb32f;
+		[NonSerialized] unsafe int* pb32;
+		[NonSerialized] unsafe short* pb16;
+		[NonSerialized] unsafe byte* pb8;
 		
 		bool isBufferAvailable = false;
 		int SamplesLeft = 0;

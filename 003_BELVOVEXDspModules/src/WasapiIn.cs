@@ -205,9 +205,8 @@ namespace BELVOVEX.Dsp.Modules
             string[] devices = new string[0];
             if ( DefaultParameters.ContainsKey( "inputdevice" ) )
             {
-                // "inputdevice" is a comma-separated list of friendly names; the first one fills
-                // an empty DeviceName, and the loop below keeps the last one that matches an
-                // active device.
+                // "inputdevice" is a comma-separated list of friendly names; for an empty
+                // DeviceName the loop below keeps the last one that matches an active device.
                 devices = DefaultParameters[ "inputdevice" ].Split( ",".ToCharArray() );
             }
             bool exclusive = false;
@@ -250,10 +249,6 @@ namespace BELVOVEX.Dsp.Modules
             }
             maxChannels = DeviceChannelCount;
 
-            if ( string.IsNullOrEmpty( DeviceName ) && devices.Length > 0 )
-            {
-                DeviceName = devices[ 0 ];
-            }
 
             MMDevice mmd = null;
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
@@ -358,14 +353,14 @@ namespace BELVOVEX.Dsp.Modules
 
             for ( int i = 0; i < Math.Min( Output.Length, DeviceChannelCount ); i++ )
             {
-                Output[ i ].PinType = Pin.Type.Received;
+                Output[ i ].PinType = Pin.Type.Analog;
                 // Pins are named from the channel mask speaker order, and pins beyond the mask
                 // stay unnamed.
                 Output[ i ].Name = ( i < cm.Count ) ? cm[ i ] : "";
             }
             for ( int i = DeviceChannelCount; i < Output.Length; i++ )
             {
-                Output[ i ].PinType = Pin.Type.SendOnly;
+                Output[ i ].PinType = Pin.Type.None;
                 Output[ i ].Name = "";
             }
 
@@ -518,10 +513,10 @@ namespace BELVOVEX.Dsp.Modules
 
         private IntPtr devicebuffer;
 
-        unsafe private float* pb32f;
-        unsafe private int* pb32;
-        unsafe private short* pb16;
-        unsafe private byte* pb8;
+        [NonSerialized] unsafe private float* pb32f;
+        [NonSerialized] unsafe private int* pb32;
+        [NonSerialized] unsafe private short* pb16;
+        [NonSerialized] unsafe private byte* pb8;
 
         private bool isBufferAvailable = false;
 

@@ -285,7 +285,7 @@ namespace BELVOVEX.Dsp.Modules
 
             for (int i = 0; (i < Math.Min(Input.Length, DeviceChannelCount)); i++)
             {
-                DefaultInput[i].PinType = Pin.Type.Normal;
+                DefaultInput[i].PinType = Pin.Type.Analog;
                 DefaultInput[i].Name = (i < names.Count) ? names[i] : "";
             }
 
@@ -293,7 +293,7 @@ namespace BELVOVEX.Dsp.Modules
             // allocated.
             for (int i = DeviceChannelCount; (i < Input.Length); i++)
             {
-                DefaultInput[i].PinType = Pin.Type.Hidden;
+                DefaultInput[i].PinType = Pin.Type.None;
                 DefaultInput[i].Name = "";
             }
 
@@ -594,10 +594,10 @@ namespace BELVOVEX.Dsp.Modules
         private AudioRenderClient renderclient;
 
         private IntPtr devicebuffer;
-        private unsafe float* pb32f;
-        private unsafe int* pb32;
-        private unsafe short* pb16;
-        private unsafe byte* pb8;
+        [NonSerialized] private unsafe float* pb32f;
+        [NonSerialized] private unsafe int* pb32;
+        [NonSerialized] private unsafe short* pb16;
+        [NonSerialized] private unsafe byte* pb8;
 
         private bool isBufferAvailable;
         private int SamplesLeft;

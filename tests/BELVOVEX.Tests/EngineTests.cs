@@ -187,6 +187,7 @@ public class EngineTests
     [Fact]
     public void EveryModuleWithAParameterlessConstructorRoundTrips()
     {
+        DeviceTests.WriteIntervalMidi();
         var types = typeof(Module).Assembly.GetTypes()
             .Where(t => typeof(Module).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null);
         foreach (var t in types)
@@ -197,6 +198,10 @@ public class EngineTests
                 var loaded = RoundTrip(m);
                 Assert.IsType(t, loaded);
                 loaded.Dispose();
+            }
+            catch (Exception e) when (!(e is Xunit.Sdk.XunitException))
+            {
+                throw new Xunit.Sdk.XunitException(t.Name + ": " + e.Message);
             }
             finally { m.Dispose(); }
         }

@@ -1,0 +1,276 @@
+extern alias NAudioCore;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BELVOVEX.Dsp.Modules;
+using BELVOVEX.Dsp.Modules.Core;
+using Xunit;
+using NAudio.Midi;
+using Core = NAudioCore::NAudio.Wave;
+
+/// <summary>The device modules on the stand-in devices of stubs/NAudio, which read and write WAV files.</summary>
+public class DeviceTests : IDisposable
+{
+    readonly string dir = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+
+    public DeviceTests()
+    {
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("STANDIN_AUDIO_DIR", dir);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("STANDIN_AUDIO_DIR", null);
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>Channel c of a WAV file, and its format.</summary>
+    public static float[] ReadChannel(string path, int c, out Core.WaveFormat format)
+    {
+        using (var reader = new Core.WaveFileReader(path))
+        {
+            format = reader.WaveFormat;
+            var provider = Core.WaveExtensionMethods.ToSampleProvider(reader);
+            var all = new List<float>();
+            var buf = new float[format.Channels];
+            while (provider.Read(buf, 0, buf.Length) == buf.Length) all.Add(buf[c]);
+            return all.ToArray();
+        }
+    }
+
+    public static void WriteWav(string path, int rate, params float[][] channels)
+    {
+        using (var w = new Core.WaveFileWriter(path, new Core.WaveFormat(rate, 16, channels.Length)))
+            for (int i = 0; i < channels[0].Length; i++)
+                foreach (var ch in channels) w.WriteSample(ch[i]);
+    }
+
+    static float[] Sine(int n, double f, double a, int rate = 48000) =>
+        Enumerable.Range(0, n).Select(i => (float)(a * Math.Sin(2 * Math.PI * f * i / rate))).ToArray();
+
+    static void Run(RuntimeContainer rt, int ms = 600)
+    {
+        try
+        {
+            rt.Start();
+            Thread.Sleep(ms);
+            rt.Stop();
+        }
+        finally { rt.Dispose(); }
+    }
+
+    /// <summary>A 1000 Hz sine at 0.5 wired into both channels of an output module, run for a while.</summary>
+    void PlaySine(Module output)
+    {
+        var rt = new RuntimeContainer("rt");
+        var sine = new SineWave();
+        sine["Hz"] = 1000;
+        sine["A"] = 0.5;
+        rt.Add(sine);
+        rt.Add(output);
+        Module.Wire(sine, 0, 0, output);
+        Module.Wire(sine, 0, 1, output);
+        Run(rt);
+    }
+
+    void AssertSine(string file, int bits)
+    {
+        var y = ReadChannel(Path.Combine(dir, file), 1, out var format);
+        Assert.Equal(bits, format.BitsPerSample);
+        Assert.True(y.Length > 4800, file + " has " + y.Length + " frames");
+        var tail = y.Skip(y.Length / 4).Select(v => (double)v).ToArray();
+        Assert.Equal(0.5, tail.Max(), 2);
+        Assert.Equal(48, FFTTests.Period(tail, 0), 1);
+    }
+
+    [Fact]
+    public void WasapiOutputsPlayIntoTheSpeakers()
+    {
+        PlaySine(new WasapiOut { Device = "Speakers" });
+        AssertSine("speakers.wav", 32);
+        PlaySine(new WasapiOut { Device = "Speakers", Exclusive = true });
+        AssertSine("speakers.wav", 16);
+        PlaySine(new WasapiOutShared { Device = "Speakers" });
+        AssertSine("speakers.wav", 32);
+        PlaySine(new WasapiOutExclusive { Device = "Speakers" });
+        AssertSine("speakers.wav", 32);
+    }
+
+    /// <summary>Keeps every value of its two inputs.</summary>
+    [Serializable]
+    class Recorder : Module
+    {
+        public readonly List<double> L = new List<double>(), R = new List<double>();
+        public Recorder() : base(2, 0) { }
+        public override void Process() { L.Add(Input[0].Value); R.Add(Input[1].Value); }
+    }
+
+    static Recorder Record(Module input, int ms = 600)
+    {
+        var rt = new RuntimeContainer("rt");
+        var rec = new Recorder();
+        rt.Add(input);
+        rt.Add(rec);
+        Module.Wire(input, 0, 0, rec);
+        Module.Wire(input, 1, 1, rec);
+        Run(rt, ms);
+        return rec;
+    }
+
+    static void AssertRecordedSine(Recorder rec)
+    {
+        var l = rec.L.Skip(rec.L.Count / 4).ToArray();
+        var r = rec.R.Skip(rec.R.Count / 4).ToArray();
+        Assert.True(l.Length > 2400, "recorded " + l.Length);
+        Assert.Equal(0.5, l.Max(), 2);
+        Assert.Equal(48, FFTTests.Period(l, 0), 1);
+        for (int i = 0; i < l.Length; i++) Assert.Equal(-l[i], r[i], 3);
+    }
+
+    [Fact]
+    public void WasapiInputsRecordTheMicrophone()
+    {
+        var s = Sine(48000, 1000, 0.5);
+        WriteWav(Path.Combine(dir, "microphone.wav"), 48000, s, s.Select(v => -v).ToArray());
+        Module.DefaultParameters["inputdevice"] = "Microphone";
+        try
+        {
+            AssertRecordedSine(Record(new WasapiIn()));
+            AssertRecordedSine(Record(new WasapiInShared()));
+        }
+        finally { Module.DefaultParameters.Remove("inputdevice"); }
+    }
+
+    [Fact]
+    public void AsioInAndOutShareTheStandInDriver()
+    {
+        var s = Sine(48000, 1000, 0.5);
+        WriteWav(Path.Combine(dir, "asio-in.wav"), 48000, s, s.Select(v => -v).ToArray());
+        var input = new AsioIn();
+        var output = new AsioOut();
+        Assert.Equal("ASIO Stand-in", output.Device);
+        // a driver that does not open leaves the module without a device
+        Assert.Equal("No such driver", new AsioOut { Device = "No such driver" }.Device);
+        var rt = new RuntimeContainer("rt");
+        var rec = new Recorder();
+        var sine = new SineWave();
+        sine["Hz"] = 1000;
+        sine["A"] = 0.5;
+        rt.Add(input);
+        rt.Add(output);
+        rt.Add(rec);
+        rt.Add(sine);
+        Module.Wire(input, 0, 0, rec);
+        Module.Wire(input, 1, 1, rec);
+        Module.Wire(sine, 0, 0, output);
+        Module.Wire(sine, 0, 1, output);
+        Run(rt);
+        AssertRecordedSine(rec);
+        AssertSine("asio-out.wav", 32);
+    }
+
+    [Fact]
+    public void DeviceConvertersListTheStandInDevices()
+    {
+        Assert.Equal(new[] { "Speakers" }, Values(new WasapiOut(), "Device"));
+        Assert.Equal(new[] { "Microphone" }, Values(new WasapiIn(), "Device"));
+        Assert.Equal(new[] { "ASIO Stand-in" }, Values(new AsioIn(), "Device"));
+        var ex = new WasapiOutExclusive { Device = "Speakers" };
+        Assert.Equal(new[] { "48000" }, Values(ex, "SampleRate"));
+    }
+
+    static string[] Values(Module m, string property)
+    {
+        var conv = System.ComponentModel.TypeDescriptor.GetProperties(m)[property].Converter;
+        var ctx = new InfoModuleTests.Context(m);
+        Assert.True(conv.GetStandardValuesExclusive(ctx));
+        return conv.GetStandardValues(ctx).Cast<object>().Select(o => o.ToString()).ToArray();
+    }
+
+    [Fact]
+    public void NPlayerPlaysAWavFile()
+    {
+        string wav = Path.Combine(dir, "play.wav");
+        var ramp = Enumerable.Range(0, 1000).Select(i => i / 1000f).ToArray();
+        WriteWav(wav, 48000, ramp, ramp.Select(v => -v).ToArray());
+        var player = new NPlayer();
+        player.Load(wav);
+        var c = GraphTests.Host(player);
+        for (int i = 0; i < 10; i++) c.Process();
+        Assert.Equal(9 / 1000.0, player["L"], 4);
+        Assert.Equal(-9 / 1000.0, player["R"], 4);
+        player.SetPosition(50);
+        c.Process();
+        Assert.Equal(0.5, player["L"], 4);
+        var loaded = (ModuleContainer)Reload(c);
+        var p2 = loaded.OfType<NPlayer>().Single();
+        loaded.Process();
+        Assert.Equal(0, p2["L"], 4);
+        for (int i = 0; i < 1200; i++) loaded.Process();
+        Assert.Equal(0, p2["L"]);
+        Assert.Equal(0, p2["R"]);
+    }
+
+    static Module Reload(Module m)
+    {
+        string file = Path.GetTempFileName();
+        try
+        {
+            m.Export(file);
+            return Module.Import(file);
+        }
+        finally { File.Delete(file); }
+    }
+
+    /// <summary>Writes the file IntervalPlayer reads: A4 alone at 0 s, A4 with E5 at 1 s (120 BPM).</summary>
+    public static void WriteIntervalMidi()
+    {
+        var events = new MidiEventCollection(1, 480);
+        events.AddEvent(new TextEvent("Prelude", MetaEventType.SequenceTrackName, 0), 0);
+        events.AddEvent(new TempoEvent(500000, 0), 0);
+        events.AddEvent(new MetaEvent(MetaEventType.EndTrack, 0, 0), 0);
+        var notes = new List<MidiEvent>
+        {
+            new NoteOnEvent(0, 1, 69, 100, 480), new NoteEvent(480, 1, MidiCommandCode.NoteOff, 69, 0),
+            new NoteOnEvent(960, 1, 69, 100, 480), new NoteOnEvent(960, 1, 76, 100, 480),
+            new NoteEvent(1440, 1, MidiCommandCode.NoteOff, 69, 0), new NoteEvent(1440, 1, MidiCommandCode.NoteOff, 76, 0),
+        };
+        foreach (var e in notes) events.AddEvent(e, 1);
+        events.AddEvent(new MetaEvent(MetaEventType.EndTrack, 0, 1440), 1);
+        MidiFile.Export(@"Y:\Prelude02.mid", events);
+    }
+
+    static double Magnitude(double[] y, double f, double rate)
+    {
+        double re = 0, im = 0;
+        for (int i = 0; i < y.Length; i++) { re += y[i] * Math.Cos(2 * Math.PI * f * i / rate); im += y[i] * Math.Sin(2 * Math.PI * f * i / rate); }
+        return 2 * Math.Sqrt(re * re + im * im) / y.Length;
+    }
+
+    [Fact]
+    public void IntervalPlayerPlaysTheNotesOfItsMidiFile()
+    {
+        WriteIntervalMidi();
+        var player = new IntervalPlayer();
+        Assert.Equal("Prelude", player.Name);
+        var c = GraphTests.Host(player);
+        c.SampleRate = 44100;
+        c.Reset();
+        var y = Enumerable.Range(0, 66150).Select(i => { c.Process(); return player[0]; }).ToArray();
+        var single = y.Skip(4410).Take(17640).ToArray();
+        double mean = single.Average();
+        Assert.Equal(44100 / 440.0, FFTTests.Period(single.Select(v => v - mean).ToArray(), 0), 1);
+        var pair = y.Skip(48510).Take(17640).ToArray();
+        Assert.True(Magnitude(pair, 660, 44100) > 5 * Magnitude(pair, 600, 44100));
+        Assert.True(Magnitude(pair, 440, 44100) > 5 * Magnitude(pair, 600, 44100));
+
+        var loaded = (ModuleContainer)Reload(c);
+        loaded.Reset();
+        var p2 = loaded.OfType<IntervalPlayer>().Single();
+        for (int i = 0; i < 10; i++) loaded.Process();
+        Assert.Equal(y[9], p2[0], 12);
+    }
+}
