@@ -273,4 +273,48 @@ public class DeviceTests : IDisposable
         for (int i = 0; i < 10; i++) loaded.Process();
         Assert.Equal(y[9], p2[0], 12);
     }
+
+    /// <summary>Equal within two steps of 16 bits.</summary>
+    static void Near(double expected, double actual) => Assert.InRange(actual, expected - 2 / 32767.0, expected + 2 / 32767.0);
+
+    [Fact]
+    public void BassPlayerDecodesMonoAndStereoFiles()
+    {
+        string mono = Path.Combine(dir, "mono.wav"), stereo = Path.Combine(dir, "stereo.wav");
+        var ramp = Enumerable.Range(0, 20000).Select(i => i / 40000f).ToArray();
+        WriteWav(mono, 22050, ramp);
+        WriteWav(stereo, 32000, ramp, ramp.Select(v => -v).ToArray());
+        var player = new BassPlayer();
+        var c = GraphTests.Host(player);
+        player.Load(mono);
+        Assert.Equal(22050, c.SampleRate);
+        for (int i = 0; i < 101; i++) c.Process();
+        Near(100 / 40000.0, player["L"]);
+        Assert.Equal(player["L"], player["R"]);
+
+        player = new BassPlayer();
+        c = GraphTests.Host(player);
+        player.Load(stereo);
+        Assert.Equal(32000, c.SampleRate);
+        player.Position = 50;
+        Assert.Equal(50m, player.Position);
+        c.Process();
+        Near(0.25, player["L"]);
+        Near(-0.25, player["R"]);
+        for (int i = 0; i < 12000; i++) c.Process();
+        Assert.Equal(0, player["L"]);
+
+        var loaded = (ModuleContainer)Reload(c);
+        var p2 = loaded.OfType<BassPlayer>().Single();
+        Assert.Equal(stereo, p2.Filename);
+        loaded.Process();
+        Near(0, p2["L"]);
+        loaded.Process();
+        Near(1 / 40000.0, p2["L"]);
+
+        player.CloseFile();
+        Assert.Equal(0m, player.Position);
+        c.Process();
+        Assert.False(player.Started);
+    }
 }
