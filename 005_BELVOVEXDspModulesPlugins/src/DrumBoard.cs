@@ -40,9 +40,9 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 					// null if there is none.
 					foreach (var m in Container)
 					{
-						modvst = m as VST;
-						if (modvst != null)
+						if (m is VST)
 						{
+							modvst = (VST)m;
 							if (modvst.Name == value)
 							{
 								var = modvst;
@@ -58,7 +58,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 
 		public DrumBoard() : base ()
 		{
-			GUI.Mode = ControlMode.Dialog;
+			GUI.Mode = ControlMode.Form;
 
 			Init();
 		}
@@ -212,9 +212,6 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 
 						#region pattern
 						int max = line.Length;
-						// Rows may differ in length; the longest sets the loop length and shorter
-						// rows stay silent past their end.
-						PatternLength = Math.Max(max, PatternLength);
 						List<int> d = new List<int>(max);
 						for (i = 0; i < max; i++)
 						{
@@ -235,6 +232,9 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 							}
 						}
 
+						// Rows may differ in length; the longest sets the loop length and shorter
+						// rows stay silent past their end.
+						PatternLength = Math.Max(d.Count, PatternLength);
 						drums.Add(d);
 						#endregion
 					}

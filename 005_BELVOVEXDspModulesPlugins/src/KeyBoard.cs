@@ -78,7 +78,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
         public KeyBoard()
             : base(0, 0, null)
         {
-            GUI.Mode = ControlMode.Plugin;
+            GUI.Mode = ControlMode.Form;
             Init();
         }
 

@@ -9,7 +9,7 @@ using BELVOVEX.Dsp.Modules.Core;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using System.Reflection;
+using Assembly = System.Reflection.Assembly;
 using System.IO;
 
 using System.Drawing.Design;

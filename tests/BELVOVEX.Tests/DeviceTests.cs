@@ -41,7 +41,7 @@ public class DeviceTests : IDisposable
         }
     }
 
-    public static void WriteWav(string path, int rate, params float[][] channels)
+    internal static void WriteWav(string path, int rate, params float[][] channels)
     {
         using (var w = new Core.WaveFileWriter(path, new Core.WaveFormat(rate, 16, channels.Length)))
             for (int i = 0; i < channels[0].Length; i++)
