@@ -71,13 +71,14 @@ namespace BELVOVEX.Ini
                             string str;
                             int i;
                             char ch;
-                            bool waschar, charislocked;
+                            bool waschar, charislocked, ended;
 
                             List<string> row = new List<string>();
                             for (i = 0; i < s.Length; )
                             {
                                 waschar = false;
                                 charislocked = false;
+                                ended = false;
                                 str = "";
                                 for (; i < s.Length; )
                                 {
@@ -86,7 +87,10 @@ namespace BELVOVEX.Ini
                                     // A delimiter inside quotes does not end the field; outside
                                     // quotes it does.
                                     if (ch == Delimiter && !waschar)
+                                    {
+                                        ended = true;
                                         break;
+                                    }
                                     if (ch == '"' && !waschar)
                                     {
                                         waschar = true;
@@ -123,6 +127,9 @@ namespace BELVOVEX.Ini
                                 // lost too.
                                 str = str.Trim();
                                 row.Add(str);
+                                // A delimiter at the end of the line is followed by an empty field.
+                                if (ended && i == s.Length)
+                                    row.Add("");
                             }
                             Rows.Add(row);
                             if (row.Count > MaxRowCount)

@@ -13,11 +13,10 @@ namespace BELVOVEX.Ini
         /// <param name="filename">Имя файла (если без полного пути, заданный файл создаётся в директории запущенного приложения)</param>
         public FileLog(string filename)
         {
-            // A name with no ':' is treated as relative and placed beside the executing assembly;
-            // UNC paths have no ':' and are prefixed too.
-            if (filename.IndexOf(':') < 0)                                                // если указано без полного пути
+            // A relative name is placed beside the executing assembly.
+            if (!Path.IsPathRooted(filename))                                             // если указано без полного пути
             {                                                                             // то в папке приложения
-                filename = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + filename;
+                filename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename);
                 this.filename = filename;
             }
             else

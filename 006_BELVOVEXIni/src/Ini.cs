@@ -265,9 +265,8 @@ namespace BELVOVEX.Ini
                     gui_context.Post(dSectionAdded, e);
                 else
                     dSectionAdded(e);
-                // The added section is moved: taken out of the reloaded container and put into
-                // this one, and Add resets its Owner to this container.
-                appini.sectionContainer.Remove(x.Value.Title);
+                // The added section is put into this container too, and Add resets its Owner to
+                // it; the reloaded container keeps it, so it survives the swap below.
                 this.sectionContainer.Add(x.Value as Section);
             }
 
@@ -433,10 +432,9 @@ namespace BELVOVEX.Ini
             // Values before the first [header] go into an untitled section with key "" and a
             // FullKey without a slash.
             Section section = new Section(null, "");
-            // Если строка не содержит двоеточия
-            if (filename.IndexOf(':') < 0)
-                // то полагаем что путь к файлу находится в той же папке что и запускаемый файл
-                filename = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + filename;
+            // Если путь относительный, то полагаем что файл находится в той же папке что и запускаемый файл
+            if (!Path.IsPathRooted(filename))
+                filename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename);
             Filename = filename;
             // A missing file is created empty, so Load never fails on a missing file and the
             // watcher has a file to observe.
@@ -555,9 +553,8 @@ namespace BELVOVEX.Ini
         {
             if (filename == null)
                 filename = Filename;
-            // Если строка не содержит двоеточия
-            if (filename.IndexOf(':') < 0)
-                // то полагаем что путь к файлу находится в той же папке что и запускаемый файл
+            // Если путь относительный, то полагаем что файл находится в той же папке что и запускаемый файл
+            if (!Path.IsPathRooted(filename))
                 filename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename);
 
             string[] sortedsections;
@@ -579,7 +576,7 @@ namespace BELVOVEX.Ini
                 // не вытягиваем отсюда параметры в секциях.
                 if (key.IndexOf('/') >= 1)
                     continue;
-                string v = this[key, ""];
+                string v = Keys[key].Value;
                 if (v != "")
                     v = " = " + v;
                 f.WriteLine(key.Substring(1, key.Length - 1) + v);
@@ -602,7 +599,11 @@ namespace BELVOVEX.Ini
                     if (v.IndexOf(System.Environment.NewLine) > -1)
                     {
                         f.WriteLine(key + "=[");
-                        f.WriteLine(v);
+                        // the value's own last line break ends the block's text
+                        if (v.EndsWith(System.Environment.NewLine))
+                            f.Write(v);
+                        else
+                            f.WriteLine(v);
                         f.WriteLine("]");
                         continue;
                     }
@@ -659,11 +660,11 @@ namespace BELVOVEX.Ini
             else
                 addsection.Add(key, new KeyValue(sectiontitle, key, value));
 
-            key = lsectiontitle + "/" + key;
-            if (Keys.ContainsKey(key))
-                Keys[key] = new KeyValue(sectiontitle, key, value);
+            string fullkey = lsectiontitle + "/" + key;
+            if (Keys.ContainsKey(fullkey))
+                Keys[fullkey] = new KeyValue(sectiontitle, key, value);
             else
-                Keys.Add(key, new KeyValue(sectiontitle, key, value));
+                Keys.Add(fullkey, new KeyValue(sectiontitle, key, value));
         }
 
         /// <summary>
@@ -685,8 +686,12 @@ namespace BELVOVEX.Ini
             {
                 var keysplitted = key.Split("/".ToCharArray());
 
+                // A key without '/' is found as it is or, like the lookup, as a top-level "/key".
                 if (keysplitted.Length == 1)
-                    return Keys.ContainsKey(key);
+                {
+                    if (Keys.ContainsKey(key))
+                        return true;
+                }
                 else if (keysplitted.Length == 2)
                 {
                     _majorprefix = "";
@@ -1049,9 +1054,9 @@ namespace BELVOVEX.Ini
                     // Setting also writes the owner's global key map, so the section must belong
                     // to a container that belongs to an Ini; Owner is null for detached sections.
                     if (!Owner.Owner.Keys.ContainsKey(globalkeyname))
-                        Owner.Owner.Keys.Add(globalkeyname, new KeyValue(Title.ToLower(), globalkeyname, value));
+                        Owner.Owner.Keys.Add(globalkeyname, new KeyValue(Title.ToLower(), key, value));
                     else
-                        Owner.Owner.Keys[globalkeyname] = new KeyValue(Title.ToLower(), globalkeyname, value);
+                        Owner.Owner.Keys[globalkeyname] = new KeyValue(Title.ToLower(), key, value);
                 }
             }
             #region Возвращает параметр по ключу
@@ -1571,14 +1576,6 @@ namespace BELVOVEX.Ini
             disposed = true;
         }
         bool disposed = false;
-        /// <summary>
-        /// The finalizer only stops the file watcher; the timer is never disposed here.
-        /// </summary>
-        ~Ini()
-        {
-            if (!disposed)
-                Dispose();
-        }
 
        
     }

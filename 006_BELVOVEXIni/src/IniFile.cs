@@ -410,9 +410,8 @@ namespace BELVOVEX.Ini
           dSectionAdded(arg);
         }
 
-        // Each added section object is moved from the fresh copy into the live container before
-        // the copy replaces it. The container's Add sets its Owner to this container.
-        newini.sectionContainer.Remove(section.Value.Title);
+        // Each added section object is put into the live container too; the fresh copy keeps it,
+        // so it survives the swap below. The container's Add sets its Owner to this container.
         sectionContainer.Add(section.Value);
       }
       #endregion
@@ -647,11 +646,11 @@ namespace BELVOVEX.Ini
 			string currenttitle = "";
 			string currentkey = "";
 			Section currentsection = new Section(null,"");
-			// A name without ':' is treated as relative to the directory of the executing
-			// assembly. For example, "app.ini" becomes "<assembly dir>\app.ini".
-			if (filename.IndexOf(":") < 0)
+			// A relative name is taken relative to the directory of the executing assembly. For
+			// example, "app.ini" becomes "<assembly dir>/app.ini".
+			if (!Path.IsPathRooted(filename))
 			{
-				filename = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + filename;
+				filename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename);
 				Filename = filename;
 			}
 			// A missing file is created empty with the current encoding, leaving the object empty.
@@ -790,7 +789,7 @@ namespace BELVOVEX.Ini
 			{
 				filename = Filename;
 			}
-			if (filename.IndexOf(":") < 0)
+			if (!Path.IsPathRooted(filename))
 			{
 				filename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), filename);
 				Filename = filename;
@@ -808,7 +807,7 @@ namespace BELVOVEX.Ini
 				{
 					if (key.IndexOf('/')<1)
 					{
-						string val = this[key,""];
+						string val = Keys[key].Value;
 						// An empty value is written as the bare key, with no " = " after it. Load
 						// reads such a line back as a key with an empty value.
 						if (val !="") val = " = "+ val; 
@@ -819,7 +818,7 @@ namespace BELVOVEX.Ini
 				if (wrote) sw.WriteLine();
 				// Sections are written in sorted title order, and keys within each section in
 				// sorted order. The section with the empty title is skipped here.
-				foreach (string sectionname in Sections.GetKeys())
+				foreach (string sectionname in sectionContainer.GetKeys())
 				{
 					if (sectionname != "")
 					{
@@ -835,7 +834,11 @@ namespace BELVOVEX.Ini
 							if (val.IndexOf(Environment.NewLine) > -1)
 							{
 								sw.WriteLine(key + "=[");
-								sw.WriteLine(val);
+								// the value's own last line break ends the block's text
+								if (val.EndsWith(Environment.NewLine))
+									sw.Write(val);
+								else
+									sw.WriteLine(val);
 								sw.WriteLine("]");
 
 							}
@@ -912,14 +915,14 @@ namespace BELVOVEX.Ini
 
 			// The section-level entry and the flat Keys entry are both updated, and they must stay
 			// in step because Save and change detection read the different stores.
-			key = sectionvalue + "/" + key;
-			if (Keys.ContainsKey(key))
+			string fullkey = sectionvalue + "/" + key;
+			if (Keys.ContainsKey(fullkey))
 			{
-				Keys[key] = new KeyValue(sectiontitle, key, value);
+				Keys[fullkey] = new KeyValue(sectiontitle, key, value);
 			}
 			else
 			{
-				Keys.Add(key, new KeyValue(sectiontitle, key, value));
+				Keys.Add(fullkey, new KeyValue(sectiontitle, key, value));
 			}
     }
 		#endregion
@@ -944,7 +947,10 @@ namespace BELVOVEX.Ini
 				switch (keys.Length)
 				{
 					case 1:
-						return Keys.ContainsKey(key);
+						// Found as it is or, like the lookup, as a top-level "/key".
+						if (Keys.ContainsKey(key))
+							return true;
+						break;
 					case 2:
 						major = "";
 						minor = keys[0];
@@ -1294,16 +1300,6 @@ namespace BELVOVEX.Ini
     }
 
     bool disposed;
-    /// <summary>
-    /// The finalizer only stops the watcher if Dispose was never called.
-    /// </summary>
-    ~IniFile()
-    {
-      if (!disposed)
-      {
-        Dispose();
-      }
-    }
     #endregion
     #region OrderedSection
     /// <summary>
@@ -1522,11 +1518,11 @@ namespace BELVOVEX.Ini
           string fullkey = Title.ToLower() + "/" + key;
           if (!Owner.Owner.Keys.ContainsKey(fullkey))
           {
-            Owner.Owner.Keys.Add(fullkey, new KeyValue(Title.ToLower(),fullkey,value));
+            Owner.Owner.Keys.Add(fullkey, new KeyValue(Title.ToLower(),key,value));
           }
           else
           {
-            Owner.Owner.Keys[fullkey] = new KeyValue(Title.ToLower(),fullkey,value);
+            Owner.Owner.Keys[fullkey] = new KeyValue(Title.ToLower(),key,value);
           }
         }
       }
