@@ -9,8 +9,6 @@ using Delay = BELVOVEX.Dsp.Modules.Delay;
 
 public class ModuleFaultTests
 {
-    static double[] Dc(int n, double v = 1) => Enumerable.Repeat(v, n).ToArray();
-    static double[] Sine(int n, double f) => Enumerable.Range(0, n).Select(i => Math.Sin(2 * Math.PI * f * i / 48000)).ToArray();
 
     [Fact]
     public void CosineWaveTakesItsAmplitude()

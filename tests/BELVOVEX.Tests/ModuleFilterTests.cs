@@ -20,8 +20,8 @@ public class ModuleFilterTests
     }
 
     static double[] Ramp(int n) => Enumerable.Range(0, n).Select(i => (double)i).ToArray();
-    static double[] Dc(int n, double v = 1) => Enumerable.Repeat(v, n).ToArray();
-    static double[] Sine(int n, double f) => Enumerable.Range(0, n).Select(i => Math.Sin(2 * Math.PI * f * i / 48000)).ToArray();
+    internal static double[] Dc(int n, double v = 1) => Enumerable.Repeat(v, n).ToArray();
+    internal static double[] Sine(int n, double f) => Enumerable.Range(0, n).Select(i => Math.Sin(2 * Math.PI * f * i / 48000)).ToArray();
     static double Amplitude(double[] y) => y.Skip(y.Length / 2).Max(Math.Abs);
 
     [Fact]
