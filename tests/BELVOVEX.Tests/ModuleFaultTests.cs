@@ -9,7 +9,6 @@ using Delay = BELVOVEX.Dsp.Modules.Delay;
 
 public class ModuleFaultTests
 {
-
     [Fact]
     public void CosineWaveTakesItsAmplitude()
     {
