@@ -95,6 +95,7 @@ namespace BELVOVEX.Dsp.Modules
         public override void Reset()
         {
             Array.Clear(this.delayline, 0, this.delayline.Length);
+            Array.Clear(this.delaylineRAvgD, 0, this.delaylineRAvgD.Length);
             this.readpos = 0;
             this.writepos = 0;
             this.readposRAvgD = 0;

@@ -111,10 +111,8 @@ namespace BELVOVEX.Dsp.Modules
                 DefaultInput[Input.Length - 1].Value = 0;
                 RecreateInputs(count + 1);
                 DefaultInput[Input.Length - 1].Value = dlyvalue;
-                if (dly.Module != this)
-                {
-                    Input[Input.Length - 1] = dly;
-                }
+                // The last input is the saved wire, or its own default pin when none was wired.
+                Input[Input.Length - 1] = dly.Module != this ? dly : DefaultInput[Input.Length - 1];
                 CommentIn[Input.Length - 1] = "dly";
                 RecreateOutputs(count);
                 switch (count)

@@ -83,9 +83,8 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Reset()
         {
-            // The second delay line is not cleared here, so stale RAvgD history can leak into the
-            // Tri output until it is overwritten.
             Array.Clear(delayline, 0, delayline.Length);
+            Array.Clear(delaylineRAvgD, 0, delaylineRAvgD.Length);
             readpos = 0;
             writepos = 0;
             readposRAvgD = 0;

@@ -109,9 +109,10 @@ namespace BELVOVEX.Dsp.Modules
             delayline.Reset();
             delaylineB.Reset();
             delaylineC.Reset();
-            // Two cascaded boxcars of lengths dly and dlyB give a gain of dly·dlyB, so this factor
-            // normalises the triangle output to unity gain at DC.
-            dlydiv = 1.0 / ((double)dly * dlyB);
+            // Two cascaded boxcars give a gain of the product of their lengths, so this factor
+            // normalises the triangle output to unity gain at DC. The lines cap each delay below
+            // their length, so the delays they really have are used.
+            dlydiv = 1.0 / ((double)delayline.Delay * delaylineB.Delay);
             Avg = new LongComplex(0);
             AvgB = new LongComplex(0);
             AvgC = new LongComplex(0);

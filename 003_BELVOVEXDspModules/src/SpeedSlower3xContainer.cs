@@ -97,6 +97,7 @@ namespace BELVOVEX.Dsp.Modules
             {
                 this.Init();
             }
+            this.dly.Reset();
             base.Reset();
         }
 

@@ -130,6 +130,7 @@ namespace BELVOVEX.Dsp.Modules
             pos = 0;
 
             Array.Clear(buffer, 0, buffer.Length);
+            convolver.Clear();
 
             base.Reset();
 

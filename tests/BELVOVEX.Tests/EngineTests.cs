@@ -64,11 +64,16 @@ public class EngineTests
             rt.Add(new Timer());
             rt.Add(bc);
             rt.Add(view);
-            rt.Start();
-            Thread.Sleep(300);
-            rt.Stop();
-            Assert.True(rt.Position > 100);
-            Assert.Equal(rt.Position - 1, (ulong)view.Value);
+            // a child whose Reset takes a while: the worker must not count on meanwhile
+            bc.Add(new BELVOVEX.Dsp.Modules.Delay { MaxDelaySamples = 4000000 });
+            for (int run = 0; run < 6; run++)
+            {
+                rt.Start();
+                Thread.Sleep(300);
+                rt.Stop();
+                Assert.True(rt.Position > 100);
+                Assert.Equal(rt.Position - 1, (ulong)view.Value);
+            }
         }
         finally { bc.Stop(); rt.Dispose(); }
     }
@@ -178,6 +183,11 @@ public class EngineTests
         int delay = (512 * 3 / 2 - 512) / 3 * 5;
         // the onset may move by up to one block of the overlap sequence (512 / 16 inner samples)
         Assert.InRange(onset - plain - 3 * delay, -96, 96);
+
+        // after a Reset with a silent input, no output carries the last run's signal
+        sine["A"] = 0;
+        host.Reset();
+        for (int i = 0; i < 15000; i++) { host.Process(); Assert.Equal(0, slow[0]); }
 
         slow.Add(new PortOut());
         for (int i = 0; i < 3; i++) host.Process();

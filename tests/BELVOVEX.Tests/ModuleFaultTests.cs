@@ -64,12 +64,39 @@ public class ModuleFaultTests
     }
 
     [Fact]
+    public void MovingAveragesForgetTheirTriangleHistory()
+    {
+        var rma = new RMA { MaxLength = 16 };
+        var c = Host(rma);
+        rma[1] = 8;
+        for (int i = 0; i < 40; i++) { rma[0] = 1; c.Process(); }
+        c.Reset();
+        rma[0] = 0;
+        for (int i = 0; i < 16; i++) { c.Process(); Assert.Equal(0, rma["Tri/\\"]); }
+
+        // CMA resets on a length change: its Tri then equals a new CMA's
+        var changed = new CMA { MaxLength = 16 };
+        var fresh = new CMA { MaxLength = 16 };
+        changed["freq"] = fresh["freq"] = 0;
+        changed["length"] = 4;
+        fresh["length"] = 8;
+        c = Host(changed);
+        for (int i = 0; i < 40; i++) { changed[0] = 1; c.Process(); }
+        changed["length"] = 8;
+        Assert.Equal(Feed(fresh, Dc(16), 1), Dc(16).Select(x => { changed[0] = x; c.Process(); return changed["Tri"]; }));
+    }
+
+    [Fact]
     public void SineBasedProcessorMeasuresUnityAndFrequency()
     {
         var dc = new SBP();
         dc["freq"] = 0;
         dc["length"] = 100;
         Assert.Equal(1, Feed(dc, Dc(1000)).Last(), 6);
+        // at the default length the B window is longer than its line can hold
+        var full = new SBP();
+        full["freq"] = 0;
+        Assert.Equal(0.5, Feed(full, Dc(120000, 0.5)).Last(), 6);
         var tone = new SBP();
         tone["freq"] = 1000;
         tone["length"] = 480;
@@ -98,6 +125,10 @@ public class ModuleFaultTests
         sf.Load(gain2);
         var y = Dc(2 * sf.Size).Select(x => { sf[0] = x; c.Process(); return sf["LP"]; }).ToArray();
         Assert.Equal(2, y.Last(), 9);
+        // a Reset forgets the input: silence then gives silence on both bands
+        c.Reset();
+        sf[0] = 0;
+        for (int i = 0; i < 2 * sf.Size; i++) { c.Process(); Assert.Equal(0, sf["LP"]); Assert.Equal(0, sf["HP"]); }
     }
 
     [Fact]
@@ -122,6 +153,7 @@ public class ModuleFaultTests
         dly.Count = 2;
         Assert.Equal(5, input("dly"));
         Assert.Equal(0, input("R"));
+        Module.Wire(new Const { Value = 7 }, 0, 1, dly);
         dly.Count = 1;
         Assert.Equal(5, input("dly"));
     }

@@ -178,20 +178,23 @@ namespace BELVOVEX.Dsp.Modules.Core
 		/// </summary>
 		public override void Reset()
 		{
-			// Positions and count are reset without taking the lock, so this is meant to be called
-			// while the thread is stopped.
-			readpos = 0;
-			writepos = 0;
-			written_samples = 0;
-
-			for (int i = 0; i < buffers.Length; i++)
+			// The worker computes its batches under GlobalLocker, so taking it here keeps Reset
+			// from running between the worker's steps while the thread goes on.
+			lock (GlobalLocker)
 			{
-				for (int j = 0; j < buffer_size; j++)
+				readpos = 0;
+				writepos = 0;
+				written_samples = 0;
+
+				for (int i = 0; i < buffers.Length; i++)
 				{
-					buffers[i][j] = 0;
+					for (int j = 0; j < buffer_size; j++)
+					{
+						buffers[i][j] = 0;
+					}
 				}
+				base.Reset();
 			}
-			base.Reset();
 		}
     
         /// <summary>
