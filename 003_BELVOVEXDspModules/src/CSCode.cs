@@ -32,8 +32,14 @@ Output[0] = x+y;
             get { return text; }
             set {
                 lock (GlobalLocker) {
+                    // Compiled here, so a script that does not compile throws to the caller and the
+                    // module keeps the text and the script it had.
+                    var oldtext = text;
+                    var oldscript = script;
                     text = value;
                     script = null;
+                    try { Compile(); }
+                    catch { text = oldtext; script = oldscript; throw; }
                 }
             }
         }
@@ -69,7 +75,7 @@ Output[0] = x+y;
         }
 
         public CSCode()
-            : this(1) {
+            : this(2) {
         }
 
         public CSCode(int count) : base(count, 1, "csharp") {
@@ -93,7 +99,6 @@ Output[0] = x+y;
         }
 
         public override void Process() {
-            if (script == null) Init();
             for (int i = 0; i < incount; i++) scriptInput[i] = Input[i].Value;
             scriptProcess();
             for (int i = 0; i < outcount; i++) Output[i].Value = scriptOutput[i];

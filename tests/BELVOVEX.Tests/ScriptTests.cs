@@ -10,8 +10,7 @@ public class ScriptTests
     [Fact]
     public void DefaultScriptAddsItsTwoInputs()
     {
-        var code = new CSCode(2);
-        Assert.Equal(2, code.Input.Length);
+        var code = new CSCode();
         GraphTests.Host(code);
         Assert.Equal(7, code.Process(3, 4));
     }
@@ -30,12 +29,13 @@ public class ScriptTests
     }
 
     [Fact]
-    public void ScriptThatDoesNotCompileThrowsTheCompilersMessage()
+    public void ScriptThatDoesNotCompileThrowsTheCompilersMessageAndKeepsTheOldScript()
     {
-        var code = new CSCode(1);
-        code.Text = "[PROCESS]\nOutput[0] = undefinedName;\n";
-        var e = Assert.Throws<Exception>(() => code.Reset());
+        var code = new CSCode();
+        GraphTests.Host(code);
+        var e = Assert.Throws<Exception>(() => code.Text = "[PROCESS]\nOutput[0] = undefinedName;\n");
         Assert.Contains("undefinedName", e.Message);
+        Assert.Equal(7, code.Process(3, 4));
     }
 
     [Fact]
