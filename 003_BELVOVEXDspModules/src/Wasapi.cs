@@ -205,17 +205,16 @@ namespace BELVOVEX.Dsp.Modules
 				isFloatFormat = false;
 			}
 
-			bool bitDepthFound = false;
-			// Probes exclusive formats at the container rate, not at sampleRate. The outer loop
-			// therefore repeats the same probes four times. Once a bit depth has any supported
-			// channel count, higher depths are skipped for that pass.
+			// Probes exclusive formats at each rate on its own. Once a bit depth has any supported
+			// channel count, higher depths are skipped for that rate.
 			foreach (int sampleRate in new int[] { 44100, 48000, 96000, 192000 })
 			{
+				bool bitDepthFound = false;
 				for (int bitDepth = 8; bitDepth <= 32; bitDepth += 8)
 				{
 					for (int channelCount = 1; channelCount <= maxChannels; channelCount += 1)
 					{
-						WaveFormatExtensible test_fmt_sampl = new WaveFormatExtensible((int)Container.SampleRate, bitDepth, channelCount);
+						WaveFormatExtensible test_fmt_sampl = new WaveFormatExtensible(sampleRate, bitDepth, channelCount);
 						// Every supported format is collected for the sample-rate editor.
 						// DeviceBitDepth and DeviceChannelCount end up holding the last match
 						// found.

@@ -253,9 +253,9 @@ namespace BELVOVEX.Dsp.Modules
             MMDevice mmd = null;
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
             var devs = enumerator.EnumerateAudioEndPoints( DataFlow.Capture, DeviceState.Active );
-            // && binds tighter than ||, so with an empty DeviceName the search runs whether or not
-            // reassigndevice is set; since mmd is always null at this point, a non-empty name is
-            // searched only on the first Init with reassigndevice.
+            // && binds tighter than ||: with an empty DeviceName, or on the first Init with
+            // reassigndevice, the "inputdevice" names are searched; otherwise the set DeviceName
+            // is looked up, so its format is read.
             if ( string.IsNullOrEmpty( DeviceName ) || ( mmd == null && first_init ) && reassigndevice )
             {
                 this.exclusive = exclusive;
@@ -270,6 +270,17 @@ namespace BELVOVEX.Dsp.Modules
                             mmd = d;
                             break;
                         }
+                    }
+                }
+            }
+            else
+            {
+                foreach ( MMDevice d in devs )
+                {
+                    if ( d.FriendlyName == DeviceName )
+                    {
+                        mmd = d;
+                        break;
                     }
                 }
             }

@@ -71,10 +71,13 @@ namespace ManagedBass
             }
         }
 
+        /// <summary>The stream of a handle; null for a handle it does not know, as 0 after a failed load.</summary>
         static Stream Get(int handle)
         {
+            Stream stream;
             lock (streams)
-                return streams[handle];
+                streams.TryGetValue(handle, out stream);
+            return stream;
         }
 
         public static ChannelInfo ChannelGetInfo(int handle)
@@ -90,10 +93,11 @@ namespace ManagedBass
             return reader.Length / reader.WaveFormat.BlockAlign * reader.WaveFormat.Channels * 2;
         }
 
-        /// <summary>Up to length bytes of 16-bit data; 0 at the end.</summary>
+        /// <summary>Up to length bytes of 16-bit data; 0 at the end, -1 for an unknown handle.</summary>
         public static int ChannelGetData(int handle, byte[] buffer, int length)
         {
-            return Get(handle).Pcm16.Read(buffer, 0, length);
+            var stream = Get(handle);
+            return stream == null ? -1 : stream.Pcm16.Read(buffer, 0, length);
         }
 
         public static long ChannelGetPosition(int handle)
@@ -102,9 +106,11 @@ namespace ManagedBass
             return reader.Position / reader.WaveFormat.BlockAlign * reader.WaveFormat.Channels * 2;
         }
 
+        /// <summary>false for an unknown handle.</summary>
         public static bool ChannelSetPosition(int handle, long position)
         {
-            var reader = Get(handle).Reader;
+            var reader = Get(handle)?.Reader;
+            if (reader == null) return false;
             reader.Position = position / (reader.WaveFormat.Channels * 2) * reader.WaveFormat.BlockAlign;
             return true;
         }

@@ -142,6 +142,8 @@ public class DeviceTests : IDisposable
             AssertRecordedSine(Record(new WasapiInShared()));
         }
         finally { Module.DefaultParameters.Remove("inputdevice"); }
+        // the device chosen by name, as the property grid sets it
+        AssertRecordedSine(Record(new WasapiIn { Device = "Microphone" }));
     }
 
     [Fact]
@@ -179,7 +181,7 @@ public class DeviceTests : IDisposable
         Assert.Equal(new[] { "Microphone" }, Values(new WasapiIn(), "Device"));
         Assert.Equal(new[] { "ASIO Stand-in" }, Values(new AsioIn(), "Device"));
         var ex = new WasapiOutExclusive { Device = "Speakers" };
-        Assert.Equal(new[] { "48000" }, Values(ex, "SampleRate"));
+        Assert.Equal(new[] { "44100", "48000", "96000", "192000" }, Values(ex, "SampleRate"));
     }
 
     static string[] Values(Module m, string property)
@@ -316,5 +318,8 @@ public class DeviceTests : IDisposable
         Assert.Equal(0m, player.Position);
         c.Process();
         Assert.False(player.Started);
+        // a player with no file plays silence
+        var empty = new BassPlayer();
+        Assert.Equal(0, GeneratorTests.Run(empty, 10).Max(Math.Abs));
     }
 }
