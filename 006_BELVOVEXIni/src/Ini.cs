@@ -409,10 +409,9 @@ namespace BELVOVEX.Ini
 #endregion
             // Only now is the reloaded state swapped in, so handlers run inline above still read
             // the old values through this instance; posted handlers may run after the swap.
-            // Sections is still bound to the previous container and does not follow this
-            // assignment.
             this.Keys = appini.Keys;
             this.sectionContainer = appini.sectionContainer;
+            this.Sections = new SectionEnumerator(sectionContainer);
         }
 
         /** Очищает все параметры и секции */
@@ -662,9 +661,9 @@ namespace BELVOVEX.Ini
 
             string fullkey = lsectiontitle + "/" + key;
             if (Keys.ContainsKey(fullkey))
-                Keys[fullkey] = new KeyValue(sectiontitle, key, value);
+                Keys[fullkey] = new KeyValue(lsectiontitle, key, value);
             else
-                Keys.Add(fullkey, new KeyValue(sectiontitle, key, value));
+                Keys.Add(fullkey, new KeyValue(lsectiontitle, key, value));
         }
 
         /// <summary>
@@ -1573,9 +1572,7 @@ namespace BELVOVEX.Ini
         {
             if (IniFileWatcher != null)
                 StopIniFileWatcher();
-            disposed = true;
         }
-        bool disposed = false;
 
        
     }

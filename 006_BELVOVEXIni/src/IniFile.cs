@@ -613,10 +613,10 @@ namespace BELVOVEX.Ini
 
       #endregion
 
-      // The fresh copy's dictionaries replace the live ones. The Sections enumerator still wraps
-      // the container it was built with in the constructor.
+      // The fresh copy's dictionaries replace the live ones.
       Keys = newini.Keys;
       sectionContainer = newini.sectionContainer;
+      Sections = new SectionEnumerator(sectionContainer);
     }
     #endregion
 
@@ -918,11 +918,11 @@ namespace BELVOVEX.Ini
 			string fullkey = sectionvalue + "/" + key;
 			if (Keys.ContainsKey(fullkey))
 			{
-				Keys[fullkey] = new KeyValue(sectiontitle, key, value);
+				Keys[fullkey] = new KeyValue(sectionvalue, key, value);
 			}
 			else
 			{
-				Keys.Add(fullkey, new KeyValue(sectiontitle, key, value));
+				Keys.Add(fullkey, new KeyValue(sectionvalue, key, value));
 			}
     }
 		#endregion
@@ -1296,10 +1296,7 @@ namespace BELVOVEX.Ini
       {
         StopIniFileWatcher();
       }
-      disposed = true;
     }
-
-    bool disposed;
     #endregion
     #region OrderedSection
     /// <summary>

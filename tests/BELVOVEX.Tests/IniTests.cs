@@ -131,15 +131,20 @@ public class IniTests : IDisposable
         var ini = Open(edition, path);
         var changed = new List<string>();
         var added = new List<string>();
+        var values = new List<string>();
         if (ini is Ini)
         {
             ((Ini)ini).ValueChanged += (s, e) => { lock (changed) changed.Add(e.FullKey); };
             ((Ini)ini).SectionAdded += (s, e) => { lock (added) added.Add(e.Section.Title); };
+            ((Ini)ini).ValueAdded += (s, e) => { lock (values) values.Add("+" + e.FullKey); };
+            ((Ini)ini).ValueRemoved += (s, e) => { lock (values) values.Add("-" + e.FullKey); };
         }
         else
         {
             ((IniFile)ini).ValueChanged += (s, e) => { lock (changed) changed.Add(e.FullKey); };
             ((IniFile)ini).SectionAdded += (s, e) => { lock (added) added.Add(e.Section.Title); };
+            ((IniFile)ini).ValueAdded += (s, e) => { lock (values) values.Add("+" + e.FullKey); };
+            ((IniFile)ini).ValueRemoved += (s, e) => { lock (values) values.Add("-" + e.FullKey); };
         }
         ini.EnableRaisingEvents = true;
         Thread.Sleep(200);
@@ -147,6 +152,18 @@ public class IniTests : IDisposable
         Assert.True(WaitFor(() => { lock (changed) return changed.Contains("main/port"); }));
         Assert.True(WaitFor(() => { lock (added) return added.Contains("more"); }));
         Assert.True(WaitFor(() => (int)ini["main/port", 0] == 2));
+        // Sections follows the reload
+        var sections = ((IEnumerable<dynamic>)ini.Sections).ToList();
+        Assert.Contains(sections, s => (string)s.Title == "more");
+        Assert.Equal("2", (string)sections.Single(s => (string)s.Title == "main")["port"].Value);
+        // a mixed-case section written in code keeps its value across Save and reload, with no event
+        values.Clear();
+        ini["Late/k"] = 1;
+        Save(ini);
+        File.WriteAllText(path, File.ReadAllText(path).Replace("port = 2", "port = 3"));
+        Assert.True(WaitFor(() => (int)ini["main/port", 0] == 3));
+        Assert.Equal(1, (int)ini["late/k", 0]);
+        lock (values) Assert.Empty(values);
         ini.EnableRaisingEvents = false;
         ini["other/x"] = 5;
         Save(ini);
