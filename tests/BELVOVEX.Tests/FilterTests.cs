@@ -144,10 +144,10 @@ public class FilterTests
         block.setBlockZero(0.99);
         Assert.True(Math.Abs(DcGain(block.tick)) < 1e-6);
 
+        // a two-point average: its step response and its magnitude agree with b = {0.5, 0.5}
         var av = new Averager();
-        Assert.Equal(0.5, av.tick(1), 12);
-        Assert.Equal(0.75, av.tick(1), 12);
-        Assert.Equal(1, DcGain(av.tick), 9);
+        Assert.Equal(new[] { 0.5, 1, 1 }, new[] { av.tick(1), av.tick(1), av.tick(1) });
+        Assert.Equal(Gain(new Averager().tick, 4410), av.magnitude(4410), 6);
     }
 
     static BiQuadProcessor Biquad(FilterType type) =>
@@ -280,5 +280,22 @@ public class FilterTests
         Assert.Equal(Math.Sqrt(0.5), f.magnitude(1000), 6);
         Assert.Equal(Gain(f, 3000), f.magnitude(3000), 4);
         Assert.Throws<Exception>(() => f.magnitude(0));
+    }
+
+    [Fact]
+    public void ResponseAgreesWithTickWhateverTheStoredLeadingCoefficient()
+    {
+        double q = Math.Sqrt(0.5);
+        var rbj = NewRbj(f => f.setLpf(1000, q));
+        Assert.Equal(q, rbj.magnitude(1000), 6);
+        Assert.Equal(Gain(NewRbj(f => f.setLpf(1000, q)).tick, 441), rbj.magnitude(441), 6);
+        var fir = new Fir(new List<double> { 0.5, 0.25, -0.125 });
+        Assert.Equal(Gain(fir.tick, 4410), fir.magnitude(4410), 6);
+        // a[0] = 2 stays stored as given; b and a[1..] are divided by it
+        var iir = new SolbeLix.Iir();
+        iir.setCoefficients(new List<double> { 1, 0.5 }, new List<double> { 2, -1 });
+        var normal = new SolbeLix.Iir(new List<double> { 0.5, 0.25 }, new List<double> { 1, -0.5 });
+        Assert.Equal(Gain(iir, 4410), iir.magnitude(4410), 6);
+        Assert.Equal(normal.phaseDelay(4410), iir.phaseDelay(4410), 9);
     }
 }

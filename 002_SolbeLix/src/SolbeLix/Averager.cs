@@ -3,12 +3,12 @@ using System.Collections.Generic;
 namespace SolbeLix
 {
     /// <summary>
-    /// A one-pole smoother that halves the sum of the input and the previous output; the b list is
-    /// not used by tick.
+    /// A two-point average that halves the sum of the input and the previous input, as the b list
+    /// describes.
     /// </summary>
     public class Averager : Filter
     {
-        private double ydel;
+        private double xdel;
         public Averager()
         {
             b = new List<double>() { 0.5, 0.5 };
@@ -23,9 +23,8 @@ namespace SolbeLix
 
         public override double tick(double input)
         {
-            // The filter gain is applied inside the recursion, so it compounds with each step.
-            double result = (input + ydel)*0.5 * gain;
-            ydel = result;
+            double result = (input + xdel)*0.5 * gain;
+            xdel = input;
 
             return result;
         }

@@ -71,13 +71,14 @@ namespace SolbeLix
             // = 0.
             if (frequency <= 0 || frequency > 0.5 * SampleRate) throw new Exception();
             double omega = 2 * Math.PI * frequency / SampleRate;
-            double reNum = 0;
+            // The leading term of A is the 1 that tick implies, whatever a[0] holds.
+            double reNum = 1;
             double imNum = 0;
             double reDenom = 0;
             double imDenom = 0;
             // The sum over a is named "Num" and the sum over b "Denom". The final atan2 difference
             // is arg(B) - arg(A), the filter's phase.
-            for (int i = 0; i < a.Count; i++)
+            for (int i = 1; i < a.Count; i++)
             {
                 reNum += a[i] * Math.Cos(i * omega);
                 imNum -= a[i] * Math.Sin(i * omega);
@@ -105,11 +106,12 @@ namespace SolbeLix
                 throw new Exception();
 
             double omega = 2 * Math.PI * frequency / SampleRate;
-            double reNum = 0.0;
+            // The leading term of A is the 1 that tick implies, whatever a[0] holds.
+            double reNum = 1.0;
             double imNum = 0.0;
             double reDenom = 0;
             double imDenom = 0;
-            for (int i = 0; i < a.Count; ++i)
+            for (int i = 1; i < a.Count; ++i)
             {
                 reNum += a[i] * Math.Cos(i * omega);
                 imNum -= a[i] * Math.Sin(i * omega);
