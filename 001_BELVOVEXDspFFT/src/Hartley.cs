@@ -114,6 +114,9 @@ namespace BELVOVEX.Dsp.FFT
         {
             lock (Locker)
             {
+                // A second Dispose must not count this instance off again.
+                if (disposed)
+                    return;
                 fht_instance_count[ldn]--;
                 if (fht_instance_count[ldn] == 0)
                 {

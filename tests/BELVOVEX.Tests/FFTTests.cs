@@ -19,6 +19,9 @@ public class FFTTests
         var x = RandomVector(n, 1);
         var h = (double[])x.Clone();
         var ht = new Hartley(n);
+        var spare = new Hartley(n);
+        spare.Dispose();
+        spare.Dispose();
         ht.Transform(h);
         for (int k = 0; k < n; k++)
         {
