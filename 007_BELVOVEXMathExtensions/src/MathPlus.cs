@@ -553,17 +553,17 @@ namespace BELVOVEX.MathExtensions
         /// </summary>
         public static int GCD(int a, int b)
         {
-            // Subtraction form of Euclid; both arguments must be positive, since zero or a
-            // negative value never reaches a == b. Large ratios take many steps, for example
-            // GCD(1000000, 1) loops 999999 times.
-            while (a != b)
+            // Subtraction form of Euclid; arguments must not be negative, since a negative value
+            // never reaches a == b, and a zero gives the other argument. Large ratios take many
+            // steps, for example GCD(1000000, 1) loops 999999 times.
+            while (a != b && a != 0 && b != 0)
             {
                 if (a > b)
                     a -= b;
                 else
                     b -= a;
             }
-            return a;
+            return a == 0 ? b : a;
         }
 
         /// <summary>
@@ -692,7 +692,9 @@ namespace BELVOVEX.MathExtensions
         /// </summary>
         public static double ArcCsch(double x)
         {
-            // Written for positive x; negative x gives the log of a negative number, NaN.
+            // The function is odd; the log form below holds for positive x.
+            if (x < 0d)
+                return -ArcCsch(-x);
             return Math.Log((1d + Math.Sqrt(1d + x * x)) / x);
         }
 

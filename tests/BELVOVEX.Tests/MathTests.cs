@@ -17,6 +17,8 @@ public class MathTests
         Assert.Equal(81, MathPlus.F2P(880), 12);
         Assert.Equal(440, MathPlus.P2F(69), 12);
         Assert.Equal(6, MathPlus.GCD(24, 18));
+        Assert.Equal(7, MathPlus.GCD(7, 0));
+        Assert.Equal(5, MathPlus.GCD(0, 5));
     }
 
     [Fact]
@@ -51,8 +53,10 @@ public class MathTests
     }
 
     [Fact]
-    public void ArcCothCoversBothBranches()
+    public void InverseHyperbolicsCoverBothSigns()
     {
+        Assert.Equal(0.4812118251, MathPlus.ArcCsch(2), 9);
+        Assert.Equal(-0.4812118251, MathPlus.ArcCsch(-2), 9);
         Assert.Equal(0.5493061443, MathPlus.ArcCoth(2), 9);
         Assert.Equal(-0.5493061443, MathPlus.ArcCoth(-2), 9);
     }
