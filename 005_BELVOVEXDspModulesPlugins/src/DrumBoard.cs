@@ -36,8 +36,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 				lock (GlobalLocker)
 				{
 					VST modvst = null;
-					// When no name matches, var ends up as the last VST found in Container, or
-					// null if there is none.
+					// When no name matches, var is cleared.
 					foreach (var m in Container)
 					{
 						if (m is VST)
@@ -51,7 +50,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 						}
 					}
 
-					var = modvst;
+					var = null;
 				}
 			}
 		}

@@ -47,7 +47,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
             }
             // Picks the first VST in Container whose Name equals value. Name is the plugin's
             // effect name set by VST.Load, so two modules hosting the same plugin resolve to the
-            // first one.
+            // first one. When no name matches, var is cleared.
             set
             {
                 lock (GlobalLocker)
@@ -59,10 +59,10 @@ namespace BELVOVEX.Dsp.Modules.Plugins
                         if (v != null && v.Name == value)
                         {
                             var = v;
-                            break;
+                            return;
                         }
                     }
-                    var = v;
+                    var = null;
                 }
             }
         }

@@ -101,7 +101,7 @@ public class PluginTests : IDisposable
         c.BPM = 120;
         c.Reset();
         drums.Source = "no such plug-in";
-        Assert.Same(vst, drums.var);
+        Assert.Null(drums.var);
         drums.Source = "Drums";
         int step = 8000 * 60 / 120 / 2;
         var onsets = new System.Collections.Generic.List<(int sample, byte note)>();
@@ -146,6 +146,8 @@ public class PluginTests : IDisposable
         var keys = new KeyBoard();
         // KeyBoard.Process polls the keys through WPF, which Mono lacks: only the plug-in runs here
         GraphTests.Host(vst, keys);
+        keys.Source = "no such plug-in";
+        Assert.Null(keys.var);
         keys.Source = "Piano";
         keys.NoteOn(60);
         keys.NoteOff(60);
