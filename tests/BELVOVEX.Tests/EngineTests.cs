@@ -47,6 +47,13 @@ public class EngineTests
                 Assert.False(timer.Started);
                 Assert.True(rt.Position > 0);
             }
+            rt.Start();
+            rt.ReInitialize();
+            Thread.Sleep(300);
+            ulong before = rt.Position;
+            Thread.Sleep(200);
+            Assert.True(rt.Position > before);
+            rt.Stop();
         }
         finally { rt.Dispose(); }
     }

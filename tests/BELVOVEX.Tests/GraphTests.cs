@@ -73,6 +73,11 @@ public class GraphTests
         host.Process();
         host.Process();
         Assert.Equal(-5, view.Value);
+        // a port made without a number reads nothing
+        new PortIn().Process();
+        var loose = new Scaler { Container = null };
+        loose.RecreateOutputs(2);
+        Assert.Equal(2, loose.Output.Length);
     }
 
     [Fact]
@@ -162,6 +167,10 @@ public class GraphTests
             c.Reset();
             for (int i = 0; i < 100; i++) { loaded.Process(); c.Process(); }
             Assert.Equal(view.Value, list.OfType<DebugView>().Single().Value, 12);
+            // a type that no module is made of is refused
+            using (var stream = File.Create(file))
+                new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, new Uri("file:///tmp/graph"));
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => Module.Import(file));
         }
         finally { File.Delete(file); }
     }

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ComponentModel;
 using System.IO;
@@ -349,12 +352,13 @@ namespace BELVOVEX.Dsp.Modules.Core {
 							old_wires.Add(new WireInfo(this, m.Input[j].Index, j, m));
 					}
 				}
-			foreach (var m in Container.Modules) {
-				for (Int32 j = 0; j < m.Input.Length; j++) {
-					if (m.Input[j].Module == this)
-						m.UnWireInput(j);
+			if (Container != null)
+				foreach (var m in Container.Modules) {
+					for (Int32 j = 0; j < m.Input.Length; j++) {
+						if (m.Input[j].Module == this)
+							m.UnWireInput(j);
+					}
 				}
-			}
 			Output = new Pin[output_count];
 			for (Int32 i = 0; i < output_count; i++) {
 				Output[i] = new Pin(0, this);
@@ -424,6 +428,7 @@ namespace BELVOVEX.Dsp.Modules.Core {
 		public static Module Import(String filename) {
 			using (var stream = new FileStream(filename, FileMode.Open)) {
 				var sf = new BinaryFormatter();
+				sf.Binder = new ModuleBinder();
 				var module = sf.Deserialize(stream) as Module;
 				// The saved copy of the default container is not the live one.
 				if (module.Container is DefaultContainer)
@@ -443,6 +448,30 @@ namespace BELVOVEX.Dsp.Modules.Core {
 		public override string ToString()
 		{
 			return Name;
+		}
+
+		/// <summary>
+		/// Lets Import build only the types a saved graph holds: the classes of this product,
+		/// enums, primitives, strings, Complex, and lists and arrays of those.
+		/// </summary>
+		sealed class ModuleBinder : SerializationBinder {
+			public override Type BindToType(String assemblyName, String typeName) {
+				var type = Type.GetType(typeName + ", " + assemblyName);
+				if (type == null || !Allowed(type))
+					throw new SerializationException("Type not allowed in a module file: " + typeName);
+				return type;
+			}
+
+			static Boolean Allowed(Type type) {
+				if (type.IsArray)
+					return Allowed(type.GetElementType());
+				if (type.IsGenericType && !type.GetGenericArguments().All(Allowed))
+					return false;
+				var assembly = type.Assembly.GetName().Name;
+				return type.IsEnum || type.IsPrimitive || type == typeof(String) || type == typeof(Object)
+					|| type == typeof(Complex) || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+					|| assembly.StartsWith("BELVOVEX.") || assembly == "SolbeLix";
+			}
 		}
 	}
 

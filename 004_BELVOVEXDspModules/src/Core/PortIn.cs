@@ -48,8 +48,9 @@ namespace BELVOVEX.Dsp.Modules.Core
 		/// </summary>
 		public override void Process()
 		{
-			// A port with index -1 fails here, unlike PortOut, which checks its index.
-			Output[0].Value = Container.Input[index].Value;
+			// A port created without a number (-1) reads nothing, as PortOut writes nothing.
+			if (index > -1)
+				Output[0].Value = Container.Input[index].Value;
 		}
 	}
 }

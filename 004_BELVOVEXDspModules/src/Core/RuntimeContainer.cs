@@ -254,8 +254,8 @@ namespace BELVOVEX.Dsp.Modules.Core
 		}
 
 		/// <summary>
-		/// Only sets the stop flag; must_started keeps its value, so FREE_DEVICES goes back to
-		/// enumeration and the devices are rebuilt.
+		/// Only sets the stop flag; must_started keeps its value, so FREE_DEVICES clears the flag,
+		/// goes back to enumeration and the devices are rebuilt.
 		/// </summary>
 		public void ReInitialize()
 		{
@@ -396,7 +396,10 @@ namespace BELVOVEX.Dsp.Modules.Core
 							wr.module.ReleaseDevice();
 						}
 						if (must_started)
+						{
+							must_stopped = false;
 							Status = ThreadState.ENUMERATE_RUNTIME_MODULES;
+						}
 						else
 							Status = ThreadState.STOPPED;
 						break;
