@@ -106,6 +106,12 @@ public class FilterTests
             Assert.Equal(y, iir.tick(x[i]), 12);
             prevX = x[i]; prevY = y;
         }
+        // a stable section with a double pole at 0.9
+        var bq = new BiQuad();
+        bq.setCoefficients(1, 0, 0, -1.8, 0.81);
+        Assert.Equal(1, bq.tick(1), 12);
+        Assert.Equal(1.8, bq.tick(0), 12);
+        Assert.Throws<Exception>(() => bq.setCoefficients(1, 0, 0, -2, 0.81));
     }
 
     static Rbj NewRbj(Action<Rbj> set) { var f = new Rbj(); set(f); return f; }
@@ -198,17 +204,17 @@ public class FilterTests
     [Fact]
     public void DelayLinesGiveExactIntegerAndFractionalDelays()
     {
-        foreach (int n in new[] { 1, 3, 5 })
+        foreach (int n in new[] { 1, 3, 5, 1500 })
         {
             var dn = new DelayN { Delay = n };
-            for (int i = 0; i < 12; i++) Assert.Equal(i == n ? 1 : 0, dn.tick(i == 0 ? 1 : 0));
-        }
-        var d = new Delay { Length = 3 };
-        for (int i = 0; i < 20; i++)
-        {
-            double y = d.pop();
-            d.push(i);
-            Assert.Equal(Math.Max(0, i - 3), y);
+            for (int i = 0; i < n + 7; i++) Assert.Equal(i == n ? 1 : 0, dn.tick(i == 0 ? 1 : 0));
+            var d = new Delay { Length = n };
+            for (int i = 0; i < n + 17; i++)
+            {
+                double y = d.pop();
+                d.push(i);
+                Assert.Equal(Math.Max(0, i - n), y);
+            }
         }
         foreach (double delay in new[] { 3.25, 10.5 })
         {
@@ -234,8 +240,16 @@ public class FilterTests
         for (double fr = 1200; fr < 20000; fr += 700) Assert.True(Gain(f, fr) < 0.0105);
         f.hpf(1000, -40, 4);
         Assert.Equal(1, Gain(f, 20000), 2);
-        Assert.True(Gain(f, 300) < 0.001);
+        Assert.Equal(0.01, Gain(f, 1000), 3);
+        for (double fr = 100; fr < 1000; fr += 100) Assert.True(Gain(f, fr) < 0.0105);
         for (double fr = 1000; fr < 20000; fr += 1000) Assert.True(Gain(f, fr) < 1.2);
+        f.bpf(1000, 4000, -40, 4);
+        Assert.Equal(0.01, Gain(f, 1000), 3);
+        Assert.Equal(0.01, Gain(f, 4000), 3);
+        foreach (double fr in new[] { 200, 600, 900, 4500, 8000, 15000 }) Assert.True(Gain(f, fr) < 0.0105);
+        f.bsf(1000, 4000, -40, 3);
+        Assert.Equal(0.01, Gain(f, 1000), 3);
+        foreach (double fr in new[] { 1500, 2000, 3000, 3900 }) Assert.True(Gain(f, fr) < 0.0105);
     }
 
     [Fact]

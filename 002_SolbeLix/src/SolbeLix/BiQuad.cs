@@ -37,8 +37,8 @@ namespace SolbeLix
         public void setCoefficients(double b0, double b1, double b2,
                             double a1, double a2)
         {
-            // Rejects only |a1| >= 1; a2 is not checked.
-            if (Math.Abs(a1) >= 1.0)
+            // Rejects an unstable section: stable needs |a2| < 1 and |a1| < 1 + a2.
+            if (Math.Abs(a2) >= 1.0 || Math.Abs(a1) >= 1.0 + a2)
             {
                 throw new Exception();
             }

@@ -145,6 +145,7 @@ namespace SolbeLix
         {
             double wr = freq / SampleRate;
             List<Complex> poles = getPoles(order, ripple);
+            List<Complex> zeros = getZeros(order, ripple);
             
             // Same prewarping as lpf. For wr = 0.25 this gives 2.
             double analogCutoff = 2 * Math.PI * Math.Tan(Math.PI * wr) / Math.PI;
@@ -159,10 +160,10 @@ namespace SolbeLix
             for (int i = 0; i < order; i++)
             {
 
-                // Low-pass to high-pass map s -> wc/s inverts each pole. The Type 2 stopband zeros
-                // are not mapped; every zero is placed at s = 0 instead.
+                // Low-pass to high-pass map s -> wc/s inverts each pole and each stopband zero; the
+                // zero at infinity of an odd order goes to s = 0.
                 digitalPlane.poles[i] =analogCutoff / poles[i];
-                digitalPlane.zeros.Add(new Complex(0, 0));
+                digitalPlane.zeros.Add(i < zeros.Count ? analogCutoff / zeros[i] : new Complex(0, 0));
             }
 
             TransferFunction digitalTransferFunction = digitalPlane.BilinearTransform().getTransferFunction();
@@ -192,6 +193,7 @@ namespace SolbeLix
             double wr1 = freq1 / SampleRate;
             double wr2 = freq2 / SampleRate;
             List<Complex> poles = getPoles(order, ripple);
+            List<Complex> zeros = getZeros(order, ripple);
             
             // Both band edges are prewarped separately so each one lands on its own digital
             // frequency after the bilinear map.
@@ -218,9 +220,17 @@ namespace SolbeLix
                 Complex tmp2 = Complex.Sqrt(1 - Complex.Pow((w0 / cs), 2));
                 digitalPlane.poles[i] = cs * (1 + tmp2);
                 digitalPlane.poles[order + i] = cs * (1 - tmp2);
-                // Only order zeros at s = 0 are added; BilinearTransform fills the rest with z =
-                // -1, up to 2*order.
-                digitalPlane.zeros.Add(new Complex(0,0));
+                // Each stopband zero splits as the poles do; the zero at infinity of an odd order
+                // gives one zero at s = 0. BilinearTransform fills the rest with z = -1.
+                if (i < zeros.Count)
+                {
+                    Complex zs = zeros[i] * new Complex(BW / 2, 0);
+                    Complex tmpz = Complex.Sqrt(1 - Complex.Pow((w0 / zs), 2));
+                    digitalPlane.zeros.Add(zs * (1 + tmpz));
+                    digitalPlane.zeros.Add(zs * (1 - tmpz));
+                }
+                else
+                    digitalPlane.zeros.Add(new Complex(0,0));
             }
 
             TransferFunction digitalTransferFunction = digitalPlane.BilinearTransform().getTransferFunction();
@@ -256,6 +266,7 @@ namespace SolbeLix
             double wr2 = freq2 / SampleRate;
             
             List<Complex> poles = getPoles(order, ripple);
+            List<Complex> zeros = getZeros(order, ripple);
 
             double analogCutoff1 = 2 * Math.PI * Math.Tan(Math.PI * wr1) / Math.PI;
             double analogCutoff2 = 2 * Math.PI * Math.Tan(Math.PI * wr2) / Math.PI;
@@ -278,10 +289,12 @@ namespace SolbeLix
                 digitalPlane.poles[i] = cs * (1 + tmp2);
                 digitalPlane.poles[order + i] = cs * (1 - tmp2);
 
-                // Every band-stop zero sits at +-j*w0, the notch centre; the prototype's own zeros
-                // are not used.
-                digitalPlane.zeros[i] = new Complex(0, w0);
-                digitalPlane.zeros[order + i] = new Complex(0, -w0);
+                // Each stopband zero is inverted and split as the poles are; the zero at infinity
+                // of an odd order gives the pair +-j*w0, the notch centre.
+                Complex zs = i < zeros.Count ? (new Complex(BW / 2, 0)) / zeros[i] : Complex.Zero;
+                Complex tmpz = Complex.Sqrt(1 - Complex.Pow((w0 / zs), 2));
+                digitalPlane.zeros[i] = i < zeros.Count ? zs * (1 + tmpz) : new Complex(0, w0);
+                digitalPlane.zeros[order + i] = i < zeros.Count ? zs * (1 - tmpz) : new Complex(0, -w0);
             }
 
             TransferFunction digitalTransferFunction = digitalPlane.BilinearTransform().getTransferFunction();

@@ -77,19 +77,16 @@ namespace SolbeLix
             set
             {
                 length = value;
-                // Lengths at or above MAXLENGTH keep the old buffer. Smaller ones copy the first
-                // length samples into a fresh MAXLENGTH array and restart idx at 0.
-                if (length < MAXLENGTH)
+                // The first length samples, as far as the old buffer reaches, are copied into a
+                // fresh array of MAXLENGTH, or of length when that is larger; idx restarts at 0.
+                lock (buffer)
                 {
-                    lock (buffer)
-                    {
-                        double[] tempbuffer = new double[MAXLENGTH];
-                        for (int i = 0; i < length; i++)
-                            tempbuffer[i] = get(i);
+                    double[] tempbuffer = new double[System.Math.Max(MAXLENGTH, length)];
+                    for (int i = 0; i < length && idx + i < buffer.Length; i++)
+                        tempbuffer[i] = get(i);
 
-                        buffer = tempbuffer;
-                        idx = 0;
-                    }
+                    buffer = tempbuffer;
+                    idx = 0;
                 }
                 
             }

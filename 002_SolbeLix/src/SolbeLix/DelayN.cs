@@ -103,21 +103,17 @@ namespace SolbeLix
             {
                 // Fractional delays are truncated here; DelayL and DelayA recover the fraction.
                 length = (int)Math.Floor(value);
-                // At or above MAXLENGTH, length changes but the buffer does not, so reads can pass
-                // the end.
-                if (length < MAXLENGTH)
+                lock (buffer)
                 {
-                    lock (buffer)
-                    {
-                        // Existing content is copied in read order, so the delayed signal survives
-                        // a resize with idx reset to 0.
-                        double[] tempbuffer = new double[MAXLENGTH];
-                        for (int i = 0; i < length; i++)
-                            tempbuffer[i] = tapOut(i);
+                    // Existing content is copied in read order, so the delayed signal survives
+                    // a resize with idx reset to 0, as far as the old buffer reaches. Lengths of
+                    // MAXLENGTH or more get a buffer of their own size.
+                    double[] tempbuffer = new double[Math.Max(MAXLENGTH, length)];
+                    for (int i = 0; i < length && idx + i < buffer.Length; i++)
+                        tempbuffer[i] = tapOut(i);
 
-                        buffer = tempbuffer;
-                        idx = 0;
-                    }
+                    buffer = tempbuffer;
+                    idx = 0;
                 }
 
             }
