@@ -197,7 +197,23 @@ namespace BELVOVEX.Ini
             // The reload parses the file into a fresh instance and diffs it against this one; the
             // fresh instance's constructor captures the timer thread's context, which is unused
             // since events are posted through this instance's gui_context.
-            Ini appini = new Ini(Filename);
+            Ini appini;
+            // An exception here would end the process, since no one catches it on the timer
+            // thread. A file still held by its writer is read again 100 ms later; a file that does
+            // not load (a repeated key) leaves the current contents as they are.
+            try
+            {
+                appini = new Ini(Filename);
+            }
+            catch (IOException)
+            {
+                timer_appini_delayed_update.Change(100, Timeout.Infinite);
+                return;
+            }
+            catch (ArgumentException)
+            {
+                return;
+            }
 #region часть с секциями
             Dictionary<string, Section> dictAddedSection = new Dictionary<string, Section>();
             Dictionary<string, Section> dictRemovedSection = new Dictionary<string, Section>();
@@ -595,7 +611,7 @@ namespace BELVOVEX.Ini
                     v = section[key];
                     // Values with a line break are written in the "key=[ ... ]" block form that
                     // Load reads back; a value containing "]" would end the block early on reload.
-                    if (v.IndexOf(System.Environment.NewLine) > -1)
+                    if (v != null && v.IndexOf(System.Environment.NewLine) > -1)
                     {
                         f.WriteLine(key + "=[");
                         // the value's own last line break ends the block's text

@@ -328,7 +328,23 @@ namespace BELVOVEX.Ini
     /// </summary>
     void DelayedUpdate_App(object state)
     {
-      IniFile newini = new IniFile(Filename);
+      IniFile newini;
+      // An exception here would end the process, since no one catches it on the timer thread. A
+      // file still held by its writer is read again 100 ms later; a file that does not load (a
+      // repeated key) leaves the current contents as they are.
+      try
+      {
+        newini = new IniFile(Filename);
+      }
+      catch (IOException)
+      {
+        timer_appini_delayed_update.Change(100, Timeout.Infinite);
+        return;
+      }
+      catch (ArgumentException)
+      {
+        return;
+      }
       Dictionary<string, Section> DictionaryAdded = new Dictionary<string, Section>();
       Dictionary<string, Section> DictionaryRemoved = new Dictionary<string, Section>();
       Dictionary<string, Section> DictionaryUpdated = new Dictionary<string, Section>();
@@ -831,7 +847,7 @@ namespace BELVOVEX.Ini
 							// A value that contains a line break is written as "key=[", the value,
 							// and "]". This is the form Load's multi-line branch reads back, so
 							// such a value must not contain a line with ']'.
-							if (val.IndexOf(Environment.NewLine) > -1)
+							if (val != null && val.IndexOf(Environment.NewLine) > -1)
 							{
 								sw.WriteLine(key + "=[");
 								// the value's own last line break ends the block's text

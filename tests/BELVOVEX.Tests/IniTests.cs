@@ -67,6 +67,7 @@ public class IniTests : IDisposable
         ini["extra/flag"] = true;
         var section = ini["Main"];
         section["added"] = "new";
+        section["blank"] = (string)null;
         Assert.Equal("main/port", ((IEnumerable<dynamic>)ini).Select(kv => (string)kv.FullKey).Single(k => k.EndsWith("port")));
         Assert.Equal("port", ((IEnumerable<dynamic>)ini).Single(kv => kv.FullKey == "main/port").Key);
         Assert.Equal("main/added", ((IEnumerable<dynamic>)ini).Single(kv => kv.Key == "added").FullKey);
@@ -164,6 +165,19 @@ public class IniTests : IDisposable
         Assert.True(WaitFor(() => (int)ini["main/port", 0] == 3));
         Assert.Equal(1, (int)ini["late/k", 0]);
         lock (values) Assert.Empty(values);
+        // a file still held by its writer is read once it is let go; a repeated key changes nothing
+        string text = File.ReadAllText(path).Replace("port = 3", "port = 4");
+        using (var held = new FileStream(path, FileMode.Truncate, FileAccess.Write, FileShare.None))
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            held.Write(bytes, 0, bytes.Length);
+            held.Flush();
+            Thread.Sleep(500);
+        }
+        Assert.True(WaitFor(() => (int)ini["main/port", 0] == 4));
+        File.WriteAllText(path, text.Replace("port = 4", "port = 5\nport = 6"));
+        Thread.Sleep(500);
+        Assert.Equal(4, (int)ini["main/port", 0]);
         ini.EnableRaisingEvents = false;
         ini["other/x"] = 5;
         Save(ini);
