@@ -259,6 +259,8 @@ namespace BELVOVEX.Dsp.Modules
 					counter--;
 					if (counter <= 0)
 					{
+						// A driver still running is stopped before its buffers are freed.
+						Stop();
 						driver.DisposeBuffers();
 						driver.ReleaseComAsioDriver();
 						driver = null;

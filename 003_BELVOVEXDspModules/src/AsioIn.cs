@@ -71,9 +71,9 @@ namespace BELVOVEX.Dsp.Modules
 			set
 			{
 				RuntimeContainer c = Container as RuntimeContainer;
+				// A driver change while the container runs is ignored.
 				if (c != null && c.Started)
 				{
-					DriverName = "";
 					return;
 				}
 				DriverName = value;

@@ -46,12 +46,10 @@ namespace BELVOVEX.Dsp.Modules
             get { return DriverName; }
             set
             {
-                // While the runtime container is started, a device change is refused and the name
-                // is cleared, so the next Init falls back to the defaults or the first driver.
+                // While the runtime container is started, a device change is refused.
                 RuntimeContainer c = Container as RuntimeContainer;
                 if (c != null && (c.Started))
                 {
-                    DriverName = "";
                     return;
                 }
                 DriverName = value;

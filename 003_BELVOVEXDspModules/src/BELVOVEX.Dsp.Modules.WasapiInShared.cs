@@ -74,11 +74,9 @@ namespace BELVOVEX.Dsp.Modules
             set
             {
                 RuntimeContainer c = Container as RuntimeContainer;
-                // While the runtime container is started, a device change is refused and the name
-                // is cleared.
+                // While the runtime container is started, a device change is refused.
                 if (c != null && (c.Started))
                 {
-                    DeviceName = "";
                     return;
                 }
                 DeviceName = value;
@@ -195,11 +193,11 @@ namespace BELVOVEX.Dsp.Modules
                         break;
                     }
             }
-            // Falls back to the first active capture device; DeviceName keeps its old value in
-            // that case, so InitDevice may find no device.
+            // Falls back to the first active capture device, whose name InitDevice then finds.
             if (selectedDevice == null)
             {
                 selectedDevice = devices[0];
+                DeviceName = selectedDevice.FriendlyName;
             }
 
             // Check Device sample rate & channels

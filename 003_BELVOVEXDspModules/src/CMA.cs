@@ -125,18 +125,20 @@ namespace BELVOVEX.Dsp.Modules
             }
 
             // The read slot holds the sample written n calls earlier, which is the one leaving the
-            // window now. n must stay within 0..MaxLength for the index to stay inside the line.
+            // window now. The index is wrapped into the line; an n outside 0..MaxLength raises
+            // BufferOverrun.
             this.readpos = this.writepos - n + this.delayline.Length;
-            if (this.readpos >= this.delayline.Length)
+            if (this.readpos >= this.delayline.Length || this.readpos < 0)
             {
-                this.readpos %= this.delayline.Length;
-                BufferOverrun?.Invoke(this, EventArgs.Empty);
+                this.readpos = (this.readpos % this.delayline.Length + this.delayline.Length) % this.delayline.Length;
+                if (n < 0 || n >= this.delayline.Length)
+                    BufferOverrun?.Invoke(this, EventArgs.Empty);
             }
 
             this.readposRAvgD = this.writeposRAvgD - n + this.delaylineRAvgD.Length;
-            if (this.readposRAvgD >= this.delaylineRAvgD.Length)
+            if (this.readposRAvgD >= this.delaylineRAvgD.Length || this.readposRAvgD < 0)
             {
-                this.readposRAvgD %= this.delaylineRAvgD.Length;
+                this.readposRAvgD = (this.readposRAvgD % this.delaylineRAvgD.Length + this.delaylineRAvgD.Length) % this.delaylineRAvgD.Length;
             }
 
             Complex z = new Complex(this.Input[0].Value, this.Input[0].Imaginary);

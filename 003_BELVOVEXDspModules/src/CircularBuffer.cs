@@ -45,6 +45,8 @@ namespace BELVOVEX.Dsp.Modules
 			writepos = 0;
 			if (initial_delay >= 0)
 				dly = initial_delay;
+			// A delay longer than the buffer is cut to maxDelay.
+			dly = Math.Min(dly, maxDelay);
 			readpos = writepos - dly;
 			if (readpos < 0)
 				readpos += length;
@@ -53,10 +55,8 @@ namespace BELVOVEX.Dsp.Modules
 		public void Reset()
 		{
 			Array.Clear(buffer, 0, length);
-			// Read and write both restart at zero, so the delay becomes zero although dly keeps
-			// its value.
-			readpos = 0;
-			writepos = 0;
+			// Read and write restart with dly between them.
+			Init(maxDelay, -1);
 		}
 
 		public bool Write(double value)

@@ -96,7 +96,9 @@ namespace BELVOVEX.Dsp.Modules
             }
             if (delayline.Length != (maxDelay + 1) * count)
             {
+                // The positions belong to the old line.
                 delayline = new double[(maxDelay + 1) * count];
+                writepos = 0;
             }
             // The last input is always the delay control, so there are count + 1 inputs in total.
             if (Input.Length - 1 != count)
@@ -162,12 +164,11 @@ namespace BELVOVEX.Dsp.Modules
             // The delay is measured in frames, so it is scaled by count. Adding the length keeps
             // readpos non-negative, e.g. writepos 4, delay 3, count 2, length 10 gives 4.
             readpos = writepos - delay * count + delayline.Length;
-            // This branch is taken whenever writepos - delay * count is zero or more, which
-            // includes zero delay, so the event fires on those samples as well.
+            // BufferOverrun tells of a delay asked beyond MaxDelaySamples.
             if (readpos >= delayline.Length)
             {
                 readpos %= delayline.Length;
-                if (BufferOverrun != null)
+                if (BufferOverrun != null && (int)Input[count].Value > MaxDelaySamples)
                 {
                     BufferOverrun(this, EventArgs.Empty);
                 }

@@ -63,8 +63,10 @@ namespace BELVOVEX.Dsp.Modules
 			if (buffer.Length != length)
 				buffer = new double[length];
 			writepos = 0;
+			// A kept delay is capped as a new one is, for a line that got shorter.
 			if (initial_delay >= 0)
-				dly = Math.Min(initial_delay, length - 1);
+				dly = initial_delay;
+			dly = Math.Min(dly, length - 1);
 			readpos = writepos - dly;
 			if (readpos < 0)
 				readpos += length;
@@ -73,10 +75,8 @@ namespace BELVOVEX.Dsp.Modules
 		public void Reset()
 		{
 			Array.Clear(buffer, 0, length);
-			// Both positions restart at zero, so the delay acts as zero until Delay or Init sets
-			// it again.
-			readpos = 0;
-			writepos = 0;
+			// Both positions restart with the delay between them.
+			Init(length, -1);
 		}
 
 		public double Process(double value)

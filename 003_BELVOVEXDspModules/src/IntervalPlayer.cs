@@ -21,7 +21,8 @@ namespace BELVOVEX.Dsp.Modules
 
 		private string filename = "";
 		private int DeltaTicksPerQuarterNote = 480;
-		private int MicrosecondsPerQuarterNote = 1;
+		// 120 BPM, the tempo of a MIDI file that names none.
+		private int MicrosecondsPerQuarterNote = 500000;
 
 		private double ticklength = 1;
 
@@ -43,6 +44,9 @@ namespace BELVOVEX.Dsp.Modules
 			txts = new List<string>();
 			intervals = new List<Interval>();
 			this.filename = filename;
+			// Without its file the player has no intervals to play.
+			if (!System.IO.File.Exists(filename))
+				return;
 
 			MidiFile file = new MidiFile(filename);
 
@@ -66,7 +70,8 @@ namespace BELVOVEX.Dsp.Modules
 			Interval current = null;
 			foreach (MidiEvent e in file.Events[1])
 			{
-				if (e is NoteOnEvent)
+				// A note-on with velocity 0 is a note-off.
+				if (e is NoteOnEvent && (e as NoteOnEvent).Velocity > 0)
 				{
 					NoteOnEvent n = e as NoteOnEvent;
 					// Note-ons at a new time open a new interval, those at the same time join it,

@@ -221,13 +221,8 @@ namespace BELVOVEX.Dsp.Modules
                 }
                 foreach (int num7 in list)
                 {
-                    int num8 = this.pos + num7;
-                    // Only a single wrap is applied, so offsets of 2048 or more, or negative ones,
-                    // fall outside the buffer.
-                    if (num8 >= length)
-                    {
-                        num8 -= length;
-                    }
+                    // Offsets of any size or sign are wrapped into the buffer.
+                    int num8 = ((this.pos + num7) % length + length) % length;
                     one *= this.data[num8];
                 }
             }

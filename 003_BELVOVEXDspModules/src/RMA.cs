@@ -73,7 +73,12 @@ namespace BELVOVEX.Dsp.Modules
             // position meeting the write position.
             if (delayline == null) delayline = new double[maxlength + 1];
 
-            if (delayline.Length != (maxlength + 1)) delayline = new double[maxlength + 1];
+            if (delayline.Length != (maxlength + 1))
+            {
+                // The positions and sums belong to the old line.
+                delayline = new double[maxlength + 1];
+                Reset();
+            }
 
             if (delaylineRAvgD == null) delaylineRAvgD = new double[maxlength + 1];
 
@@ -108,23 +113,22 @@ namespace BELVOVEX.Dsp.Modules
                 Array.Clear(delaylineRAvgD, 0, delaylineRAvgD.Length);
             }
 
-            // Reading N samples behind the write position. A result at or past the end means N is
-            // negative or larger than the buffer allows, so it wraps modulo the length and raises
-            // BufferOverrun.
+            // Reading N samples behind the write position, wrapped into the line. An N that is
+            // negative or larger than the buffer allows raises BufferOverrun.
             readpos = writepos - N + delayline.Length;
 
-            if (readpos >= delayline.Length)
+            if (readpos >= delayline.Length || readpos < 0)
             {
-                readpos = readpos % delayline.Length;
-                if (BufferOverrun != null)
+                readpos = (readpos % delayline.Length + delayline.Length) % delayline.Length;
+                if (BufferOverrun != null && (N < 0 || N >= delayline.Length))
                     BufferOverrun(this, EventArgs.Empty);
             }
 
             readposRAvgD = writeposRAvgD - N + delaylineRAvgD.Length;
 
-            if (readposRAvgD >= delaylineRAvgD.Length)
+            if (readposRAvgD >= delaylineRAvgD.Length || readposRAvgD < 0)
             {
-                readposRAvgD = readposRAvgD % delaylineRAvgD.Length;
+                readposRAvgD = (readposRAvgD % delaylineRAvgD.Length + delaylineRAvgD.Length) % delaylineRAvgD.Length;
             }
 
             var value = Input[0].Value;

@@ -66,7 +66,12 @@ namespace BELVOVEX.Dsp.Modules
         {
             if (delayline == null) delayline = new double[maxlength + 1];
 
-            if (delayline.Length != (maxlength + 1)) delayline = new double[maxlength + 1];                        
+            if (delayline.Length != (maxlength + 1))
+            {
+                // The positions and sums belong to the old line.
+                delayline = new double[maxlength + 1];
+                Reset();
+            }
         }
 
         public override void Reset()
@@ -99,12 +104,14 @@ namespace BELVOVEX.Dsp.Modules
                 Array.Clear(delayline, 0, delayline.Length);
             }
 
+            // Wrapped into the line; a length that is negative or larger than the buffer allows
+            // raises BufferOverrun.
             readpos = writepos - dly + delayline.Length;
 
-            if (readpos >= delayline.Length)
+            if (readpos >= delayline.Length || readpos < 0)
             {
-                readpos = readpos % delayline.Length;
-                if (BufferOverrun != null)
+                readpos = (readpos % delayline.Length + delayline.Length) % delayline.Length;
+                if (BufferOverrun != null && (dly < 0 || dly >= delayline.Length))
                     BufferOverrun(this, EventArgs.Empty);
             }
 

@@ -253,8 +253,10 @@ namespace BELVOVEX.Dsp.Modules
 
             // A negative initial_delay keeps the current delay, which is how the Length setter
             // re-inits.
+            // A kept delay is capped as a new one is, for a line that got shorter.
             if (initial_delay >= 0)
-                dly = Math.Min(initial_delay, length - 1);
+                dly = initial_delay;
+            dly = Math.Min(dly, length - 1);
 
             readpos = writepos - dly;
 

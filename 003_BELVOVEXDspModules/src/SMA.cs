@@ -55,7 +55,12 @@ namespace BELVOVEX.Dsp.Modules
         {
             if (delayline == null) delayline = new double[maxlength + 1];
 
-            if (delayline.Length != (maxlength + 1)) delayline = new double[maxlength + 1];                        
+            if (delayline.Length != (maxlength + 1))
+            {
+                // The positions and sums belong to the old line.
+                delayline = new double[maxlength + 1];
+                Reset();
+            }
         }
         
         public override void Reset()
@@ -75,20 +80,19 @@ namespace BELVOVEX.Dsp.Modules
             if(delay != prevdelay)
             {
                 prevdelay = delay;
-                // Err is not cleared here, so residual compensation from the old window carries
-                // over.
                 Avg = 0;
+                Err = 0;
                 Array.Clear(delayline, 0, delayline.Length);
             }
 
-            // Reads `delay` samples behind the write position. Out-of-range lengths wrap and raise
-            // BufferOverrun.
+            // Reads `delay` samples behind the write position, wrapped into the line. Out-of-range
+            // lengths raise BufferOverrun.
             readpos = writepos - delay + delayline.Length;
 
-            if (readpos >= delayline.Length)
+            if (readpos >= delayline.Length || readpos < 0)
             {
-                readpos = readpos % delayline.Length;
-                if(BufferOverrun != null)
+                readpos = (readpos % delayline.Length + delayline.Length) % delayline.Length;
+                if(BufferOverrun != null && (delay < 0 || delay >= delayline.Length))
                     BufferOverrun(this, EventArgs.Empty);
             }; // protection                       
 

@@ -94,6 +94,7 @@ namespace BELVOVEX.Dsp.Modules
                 data = null;
                 buffer = null;
                 FilterKernel = null;
+                pos = 0;
             }
 
             if(fht == null)

@@ -37,9 +37,7 @@ namespace BELVOVEX.Dsp.Modules
 				var c = Container as RuntimeContainer;
 				if (c != null && c.Started)
 				{
-					// A device change while the container runs clears the name instead of keeping
-					// the old one.
-					DeviceName = "";
+					// A device change while the container runs is ignored.
 					return;
 				}
 				DeviceName = value;
@@ -244,7 +242,7 @@ namespace BELVOVEX.Dsp.Modules
 			// The input count is compared with MaxChannels but recreated as the larger of
 			// MaxChannels and the device channel count, so each pin index has a device channel or
 			// a spare.
-			if (Input.Length != MaxChannels)
+			if (Input.Length != Math.Max(MaxChannels, DeviceChannelCount))
 				RecreateInputs(Math.Max(MaxChannels, DeviceChannelCount));
 			// Inputs that map to a device channel become event pins named from the channel mask.
 			// The rest become plain sound pins with no name.
@@ -270,6 +268,7 @@ namespace BELVOVEX.Dsp.Modules
 			bool ret = false;
 			if (mmdevice != null)
 				mmdevice.Dispose();
+			mmdevice = null;
 
 			MMDeviceEnumerator dev_enum = new MMDeviceEnumerator();
 			MMDeviceCollection render_devices = dev_enum.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
@@ -555,7 +554,7 @@ namespace BELVOVEX.Dsp.Modules
 				var c = Container as RuntimeContainer;
 				if (c != null && c.Started)
 				{
-					DeviceName = "";
+					// A device change while the container runs is ignored.
 					return;
 				}
 				DeviceName = value;
@@ -723,6 +722,7 @@ namespace BELVOVEX.Dsp.Modules
 
 			if (mmdevice != null)
 				mmdevice.Dispose();
+			mmdevice = null;
 
 			MMDeviceEnumerator dev_enum = new MMDeviceEnumerator();
 			MMDeviceCollection render_devices = dev_enum.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);

@@ -89,14 +89,13 @@ namespace BELVOVEX.Dsp.Modules
             {
                 return DeviceName;
             }
-            // Setting the device while the container runs clears the name instead of applying it;
-            // otherwise the name is stored and Init re-resolves the format.
+            // Setting the device while the container runs is ignored; otherwise the name is stored
+            // and Init re-resolves the format.
             set
             {
                 RuntimeContainer c = Container as RuntimeContainer;
                 if ( c != null && c.Started )
                 {
-                    DeviceName = "";
                     return;
                 }
                 DeviceName = value;
@@ -357,7 +356,7 @@ namespace BELVOVEX.Dsp.Modules
 
             // The pin count becomes the larger of maxChannels and the device channel count; pins
             // past the device channels become send-only and unnamed.
-            if ( Output.Length != maxChannels )
+            if ( Output.Length != Math.Max( maxChannels, DeviceChannelCount ) )
             {
                 RecreateOutputs( Math.Max( maxChannels, DeviceChannelCount ) );
             }
@@ -402,6 +401,7 @@ namespace BELVOVEX.Dsp.Modules
             if ( mmdevice != null )
             {
                 mmdevice.Dispose();
+                mmdevice = null;
             }
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
             var devs = enumerator.EnumerateAudioEndPoints( DataFlow.Capture, DeviceState.Active );

@@ -37,11 +37,9 @@ namespace BELVOVEX.Dsp.Modules
             set
             {
                 RuntimeContainer r = Container as RuntimeContainer;
-                // While the runtime is running, a device change clears the name rather than
-                // applying it.
+                // While the runtime is running, a device change is ignored.
                 if ((r != null) && (r.Started))
                 {
-                    this.DeviceName = "";
                     return;
                 }
                 this.DeviceName = value;
@@ -203,9 +201,9 @@ namespace BELVOVEX.Dsp.Modules
             MMDevice device = null;
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
             MMDeviceCollection devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
-            // A device is searched for only when no name is set. device is always null at this
+            // The outputdevice list is searched when no name is set. device is always null at this
             // point, so the second clause depends only on first_init and reassigndevice. The last
-            // matching name in the outputdevice list wins.
+            // matching name in the outputdevice list wins. Otherwise the set name is looked up.
             if ((String.IsNullOrEmpty(this.DeviceName)) || ((device == null) && (first_init) && (_reassigndevice)))
             {
                 this.exclusive = excl_setting;
@@ -220,6 +218,17 @@ namespace BELVOVEX.Dsp.Modules
                             device = d;
                             break;
                         }
+                    }
+                }
+            }
+            else
+            {
+                foreach (MMDevice d in devices)
+                {
+                    if (d.FriendlyName == DeviceName)
+                    {
+                        device = d;
+                        break;
                     }
                 }
             }
@@ -276,7 +285,7 @@ namespace BELVOVEX.Dsp.Modules
                     Container.SampleRate = f.SampleRate;
                 names = WaveFormats.SplitChannelMap(f.dwChannelMask);
             }
-            if (Input.Length != maxChannels)
+            if (Input.Length != Math.Max(maxChannels, DeviceChannelCount))
             {
                 // Keeps at least as many inputs as the device has channels, so Process can index
                 // Input[i] for every device channel.
@@ -316,6 +325,7 @@ namespace BELVOVEX.Dsp.Modules
 
             if (mmdevice != null)
                 mmdevice.Dispose();
+            mmdevice = null;
             
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
             MMDeviceCollection devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);

@@ -53,6 +53,9 @@ namespace BELVOVEX.Dsp.Modules
             in_buffer = new double[size];
             fir_data = new double[size];
             out_buffer = new double[size];
+            // The positions belong to the old buffers.
+            write_pos = 0;
+            read_pos = 0;
             Array.Clear(in_buffer, 0, size);
             Array.Clear(fir_data, 0, fir_data.Length);
             for (int i = 0; i < fir.Count; i++)

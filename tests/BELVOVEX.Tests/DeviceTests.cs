@@ -144,6 +144,38 @@ public class DeviceTests : IDisposable
         finally { Module.DefaultParameters.Remove("inputdevice"); }
         // the device chosen by name, as the property grid sets it
         AssertRecordedSine(Record(new WasapiIn { Device = "Microphone" }));
+        // with no name the shared input falls back to the first microphone
+        AssertRecordedSine(Record(new WasapiInShared()));
+    }
+
+    [Fact]
+    public void DeviceNamesHoldWhileRunningAndAGoneEndpointIsNotUsed()
+    {
+        var modules = new Module[]
+        {
+            new WasapiOut { Device = "Speakers" }, new WasapiOutShared { Device = "Speakers" },
+            new WasapiOutExclusive { Device = "Speakers" }, new WasapiIn { Device = "Microphone" },
+            new WasapiInShared { Device = "Microphone" }, new AsioIn(), new AsioOut(),
+        };
+        // the output named in code takes the channels of that device
+        Assert.Equal(new[] { "L", "R" }, modules[0].Input.Take(2).Select(p => p.Name));
+        foreach (dynamic m in modules)
+        {
+            string name = m.Device;
+            var rt = new RuntimeContainer("rt");
+            rt.Add((Module)m);
+            rt.Start();
+            m.Device = "Gone";
+            Assert.Equal(name, (string)m.Device);
+            rt.Stop();
+            rt.Dispose();
+            // the shared input falls back to the first microphone, and ASIO to the first driver
+            if (m is AsioIn || m is AsioOut || m is WasapiInShared) continue;
+            Assert.True(m.InitDevice());
+            m.ReleaseDevice();
+            m.Device = "Gone";
+            Assert.False(m.InitDevice());
+        }
     }
 
     [Fact]
@@ -172,6 +204,11 @@ public class DeviceTests : IDisposable
         Run(rt);
         AssertRecordedSine(rec);
         AssertSine("asio-out.wav", 32);
+        // the last holder stops a driver that still runs
+        var dev = AsioDevice.GetAsioDevice("ASIO Stand-in", out _);
+        dev.Start();
+        dev.Dispose();
+        Assert.False(dev.Started);
     }
 
     [Fact]
@@ -227,16 +264,17 @@ public class DeviceTests : IDisposable
         finally { File.Delete(file); }
     }
 
-    /// <summary>Writes the file IntervalPlayer reads: A4 alone at 0 s, A4 with E5 at 1 s (120 BPM).</summary>
+    /// <summary>Writes the file IntervalPlayer reads: A4 alone at 0 s, C5 at 0.5 s, A4 with E5 at 1 s
+    /// (no tempo event: 120 BPM). A4 ends with a note-on of velocity 0.</summary>
     public static void WriteIntervalMidi()
     {
         var events = new MidiEventCollection(1, 480);
         events.AddEvent(new TextEvent("Prelude", MetaEventType.SequenceTrackName, 0), 0);
-        events.AddEvent(new TempoEvent(500000, 0), 0);
         events.AddEvent(new MetaEvent(MetaEventType.EndTrack, 0, 0), 0);
         var notes = new List<MidiEvent>
         {
-            new NoteOnEvent(0, 1, 69, 100, 480), new NoteEvent(480, 1, MidiCommandCode.NoteOff, 69, 0),
+            new NoteOnEvent(0, 1, 69, 100, 480), new NoteEvent(480, 1, MidiCommandCode.NoteOn, 69, 0),
+            new NoteOnEvent(480, 1, 72, 100, 480), new NoteEvent(960, 1, MidiCommandCode.NoteOff, 72, 0),
             new NoteOnEvent(960, 1, 69, 100, 480), new NoteOnEvent(960, 1, 76, 100, 480),
             new NoteEvent(1440, 1, MidiCommandCode.NoteOff, 69, 0), new NoteEvent(1440, 1, MidiCommandCode.NoteOff, 76, 0),
         };
@@ -265,6 +303,8 @@ public class DeviceTests : IDisposable
         var single = y.Skip(4410).Take(17640).ToArray();
         double mean = single.Average();
         Assert.Equal(44100 / 440.0, FFTTests.Period(single.Select(v => v - mean).ToArray(), 0), 1);
+        var second = y.Skip(26460).Take(15000).ToArray();
+        Assert.True(Magnitude(second, 523.25, 44100) > 5 * Magnitude(second, 440, 44100));
         var pair = y.Skip(48510).Take(17640).ToArray();
         Assert.True(Magnitude(pair, 660, 44100) > 5 * Magnitude(pair, 600, 44100));
         Assert.True(Magnitude(pair, 440, 44100) > 5 * Magnitude(pair, 600, 44100));
@@ -274,6 +314,11 @@ public class DeviceTests : IDisposable
         var p2 = loaded.OfType<IntervalPlayer>().Single();
         for (int i = 0; i < 10; i++) loaded.Process();
         Assert.Equal(y[9], p2[0], 12);
+        // without its file the player is made and runs silent
+        File.Delete(@"Y:\Prelude02.mid");
+        var none = new IntervalPlayer();
+        GraphTests.Host(none).Process();
+        WriteIntervalMidi();
     }
 
     /// <summary>Equal within two steps of 16 bits.</summary>

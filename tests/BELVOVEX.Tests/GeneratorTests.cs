@@ -136,6 +136,10 @@ public class GeneratorTests
             c.Process();
             Assert.Equal(1, Math.Abs(q[0]) + Math.Abs(q[1]));
         }
+        // taps written by hand wrap into the register whatever their sign or size
+        q.Manual = "-5000, 5000";
+        c.Process();
+        Assert.Equal(1, Math.Abs(q[0]) + Math.Abs(q[1]));
         var cl = new CLFSR { Bits = 5 };
         c = Host(cl);
         for (int i = 0; i < 100; i++)

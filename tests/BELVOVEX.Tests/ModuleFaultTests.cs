@@ -87,6 +87,52 @@ public class ModuleFaultTests
     }
 
     [Fact]
+    public void MovingAveragesOverrunOnlyBeyondTheirLineAndStartOverOnASmallerOne()
+    {
+        var sma = new SMA { MaxLength = 16 };
+        var rma = new RMA { MaxLength = 16 };
+        var plus = new RMAplus { MaxLength = 16 };
+        var cma = new CMA { MaxLength = 16 };
+        cma["freq"] = 0;
+        int overruns = 0;
+        sma.BufferOverrun += (s, e) => overruns++;
+        rma.BufferOverrun += (s, e) => overruns++;
+        plus.BufferOverrun += (s, e) => overruns++;
+        cma.BufferOverrun += (s, e) => overruns++;
+        var all = new Module[] { sma, rma, plus, cma };
+        var c = Host(all);
+        foreach (var m in all) { m[0] = 1; m["length"] = 8; }
+        for (int i = 0; i < 40; i++) c.Process();
+        Assert.Equal(0, overruns);
+        // a length beyond the line wraps and tells of it
+        foreach (var m in all) m["length"] = 40;
+        c.Process();
+        Assert.Equal(4, overruns);
+        // a smaller line starts over
+        sma.MaxLength = rma.MaxLength = plus.MaxLength = 4;
+        foreach (var m in all) m["length"] = 4;
+        for (int i = 0; i < 10; i++) c.Process();
+        Assert.Equal(1, sma[0], 12);
+        Assert.All(rma.Output, p => Assert.Equal(1, p.Value, 12));
+        Assert.Equal(4, plus[0], 12);
+    }
+
+    [Fact]
+    public void DelayLinesKeepTheirDelayOverResetAndOnAShorterLine()
+    {
+        var cb = new CircularBuffer(10, 3);
+        var core = new DelayCore(16, 3);
+        cb.Reset();
+        core.Reset();
+        Assert.Equal(new double[] { 0, 0, 0, 1, 2, 3 }, Enumerable.Range(1, 6).Select(i => { cb.Write(i); return cb.Read(); }));
+        Assert.Equal(new double[] { 0, 0, 0, 1, 2, 3 }, Enumerable.Range(1, 6).Select(i => core.Process(i)));
+        cb.MaxDelaySamples = 1;
+        cb.Read();
+        core.Length = 2;
+        core.Process(1);
+    }
+
+    [Fact]
     public void SineBasedProcessorMeasuresUnityAndFrequency()
     {
         var dc = new SBP();
@@ -129,6 +175,10 @@ public class ModuleFaultTests
         c.Reset();
         sf[0] = 0;
         for (int i = 0; i < 2 * sf.Size; i++) { c.Process(); Assert.Equal(0, sf["LP"]); Assert.Equal(0, sf["HP"]); }
+        // a smaller size while it runs
+        c.Process();
+        sf.Size = 1024;
+        c.Process();
     }
 
     [Fact]
@@ -156,6 +206,16 @@ public class ModuleFaultTests
         Module.Wire(new Const { Value = 7 }, 0, 1, dly);
         dly.Count = 1;
         Assert.Equal(5, input("dly"));
+        // BufferOverrun tells only of a delay beyond the line, which may shrink while it runs
+        var c = Host(dly);
+        int overruns = 0;
+        dly.BufferOverrun += (s, e) => overruns++;
+        for (int i = 0; i < 100; i++) c.Process();
+        Assert.Equal(0, overruns);
+        dly.MaxDelaySamples = 10;
+        dly["dly"] = 20;
+        for (int i = 0; i < 12; i++) c.Process();
+        Assert.True(overruns > 0);
     }
 
     [Fact]

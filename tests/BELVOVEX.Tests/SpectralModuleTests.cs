@@ -31,7 +31,10 @@ public class SpectralModuleTests
     {
         var rnd = new Random(3);
         var fir = Enumerable.Range(0, 20).Select(i => rnd.NextDouble() - 0.5).ToList();
-        var f = new _FastFirFilter(fir);
+        // a longer kernel runs first, then gives way to the one under test
+        var f = new _FastFirFilter(Enumerable.Range(0, 40).Select(i => 0.01 * i).ToList());
+        ModuleFilterTests.Feed(f, new double[100]);
+        f.UpdateKernel(fir);
         var x = Enumerable.Range(0, 400).Select(i => rnd.NextDouble() - 0.5).ToArray();
         var y = ModuleFilterTests.Feed(f, x);
         int d = (int)f[1];
