@@ -83,10 +83,9 @@ namespace BELVOVEX.Dsp.Modules
                 string s;
                 while ((s = sr.ReadLine()) != null)
                 {
-                    // Text after ';' is a comment. A ';' in the first column is not treated as
-                    // one, so j > 0 leaves such a line unchanged.
+                    // Text after ';' is a comment, also from the first column.
                     int j = s.IndexOf(';');
-                    if (j > 0)
+                    if (j >= 0)
                     {
                         s = s.Substring(0, j);
                     }

@@ -26,10 +26,10 @@ namespace BELVOVEX.Dsp.Modules {
 
         /// <summary>
         /// The input is the period in samples and is only read when a period starts, so a width
-        /// change takes effect at the next period.
+        /// change takes effect at the next period. A width below 1 starts a period on every sample.
         /// </summary>
         public override void Process() {
-            if (counter == 0) {
+            if (counter <= 0) {
                 counter = (int)Input[0].Value;
             }
             // k runs from just under 1 down to 0 across a period; with width 10, k is 0.9, 0.8,

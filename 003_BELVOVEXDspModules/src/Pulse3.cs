@@ -28,7 +28,8 @@ namespace BELVOVEX.Dsp.Modules {
         /// 0.4..0.5, +1 for 0.2..0.3 and -1 for 0..0.1.
         /// </summary>
         public override void Process() {
-            if (counter == 0) {
+            // A width below 1 starts a period on every sample.
+            if (counter <= 0) {
                 counter = (int)Input[0].Value;
             }
             double k = (counter - 1) / Input[0].Value;

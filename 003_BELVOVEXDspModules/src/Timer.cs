@@ -97,14 +97,13 @@ namespace BELVOVEX.Dsp.Modules
         }
 
         /// <summary>
-        /// Restarting resumes the Stopwatch without resetting it, while processed_samples restarts
-        /// at 0.
+        /// The Stopwatch restarts from zero with processed_samples.
         /// </summary>
         public bool StartDevice()
         {
             this.index = 0L;
             this.processed_samples = 0L;
-            this.stopwatch.Start();
+            this.stopwatch.Restart();
             this.started = true;
             return this.started;
         }

@@ -82,6 +82,17 @@ public class GeneratorTests
         var y = Run(p2, 20);
         Assert.Equal(new[] { y[0], y[0], y[0], y[0], y[0], y[0], -y[0], -y[0], y[0], y[0] }, y.Take(10));
         Assert.Equal(-y[0], y[10]);
+        // a width below 1 for a while, then the periods start again
+        foreach (var p in new Module[] { p2, p3 })
+        {
+            var c = Host(p);
+            p["width"] = 0.5;
+            c.Process();
+            c.Process();
+            p["width"] = 10;
+            var z = Enumerable.Range(0, 20).Select(i => { c.Process(); return p[0]; }).ToArray();
+            Assert.Contains(-z[0], z);
+        }
     }
 
     [Fact]

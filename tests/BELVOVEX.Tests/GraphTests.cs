@@ -99,6 +99,13 @@ public class GraphTests
             Assert.Equal(pos, (ulong)timer[0]);
             Thread.Sleep(100);
             Assert.Equal(pos, rt.Position);
+            // a device stopped and started again owes only the time since the start
+            timer.InitDevice();
+            timer.StartDevice();
+            Thread.Sleep(100);
+            timer.StopDevice();
+            timer.StartDevice();
+            Assert.InRange(timer.GetAvailableSamples(), 0, 400);
         }
         finally { rt.Dispose(); }
     }

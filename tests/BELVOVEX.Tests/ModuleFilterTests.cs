@@ -44,7 +44,7 @@ public class ModuleFilterTests
         Assert.Equal(new[] { 0.5, 0.25, 0.25, 0, 2, 1, 1 }, y);
         Assert.Equal(3, fir[1]);
         string file = System.IO.Path.GetTempFileName();
-        System.IO.File.WriteAllText(file, "; kernel\n1, 2\n3 ; tail\n");
+        System.IO.File.WriteAllText(file, "; kernel 7, 8\n1, 2\n3 ; tail\n");
         fir.Load(file);
         Assert.Equal(new double[] { 1, 2, 3 }, fir.Kernel);
         System.IO.File.Delete(file);
