@@ -291,10 +291,18 @@ namespace SolbeLix
 
                 // Each stopband zero is inverted and split as the poles are; the zero at infinity
                 // of an odd order gives the pair +-j*w0, the notch centre.
-                Complex zs = i < zeros.Count ? (new Complex(BW / 2, 0)) / zeros[i] : Complex.Zero;
-                Complex tmpz = Complex.Sqrt(1 - Complex.Pow((w0 / zs), 2));
-                digitalPlane.zeros[i] = i < zeros.Count ? zs * (1 + tmpz) : new Complex(0, w0);
-                digitalPlane.zeros[order + i] = i < zeros.Count ? zs * (1 - tmpz) : new Complex(0, -w0);
+                if (i < zeros.Count)
+                {
+                    Complex zs = (new Complex(BW / 2, 0)) / zeros[i];
+                    Complex tmpz = Complex.Sqrt(1 - Complex.Pow((w0 / zs), 2));
+                    digitalPlane.zeros[i] = zs * (1 + tmpz);
+                    digitalPlane.zeros[order + i] = zs * (1 - tmpz);
+                }
+                else
+                {
+                    digitalPlane.zeros[i] = new Complex(0, w0);
+                    digitalPlane.zeros[order + i] = new Complex(0, -w0);
+                }
             }
 
             TransferFunction digitalTransferFunction = digitalPlane.BilinearTransform().getTransferFunction();
