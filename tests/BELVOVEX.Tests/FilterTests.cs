@@ -216,7 +216,7 @@ public class FilterTests
                 Assert.Equal(Math.Max(0, i - n), y);
             }
         }
-        foreach (double delay in new[] { 3.25, 10.5 })
+        foreach (double delay in new[] { 0.5, 1.3, 1.5, 3.25, 10.5 })
         {
             var dl = new DelayL { Delay = delay };
             var da = new DelayA { Delay = delay };
@@ -224,7 +224,7 @@ public class FilterTests
             {
                 double yl = dl.tick(i), ya = da.tick(i);
                 if (i < 100) continue;
-                Assert.Equal(i - delay, yl, 9);
+                if (delay >= 1) Assert.Equal(i - delay, yl, 9);
                 Assert.Equal(i - delay, ya, 6);
             }
         }

@@ -17,6 +17,14 @@ namespace SolbeLix
             
         }
 
+        public override double tick(double input)
+        {
+            // Writes before reading, so the allpass can take the current input and the integer
+            // part of the delay may be 0.
+            push(input * gain);
+            return pop();
+        }
+
         public override double pop()
         {
             // The integer part of the delay is read; the allpass section below supplies the
@@ -36,20 +44,20 @@ namespace SolbeLix
             set
             {
                 int length = (int)Math.Floor(value);
-                // Borrows one sample from the integer part so alpha falls in [1, 2). If it is
-                // below 0.5, alpha is raised into [1.5, 2) to keep coeff away from -1. The integer
-                // part is then one lower than floor(value); for value 10.3, length is 10 with
-                // alpha 1.3.
-                alpha = 1.0 + value - length;
+                // alpha is the fraction. If it is below 0.5, one sample is borrowed from the
+                // integer part, so alpha falls in [0.5, 1.5) and coeff stays away from 1; for
+                // value 10.3, length is 9 with alpha 1.3. Delays from 0.5 samples up are exact.
+                alpha = value - length;
 
                 if (alpha < 0.5)
                 {
-                    length++;
+                    length--;
                     alpha += 1.0;
                 }
                 // coeff = (1 - alpha)/(1 + alpha); alpha 1.5 gives -0.2.
                 coeff = (1.0 - alpha) / (1.0 + alpha);
-                base.Delay = length - 1;
+                // tick writes before it reads, so a line of length + 1 delays by length samples.
+                base.Delay = length + 1;
             }
         }
        
