@@ -4,7 +4,7 @@ namespace BELVOVEX.Dsp.FFT
 {
 	/** Overlap sequence, 5x ambience, slower
 	 *
-	 * Use larger se to have optimial frequency resolution
+	 * Use a larger size for a finer frequency resolution
 	 **/	
 	public class Overlap5xAmbientSlowerSequence {
 		/// <summary>
@@ -131,7 +131,7 @@ namespace BELVOVEX.Dsp.FFT
 				{
 					double[] d = plugin_buffers[c];
 					
-					fht.Transform(d,true); //Trasform Algorithm
+					fht.Transform(d,true);
 					fht.PhaseOnlyPentaPower(d);
 					fht.BackTransform(d);
 					

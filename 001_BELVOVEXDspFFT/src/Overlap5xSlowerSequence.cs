@@ -4,7 +4,7 @@ namespace BELVOVEX.Dsp.FFT
 {
 	/** Overlap sequence, x5, slower
 	 *
-	 *  Use larger Se to have optimial frequency resolution
+	 *  Use a larger size for a finer frequency resolution
 	 **/	
 	public class Overlap5xSlowerSequence {
 		/// <summary>
@@ -125,7 +125,7 @@ namespace BELVOVEX.Dsp.FFT
 				{
 					double[] d = plugin_buffers[c];
 					
-					fht.Transform(d,true); //Trasform Algorithm
+					fht.Transform(d,true);
 					fht.PhaseOnlyPentaPower(d);
 					fht.BackTransform(d);
 					
