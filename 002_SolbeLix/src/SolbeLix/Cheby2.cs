@@ -98,7 +98,7 @@ namespace SolbeLix
         /// </summary>
         /// <param name="fcf">The cutoff frequency in Hz.</param>
         /// <param name="ripple">The ripple in dB.</param>
-        /// /// <param name="order">The order of the filter.</param>
+        /// <param name="order">The order of the filter.</param>
         public void lpf(double fcf, double ripple,int order)
         {
             
@@ -120,11 +120,11 @@ namespace SolbeLix
             // BilinearTransform pads the shorter zero list with z = -1 up to the pole count, so an
             // odd order gains one Nyquist zero here.
             ComplexPlane digitalPlane = plane.BilinearTransform();
-            TransferFunction analogTransferFunction = digitalPlane.getTransferFunction();
+            TransferFunction digitalTransferFunction = digitalPlane.getTransferFunction();
             
-            Coefficients coeffs = analogTransferFunction.getCoefficients();
+            Coefficients coeffs = digitalTransferFunction.getCoefficients();
             // Evaluates at z = 1 (DC); dividing the numerator by this gain gives unity DC gain.
-            double gain = analogTransferFunction.getGainAt(Complex.One);
+            double gain = digitalTransferFunction.getGainAt(Complex.One);
 
             coeffs.scaleGain(gain);
             setNumerator(coeffs.b);
@@ -139,7 +139,7 @@ namespace SolbeLix
         /// </summary>
         /// <param name="freq">The cutoff frequency in Hz.</param>
         /// <param name="ripple">The ripple in dB.</param>
-        /// <param name="order">Tthe filter order.</param>
+        /// <param name="order">The filter order.</param>
         /// <return>A coefficient class containing the filter's numerator and denominator coefficients.</return>
         public Coefficients hpf(double freq, double ripple, int order)
         {
@@ -150,23 +150,23 @@ namespace SolbeLix
             // Same prewarping as lpf. For wr = 0.25 this gives 2.
             double analogCutoff = 2 * Math.PI * Math.Tan(Math.PI * wr) / Math.PI;
 
-            ComplexPlane digitalPlane = new ComplexPlane(); 
+            ComplexPlane analogPlane = new ComplexPlane(); 
             
-            digitalPlane.zeros = new List<Complex>();
+            analogPlane.zeros = new List<Complex>();
             // Preallocated so poles can be written by index; indexing assumes getPoles returned
             // exactly order entries.
-            digitalPlane.poles = new List<Complex>(new Complex[order]);
+            analogPlane.poles = new List<Complex>(new Complex[order]);
 
             for (int i = 0; i < order; i++)
             {
 
                 // Low-pass to high-pass map s -> wc/s inverts each pole and each stopband zero; the
                 // zero at infinity of an odd order goes to s = 0.
-                digitalPlane.poles[i] =analogCutoff / poles[i];
-                digitalPlane.zeros.Add(i < zeros.Count ? analogCutoff / zeros[i] : new Complex(0, 0));
+                analogPlane.poles[i] =analogCutoff / poles[i];
+                analogPlane.zeros.Add(i < zeros.Count ? analogCutoff / zeros[i] : new Complex(0, 0));
             }
 
-            TransferFunction digitalTransferFunction = digitalPlane.BilinearTransform().getTransferFunction();
+            TransferFunction digitalTransferFunction = analogPlane.BilinearTransform().getTransferFunction();
 
             Coefficients coeffs = digitalTransferFunction.getCoefficients();
             
@@ -206,11 +206,11 @@ namespace SolbeLix
             double BW = analogCutoff2 - analogCutoff1;
 
 
-            ComplexPlane digitalPlane = new ComplexPlane();
+            ComplexPlane analogPlane = new ComplexPlane();
             // Band-pass doubles the order: each prototype pole becomes two poles, stored at i and
             // order + i.
-            digitalPlane.poles =new List<Complex>(new Complex[order*2]);
-            digitalPlane.zeros = new List<Complex>();
+            analogPlane.poles =new List<Complex>(new Complex[order*2]);
+            analogPlane.zeros = new List<Complex>();
 
             for (int i = 0; i < order; i++)
             {
@@ -218,22 +218,22 @@ namespace SolbeLix
                 // The roots of s^2 - 2*cs*s + w0^2 = 0 are cs*(1 +- sqrt(1 - (w0/cs)^2)), from the
                 // low-pass to band-pass substitution.
                 Complex tmp2 = Complex.Sqrt(1 - Complex.Pow((w0 / cs), 2));
-                digitalPlane.poles[i] = cs * (1 + tmp2);
-                digitalPlane.poles[order + i] = cs * (1 - tmp2);
+                analogPlane.poles[i] = cs * (1 + tmp2);
+                analogPlane.poles[order + i] = cs * (1 - tmp2);
                 // Each stopband zero splits as the poles do; the zero at infinity of an odd order
                 // gives one zero at s = 0. BilinearTransform fills the rest with z = -1.
                 if (i < zeros.Count)
                 {
                     Complex zs = zeros[i] * new Complex(BW / 2, 0);
                     Complex tmpz = Complex.Sqrt(1 - Complex.Pow((w0 / zs), 2));
-                    digitalPlane.zeros.Add(zs * (1 + tmpz));
-                    digitalPlane.zeros.Add(zs * (1 - tmpz));
+                    analogPlane.zeros.Add(zs * (1 + tmpz));
+                    analogPlane.zeros.Add(zs * (1 - tmpz));
                 }
                 else
-                    digitalPlane.zeros.Add(new Complex(0,0));
+                    analogPlane.zeros.Add(new Complex(0,0));
             }
 
-            TransferFunction digitalTransferFunction = digitalPlane.BilinearTransform().getTransferFunction();
+            TransferFunction digitalTransferFunction = analogPlane.BilinearTransform().getTransferFunction();
 
             Coefficients coeffs = digitalTransferFunction.getCoefficients();
             
@@ -274,9 +274,9 @@ namespace SolbeLix
             double w0 = Math.Sqrt(analogCutoff1 * analogCutoff2);
             double BW = analogCutoff2 - analogCutoff1;
 
-            ComplexPlane digitalPlane = new ComplexPlane();
-            digitalPlane.poles = new List<Complex>(new Complex[order*2]);
-            digitalPlane.zeros = new List<Complex>(new Complex[order*2]);
+            ComplexPlane analogPlane = new ComplexPlane();
+            analogPlane.poles = new List<Complex>(new Complex[order*2]);
+            analogPlane.zeros = new List<Complex>(new Complex[order*2]);
 
             for (int i = 0; i < order; i++)
             {
@@ -286,8 +286,8 @@ namespace SolbeLix
            
                 Complex tmp2 = Complex.Sqrt(1 - Complex.Pow((w0 / cs), 2));
 
-                digitalPlane.poles[i] = cs * (1 + tmp2);
-                digitalPlane.poles[order + i] = cs * (1 - tmp2);
+                analogPlane.poles[i] = cs * (1 + tmp2);
+                analogPlane.poles[order + i] = cs * (1 - tmp2);
 
                 // Each stopband zero is inverted and split as the poles are; the zero at infinity
                 // of an odd order gives the pair +-j*w0, the notch centre.
@@ -295,17 +295,17 @@ namespace SolbeLix
                 {
                     Complex zs = (new Complex(BW / 2, 0)) / zeros[i];
                     Complex tmpz = Complex.Sqrt(1 - Complex.Pow((w0 / zs), 2));
-                    digitalPlane.zeros[i] = zs * (1 + tmpz);
-                    digitalPlane.zeros[order + i] = zs * (1 - tmpz);
+                    analogPlane.zeros[i] = zs * (1 + tmpz);
+                    analogPlane.zeros[order + i] = zs * (1 - tmpz);
                 }
                 else
                 {
-                    digitalPlane.zeros[i] = new Complex(0, w0);
-                    digitalPlane.zeros[order + i] = new Complex(0, -w0);
+                    analogPlane.zeros[i] = new Complex(0, w0);
+                    analogPlane.zeros[order + i] = new Complex(0, -w0);
                 }
             }
 
-            TransferFunction digitalTransferFunction = digitalPlane.BilinearTransform().getTransferFunction();
+            TransferFunction digitalTransferFunction = analogPlane.BilinearTransform().getTransferFunction();
             Coefficients coeffs = digitalTransferFunction.getCoefficients();
 
 

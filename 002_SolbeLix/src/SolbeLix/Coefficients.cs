@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace SolbeLix
 {
     /// <summary>
-    /// A class to hold numerator and denomator coefficients.
+    /// A class to hold numerator and denominator coefficients.
     /// </summary>
     public class Coefficients
     {

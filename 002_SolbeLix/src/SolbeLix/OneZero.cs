@@ -28,7 +28,7 @@ namespace SolbeLix
         /// <summary>
         /// Sets the zero position along the real axis, -1 &lt; zero &lt; 1, 
         /// for a stable system.
-        /// As zero gets closer to -1.0, the responce is more like a high-pass or differentiator. 
+        /// As zero gets closer to -1.0, the response is more like a high-pass or differentiator. 
         /// For small positive zeroes it is more like an integrator.
         /// </summary>
         public void setZero(double zero)

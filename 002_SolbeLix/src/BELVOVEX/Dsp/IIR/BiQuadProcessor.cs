@@ -5,7 +5,7 @@ namespace BELVOVEX.Dsp.IIR
 	[Serializable]
 	public class BiQuadProcessor
 	{
-		#region Private fileds
+		#region Private fields
 		private BiQuadKernel Kernel;
 		private double xn;
 		private double xn1;

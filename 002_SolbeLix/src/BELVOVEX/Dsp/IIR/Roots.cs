@@ -75,15 +75,15 @@ namespace BELVOVEX.Dsp.IIR
             }
 			else
             {
-                Coefficients ptsandptn1 = new Coefficients(new List<Complex>() { 1, -data[0] });
+                Coefficients product = new Coefficients(new List<Complex>() { 1, -data[0] });
 
                 for (int j = 1; j < order; j++)
                 {
-                    Coefficients thisptn1 = new Coefficients(new List<Complex>() { 1, -data[j] });
-                    ptsandptn1 = multiply(ptsandptn1, thisptn1);
+                    Coefficients factor = new Coefficients(new List<Complex>() { 1, -data[j] });
+                    product = multiply(product, factor);
                 }
 
-                result = ptsandptn1;
+                result = product;
             }
             return result;			
 		}
@@ -97,8 +97,8 @@ namespace BELVOVEX.Dsp.IIR
             Coefficients a2)
         {
 
-            int n1 = a1.Count - 1; //temporary index
-            int n2 = a2.Count - 1; //temporary index
+            int n1 = a1.Count - 1;
+            int n2 = a2.Count - 1;
             int n3 = (n1 + n2); 
             
             Complex[] c = new Complex[n3 + 1];
@@ -110,10 +110,7 @@ namespace BELVOVEX.Dsp.IIR
                 for (int k = Math.Max(0, n - n2),
                     kend = Math.Min(n1, n); k <= kend; k++)
                 {
-                    Complex y = //multiply complex
-                        a1.data[n1 - k]
-                        * a2.data[n2 - n + k];
-                    x += y; 
+                    x += a1.data[n1 - k] * a2.data[n2 - n + k];
                 }
                 // The result index is reversed so that output keeps the highest power first.
                 c[n3 - n] = x;
