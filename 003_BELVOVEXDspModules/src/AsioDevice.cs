@@ -83,7 +83,7 @@ namespace BELVOVEX.Dsp.Modules
 
 		#endregion
 
-		#region impelementation
+		#region implementation
 
 		public string DeviceName;
 

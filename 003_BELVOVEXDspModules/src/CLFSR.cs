@@ -6,7 +6,7 @@ namespace BELVOVEX.Dsp.Modules
 
 
     /// <summary>
-    /// Complex Linar Feedback Shift Register
+    /// Complex Linear Feedback Shift Register
     /// </summary>
     [Serializable]
     public class CLFSR : Module

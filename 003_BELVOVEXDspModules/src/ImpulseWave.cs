@@ -24,12 +24,12 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Process()
         {
-            double num = this.Input[0].Value;
+            double freq = this.Input[0].Value;
             // Halving the frequency and doubling the phase range to [0, 2) makes sin(x) cross zero
             // twice per period.
-            num *= 0.5;
+            freq *= 0.5;
             double sampleRate = base.Container.SampleRate;
-            this.phase += ((((double) (2.0 * num)) / sampleRate));
+            this.phase += 2.0 * freq / sampleRate;
             if (this.phase >= 2.0)
             {
                 this.phase -= 2.0;
@@ -37,51 +37,51 @@ namespace BELVOVEX.Dsp.Modules
             // The harmonic count is forced odd by default or even when Odd is set, so the peaks at
             // phase 0 and 1 keep the same or opposite signs. Example: fs = 44100, f = 440 gives
             // 100, which becomes 99 by default.
-            int num2 = (int) Math.Floor((double)((sampleRate * 0.5) / num));
+            int harmonics = (int) Math.Floor((sampleRate * 0.5) / freq);
             if (this.Odd)
             {
-                if ((num2 & 1) == 1)
+                if ((harmonics & 1) == 1)
                 {
-                    num2--;
+                    harmonics--;
                 }
             }
-            else if ((num2 & 1) == 0)
+            else if ((harmonics & 1) == 0)
             {
-                num2--;
+                harmonics--;
             }
             // Too few harmonics below Nyquist makes the output silent.
-            if (num2 < 2)
+            if (harmonics < 2)
             {
                 this.Output[0].Value = 0.0;
             }
             else
             {
-                double x = this.phase * 3.1415926535897931;
-                double d = x * num2;
+                double x = this.phase * Math.PI;
+                double d = x * harmonics;
                 // Close to the zeros of sin(x), 0/0 is replaced by a Padé approximation around
                 // each singular point.
                 if (this.phase < 1E-08)
                 {
-                    this.Output[0].Value = this.Input[1].Value * this.pade(x, num2);
+                    this.Output[0].Value = this.Input[1].Value * this.pade(x, harmonics);
                 }
                 else if ((2.0 - this.phase) < 1E-08)
                 {
-                    this.Output[0].Value = this.Input[1].Value * this.pade(x - 6.2831853071795862, num2);
+                    this.Output[0].Value = this.Input[1].Value * this.pade(x - 2.0 * Math.PI, harmonics);
                 }
-                else if (Math.Abs((double) (1.0 - this.phase)) < 1E-08)
+                else if (Math.Abs(1.0 - this.phase) < 1E-08)
                 {
                     if (this.Odd)
                     {
-                        this.Output[0].Value = -(this.Input[1].Value * this.pade(x - 3.1415926535897931, num2));
+                        this.Output[0].Value = -(this.Input[1].Value * this.pade(x - Math.PI, harmonics));
                     }
                     else
                     {
-                        this.Output[0].Value = this.Input[1].Value * this.pade(x - 3.1415926535897931, num2);
+                        this.Output[0].Value = this.Input[1].Value * this.pade(x - Math.PI, harmonics);
                     }
                 }
                 else
                 {
-                    this.Output[0].Value = (this.Input[1].Value * Math.Sin(d)) / (Math.Sin(x) * ((double) num2));
+                    this.Output[0].Value = (this.Input[1].Value * Math.Sin(d)) / (Math.Sin(x) * harmonics);
                 }
             }
         }
@@ -89,9 +89,9 @@ namespace BELVOVEX.Dsp.Modules
         private double pade(double x, double n)
         {
             // A [2/2] Padé approximant of sin(nx)/(n sin x) near x = 0; it equals 1 at x = 0.
-            double num = x * x;
-            double num2 = n * n;
-            return ((60.0 + ((3.0 - (7.0 * num2)) * num)) / (60.0 + ((-7.0 + (3.0 * num2)) * num)));
+            double x2 = x * x;
+            double n2 = n * n;
+            return ((60.0 + ((3.0 - (7.0 * n2)) * x2)) / (60.0 + ((-7.0 + (3.0 * n2)) * x2)));
         }
 
         public override void Reset()

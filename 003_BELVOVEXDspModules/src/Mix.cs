@@ -44,14 +44,14 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Process()
         {
-            double num = 0.0;
+            double sum = 0.0;
             for (int i = 0; i < this.Input.Length; i++)
             {
-                num += this.Input[i].Value;
+                sum += this.Input[i].Value;
             }
             // Divides by count, not by the number of connected inputs, so unused inputs pull the
             // level down.
-            this.Output[0].Value = num / ((double) this.count);
+            this.Output[0].Value = sum / this.count;
         }
 
         public override void Reset()

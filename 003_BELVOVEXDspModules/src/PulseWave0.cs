@@ -27,27 +27,27 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Process()
         {
-            double num = this.Input[0].Value;
+            double freq = this.Input[0].Value;
             // Width is moved from -1..1 into 0..2, so the default 0 becomes 1, a square wave with
             // only odd harmonics.
-            double num2 = this.Input[1].Value + 1.0;
+            double width = this.Input[1].Value + 1.0;
             double sampleRate = base.Container.SampleRate;
-            this.phase += ((6.2831853071795862 * num) / sampleRate);
+            this.phase += ((2.0 * Math.PI * freq) / sampleRate);
             if (this.phase > 0.0)
             {
-                this.phase -= 6.2831853071795862;
+                this.phase -= 2.0 * Math.PI;
             }
             // Harmonic count up to Nyquist; the loop cost grows as frequency falls, e.g. fs =
             // 44100, f = 20 gives 1102 terms.
-            int num3 = (int) Math.Floor((double)((sampleRate * 0.5) / num));
-            double num4 = 0.0;
-            for (int i = 1; i < num3; i++)
+            int harmonics = (int) Math.Floor((sampleRate * 0.5) / freq);
+            double sum = 0.0;
+            for (int i = 1; i < harmonics; i++)
             {
-                num4 += (Math.Sin(num2 * i * 1.5707963267948966) / ((double) i)) * Math.Cos(((double)i) * this.phase);
+                sum += (Math.Sin(width * i * (Math.PI / 2)) / i) * Math.Cos(i * this.phase);
             }
             // 1.2732... is 4/pi, the Fourier gain of a square wave, which brings the peak to about
             // ±1.
-            this.Output[0].Value = this.Input[2].Value * (num4 * 1.2732395447351628);
+            this.Output[0].Value = this.Input[2].Value * (sum * 1.2732395447351628);
         }
 
         public override void Reset()

@@ -178,40 +178,40 @@ namespace BELVOVEX.Dsp.Modules
             ComplexBit one = ComplexBit.One;
             if (string.IsNullOrEmpty(this.Manual))
             {
-                int num2 = tapsdata4[this.bits, 0] + this.pos;
-                int num3 = tapsdata4[this.bits, 1] + this.pos;
-                int num4 = tapsdata4[this.bits, 2] + this.pos;
-                int num5 = tapsdata4[this.bits, 3] + this.pos;
-                if (num2 >= length)
+                int tap1 = tapsdata4[this.bits, 0] + this.pos;
+                int tap2 = tapsdata4[this.bits, 1] + this.pos;
+                int tap3 = tapsdata4[this.bits, 2] + this.pos;
+                int tap4 = tapsdata4[this.bits, 3] + this.pos;
+                if (tap1 >= length)
                 {
-                    num2 -= length;
+                    tap1 -= length;
                 }
-                if (num3 >= length)
+                if (tap2 >= length)
                 {
-                    num3 -= length;
+                    tap2 -= length;
                 }
-                if (num4 >= length)
+                if (tap3 >= length)
                 {
-                    num4 -= length;
+                    tap3 -= length;
                 }
-                if (num5 >= length)
+                if (tap4 >= length)
                 {
-                    num5 -= length;
+                    tap4 -= length;
                 }
-                one *= this.data[num2];
-                one *= this.data[num3];
-                one *= this.data[num4];
-                one *= this.data[num5];
+                one *= this.data[tap1];
+                one *= this.data[tap2];
+                one *= this.data[tap3];
+                one *= this.data[tap4];
             }
             else
             {
                 // Tokens are parsed until the first failure; the catch keeps the offsets already
                 // read and drops the rest.
-                string[] strArray = this.Manual.Split(",; \t".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = this.Manual.Split(",; \t".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 System.Collections.Generic.List<int> list = new System.Collections.Generic.List<int>(8);
                 try
                 {
-                    foreach (string str in strArray)
+                    foreach (string str in tokens)
                     {
                         list.Add(int.Parse(str.Trim()));
                     }
@@ -219,11 +219,11 @@ namespace BELVOVEX.Dsp.Modules
                 catch
                 {
                 }
-                foreach (int num7 in list)
+                foreach (int offset in list)
                 {
                     // Offsets of any size or sign are wrapped into the buffer.
-                    int num8 = ((this.pos + num7) % length + length) % length;
-                    one *= this.data[num8];
+                    int index = ((this.pos + offset) % length + length) % length;
+                    one *= this.data[index];
                 }
             }
             // Feedback writes to the cell just vacated, which becomes the newest register stage.

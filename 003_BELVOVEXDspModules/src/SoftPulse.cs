@@ -27,26 +27,24 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Process()
         {
-            double num2 = this.Input[1].Value;
+            double width = this.Input[1].Value;
             // Half-rate phase, as in SoftSaw; doubling it on the sine below restores the full
             // frequency.
-            this.phase += (((Math.PI * this.Input[0].Value) / base.Container.SampleRate));
+            this.phase += ((Math.PI * this.Input[0].Value) / base.Container.SampleRate);
             if (this.phase > 0.0)
             {
                 this.phase -= 2.0 * Math.PI;
             }
-            double num3;
-            double num4;
             int power = this.Power;
-            num3 = Math.Sin(this.phase * 2.0);
+            double level = Math.Sin(this.phase * 2.0);
             // Shifts the sine level by width. A width near ±1 pushes it towards ±1, which narrows
             // the pulse; at exactly 1 it divides by zero.
-            num3 = (num3 - num2) / (1.0 - (num3 * num2));
-            double num6 = Math.Pow(1.0 + num3, power);
-            double num7 = Math.Pow(1.0 - num3, power);
-            // Equals tanh(Power * atanh(num3)), which keeps the output in [-1, 1].
-            num4 = (num6 - num7) / (num6 + num7);
-            this.Output[0].Value = num4 * this.Input[2].Value;
+            level = (level - width) / (1.0 - (level * width));
+            double rising = Math.Pow(1.0 + level, power);
+            double falling = Math.Pow(1.0 - level, power);
+            // Equals tanh(Power * atanh(level)), which keeps the output in [-1, 1].
+            double pulse = (rising - falling) / (rising + falling);
+            this.Output[0].Value = pulse * this.Input[2].Value;
         }
 
         public override void Reset()

@@ -24,22 +24,22 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Process()
         {
-            double num2 = this.Input[1].Value;
+            double order = this.Input[1].Value;
             // Phase advances by pi*f/fs per sample and stays in (-2pi, 0]; this runs at half rate,
             // giving one saw period per pi.
-            this.phase += (((Math.PI * this.Input[0].Value) / base.Container.SampleRate));
+            this.phase += ((Math.PI * this.Input[0].Value) / base.Container.SampleRate);
             if (this.phase > 0.0)
             {
                 this.phase -= 2.0 * Math.PI;
             }
-            double num3 = num2 * num2;
-            double num4 = Math.Sin(this.phase);
-            double num5 = Math.Cos(this.phase);
-            double num6 = num4 * num4;
+            double order2 = order * order;
+            double sin = Math.Sin(this.phase);
+            double cos = Math.Cos(this.phase);
+            double sin2 = sin * sin;
             // Divides by atan(order/2) to normalise the peak to about ±1; an order of 0 divides by
             // zero.
-            double num7 = Math.Atan(num4 * num5 / ((1.0 + (num6 / num3)) - num6)) / Math.Atan(num2 / 2.0);
-            this.Output[0].Value = num7 * this.Input[2].Value;
+            double saw = Math.Atan(sin * cos / ((1.0 + (sin2 / order2)) - sin2)) / Math.Atan(order / 2.0);
+            this.Output[0].Value = saw * this.Input[2].Value;
         }
 
         public override void Reset()

@@ -35,10 +35,10 @@ namespace BELVOVEX.Dsp.Modules
             {
                 foreach (string str in Module.DefaultParameters["sampleratelist"].Split(",".ToCharArray()))
                 {
-                    int num;
-                    if (int.TryParse(str.Trim(), out num))
+                    int rate;
+                    if (int.TryParse(str.Trim(), out rate))
                     {
-                        l2.Add(num);
+                        l2.Add(rate);
                     }
                 }
             }

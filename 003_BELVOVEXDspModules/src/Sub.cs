@@ -55,12 +55,12 @@ namespace BELVOVEX.Dsp.Modules
             }
             else
             {
-                double num = this.Input[0].Value;
+                double difference = this.Input[0].Value;
                 for (int i = 1; i < this.Input.Length; i++)
                 {
-                    num -= this.Input[i].Value;
+                    difference -= this.Input[i].Value;
                 }
-                this.Output[0].Value = num;
+                this.Output[0].Value = difference;
             }
         }
 

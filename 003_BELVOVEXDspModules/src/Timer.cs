@@ -71,18 +71,17 @@ namespace BELVOVEX.Dsp.Modules
 
         public int GetAvailableSamples()
         {
-            int num = 0;
             // Samples due minus samples already handed out. Example: 10 ms at 48000 Hz is 480 due;
             // if 300 were given, this returns 180.
-            num = (int) (((this.stopwatch.Elapsed.TotalMilliseconds * this.SampleRate) / 1000.0) -
+            int samples = (int) (((this.stopwatch.Elapsed.TotalMilliseconds * this.SampleRate) / 1000.0) -
                    this.processed_samples);
-            this.processed_samples += (ulong) num;
-            if (num == 0)
+            this.processed_samples += (ulong) samples;
+            if (samples == 0)
             {
                 // Sleeps to avoid a busy spin when no sample is due yet.
                 Thread.Sleep(1);
             }
-            return num;
+            return samples;
         }
 
         public override void Process()

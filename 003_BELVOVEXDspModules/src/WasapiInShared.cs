@@ -126,7 +126,7 @@ namespace BELVOVEX.Dsp.Modules
 
         public override void Init()
         {
-            // create if no avaliable
+            // create if not available
             if (evt_buffer_ready == null)
             {
                 // One auto-reset event is kept across Init calls because InitDevice registers its
@@ -454,7 +454,7 @@ namespace BELVOVEX.Dsp.Modules
                             for (int i = 0; i < DeviceChannelCount; i++)
                             {
                                 // Scales to about -1..1.
-                                Output[i].Value = (*pb16) / (32767.0); // auf +-1.0 skalieren
+                                Output[i].Value = (*pb16) / (32767.0);
                                 pb16++;
                             }
                         }
