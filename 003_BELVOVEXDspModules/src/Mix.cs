@@ -23,7 +23,7 @@ namespace BELVOVEX.Dsp.Modules
                 // see a changed Input array.
                 lock (GlobalLocker)
                 {
-                    this.count = (int)Math.Max(2, Math.Min(0x100, value));
+                    this.count = (int)Math.Max(2, Math.Min(256, value));
                     this.Reset();
                 }
             }

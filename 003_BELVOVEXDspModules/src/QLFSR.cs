@@ -138,9 +138,9 @@ namespace BELVOVEX.Dsp.Modules
                 this.data[i] = ComplexBit.ImaginaryOne;
             }
             // Keeps bits valid for the tap table when a serialized value falls outside 5..64.
-            if ((this.bits < 5) || (this.bits > 0x40))
+            if ((this.bits < 5) || (this.bits > 64))
             {
-                this.bits = 0x40;
+                this.bits = 64;
             }
             this.pos = 0;
         }

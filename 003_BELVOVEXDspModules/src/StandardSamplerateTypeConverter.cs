@@ -25,10 +25,10 @@ namespace BELVOVEX.Dsp.Modules
             // Built-in choices, used only when no "sampleratelist" parameter exists.
             var l1 = new List<int>
                         {
-                            0x1f40, 0x2b11, 0x5622, 0x7d00,
-                            0xac44, 0xbb80, 0x17700, 0x2ee00
+                            8000, 11025, 22050, 32000,
+                            44100, 48000, 96000, 192000
                         };
-            var l2 = new List<int>(0x10);
+            var l2 = new List<int>(16);
             // Entries that fail to parse are skipped; an empty or invalid list gives no choices
             // and does not fall back to l1.
             if (Module.DefaultParameters.ContainsKey("sampleratelist"))

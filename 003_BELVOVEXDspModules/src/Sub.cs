@@ -22,7 +22,7 @@ namespace BELVOVEX.Dsp.Modules
                 lock (GlobalLocker)
                 {
                     // The lower bound is 1 here, which permits the negation mode.
-                    this.count = (int) Math.Max(1, Math.Min(0x100, value));
+                    this.count = (int) Math.Max(1, Math.Min(256, value));
                     this.Reset();
                 }
             }
