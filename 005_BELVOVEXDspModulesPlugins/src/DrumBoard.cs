@@ -106,7 +106,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 		public void NoteOn(int pitch)
 		{
 			// Note On on channel 10 (status 0x99), velocity 100; the fourth byte is padding.
-			byte[] midimsg = new byte[] { (byte)(0x99), (byte)(pitch), (byte)(0x64), (byte)0 };
+			byte[] midimsg = new byte[] { 0x99, (byte)pitch, 0x64, 0 };
 			if (var != null)
 			{
 				var.Trigger(midimsg);
@@ -114,7 +114,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 		}
 		public void NoteOff(int pitch)
 		{
-			byte[] midimsg = new byte[] { (byte)(0x89), (byte)(pitch), (byte)(0x7F), (byte)0 };
+			byte[] midimsg = new byte[] { 0x89, (byte)pitch, 0x7F, 0 };
 			if (var != null)
 			{
 				var.Trigger(midimsg);
@@ -123,7 +123,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 		public void AllNoteOff()
 		{
 			// Controller 123 on channel 10 is All Notes Off.
-			byte[] midimsg = new byte[] { (byte)(0xB9), 123, 0, (byte)0 };
+			byte[] midimsg = new byte[] { 0xB9, 123, 0, 0 };
 			if (var != null)
 			{
 				var.Trigger(midimsg);
@@ -132,7 +132,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 		public void Pan(int pan)
 		{
 			// Controller 10 is pan; pan is cast to a byte, so only 0..127 keeps its meaning.
-			byte[] midimsg = new byte[] { (byte)(0xB9), 10, (byte)pan, (byte)0 };
+			byte[] midimsg = new byte[] { 0xB9, 10, (byte)pan, 0 };
 			if (var != null)
 			{
 				var.Trigger(midimsg);
@@ -280,7 +280,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
 						}
 					}
 				}
-				PatternIndex = ++PatternIndex;
+				PatternIndex++;
 				// Equality rather than >= is enough because Parse resets PatternLength only
 				// together with Reset, which also zeroes PatternIndex.
 				if (PatternIndex == PatternLength)

@@ -27,7 +27,7 @@ namespace BELVOVEX.Dsp.Modules.Plugins
         		pitch++;
         	}
         	// Width -2 sizes each column to fit its header and contents.
-        	this.listViewDrumList.Columns[0].Width = -2; //-2 carefully
+        	this.listViewDrumList.Columns[0].Width = -2;
         	this.listViewDrumList.Columns[1].Width = -2;
         	this.listViewDrumList.EndUpdate();
         }

@@ -133,30 +133,30 @@ namespace BELVOVEX.Dsp.Modules.Plugins
                 // Base note added to every keypitch entry. The byte sum wraps above 255.
                 offset = 36;
 
-                foreach (var K in KK)
+                foreach (var row in KK)
                 {
-                    foreach (var KK in K)
+                    foreach (var key in row)
                     {
-                        var pitch = (byte)(offset + keypitch[(byte)KK]);
+                        var pitch = (byte)(offset + keypitch[(byte)key]);
                         if (pitch != 0)
                         {
-                            if (Keyboard.IsKeyDown(KK))
+                            if (Keyboard.IsKeyDown(key))
                             {
 
                                 // Only transitions are sent: one note-on when a key goes down and
                                 // one note-off when it comes up, never a repeat while it is held.
-                                if (!keystatus[(int)KK])
+                                if (!keystatus[(int)key])
                                 {
-                                    keystatus[(int)KK] = true;
+                                    keystatus[(int)key] = true;
                                     NoteOn(pitch);
                                 }
 
                             }
                             else
                             {
-                                if (keystatus[(int)KK])
+                                if (keystatus[(int)key])
                                 {
-                                    keystatus[(int)KK] = false;
+                                    keystatus[(int)key] = false;
                                     NoteOff(pitch);
                                 }
                             }
@@ -215,7 +215,8 @@ namespace BELVOVEX.Dsp.Modules.Plugins
             if (DrumsMode)
                 m[0] = 0x89;
             else
-                m[0] = 0x80; m[1] = pitch;
+                m[0] = 0x80;
+            m[1] = pitch;
             m[2] = 127;
             m[3] = 0;
 

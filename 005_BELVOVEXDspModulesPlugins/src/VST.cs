@@ -70,45 +70,45 @@ namespace BELVOVEX.Dsp.Modules.Plugins
                 // Splits at the first ':' and the last '=', so the name must not contain ':' and
                 // the display and label must not contain '='. A line without either character
                 // throws from Substring.
-                var a1 = s.IndexOf(":");
-                var a2 = s.LastIndexOf("=");
+                var colon = s.IndexOf(":");
+                var equals = s.LastIndexOf("=");
 
                 // The display lies between the first and last double quote. Without quotes,
                 // everything after '=' is the value, and display and label stay empty.
-                int b1 = s.IndexOf("\"");
-                int b2 = s.LastIndexOf("\"");
+                int quote1 = s.IndexOf("\"");
+                int quote2 = s.LastIndexOf("\"");
 
                 string index = "";
                 string name = "";
                 string value = "";
                 string display = "";
-                string Label = "";
+                string label = "";
 
-                index = s.Substring(0, a1).Trim();
-                name = s.Substring(a1 + 1, a2 - a1-1).Trim();
-                if (b1 < 0)
+                index = s.Substring(0, colon).Trim();
+                name = s.Substring(colon + 1, equals - colon-1).Trim();
+                if (quote1 < 0)
                 {
-                    value = s.Substring(a2+1, s.Length - a2-1).Trim();
+                    value = s.Substring(equals+1, s.Length - equals-1).Trim();
                 }
                 else
                 {
-                    value = s.Substring(a2 + 1, b1 - a2-1).Trim();
-                    display = s.Substring(b1+1, b2 - b1-1).Trim();
-                    Label = s.Substring(b2+1, s.Length - b2-1).Trim();
+                    value = s.Substring(equals + 1, quote1 - equals-1).Trim();
+                    display = s.Substring(quote1+1, quote2 - quote1-1).Trim();
+                    label = s.Substring(quote2+1, s.Length - quote2-1).Trim();
                 }
 
-                int ii = 0;
+                int parsedIndex = 0;
                 // An unreadable index becomes -1.
-                if (!int.TryParse(index, out ii)) ii = -1;
-                float vv;
+                if (!int.TryParse(index, out parsedIndex)) parsedIndex = -1;
+                float parsedValue;
 
                 // The value is tried as written, then with ',' replaced by '.', then with '.'
                 // replaced by ','. If none parses, the value is 0.
-                if (!float.TryParse(value,out vv))
-                    if (!float.TryParse(value.Replace(",", "."), out vv))
-                        if (!float.TryParse(value.Replace(".", ","), out vv))
-                            vv = 0f;
-                return new VstParameter(ii,name,vv,display,Label);
+                if (!float.TryParse(value,out parsedValue))
+                    if (!float.TryParse(value.Replace(",", "."), out parsedValue))
+                        if (!float.TryParse(value.Replace(".", ","), out parsedValue))
+                            parsedValue = 0f;
+                return new VstParameter(parsedIndex,name,parsedValue,display,label);
 
             }
 
@@ -428,8 +428,8 @@ namespace BELVOVEX.Dsp.Modules.Plugins
                     var name = PluginContext.PluginCommandStub.GetParameterName(i);
                     var value = PluginContext.PluginCommandStub.GetParameter(i);
                     var display = PluginContext.PluginCommandStub.GetParameterDisplay(i);
-                    var labe = PluginContext.PluginCommandStub.GetParameterLabel(i);
-                    var p = new VstParameter(i, name, value, display, labe);
+                    var label = PluginContext.PluginCommandStub.GetParameterLabel(i);
+                    var p = new VstParameter(i, name, value, display, label);
                     sw.WriteLine(p.ToString());
                 }
                 sw.Close();

@@ -21,17 +21,17 @@ namespace BELVOVEX.Dsp.Modules.Plugins
         }
         public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
         {
-            var b = context.Instance as Module;
-            var c = b.Container;
-            var l = new List<string>();
-            foreach (var r in c)
+            var module = context.Instance as Module;
+            var container = module.Container;
+            var names = new List<string>();
+            foreach (var m in container)
             {
-                if (r is VST)
+                if (m is VST)
                 {
-                    l.Add(r.Name);
+                    names.Add(m.Name);
                 }
             }
-            return new StandardValuesCollection(l);
+            return new StandardValuesCollection(names);
         }
     }
 }
