@@ -726,7 +726,7 @@ namespace BELVOVEX.Ini
             string non_prefix_directed_key = ("/" + _minorprefix + "/" + key).Replace("//", "/");
             string non_prefix_key = ("/" + key).Replace("//", "/");
 
-            // The lookup order here differs from GetkeyValue (major_directed before minorkey),
+            // The lookup order here differs from GetKeyValue (major_directed before minorkey),
             // which only matters for whether a match is found, not which.
             if (Keys.ContainsKey(prefixkey))
                 return true;
@@ -743,7 +743,7 @@ namespace BELVOVEX.Ini
             return false;
         }
  
-        private KeyValue GetkeyValue(string key)
+        private KeyValue GetKeyValue(string key)
         {
             key = key.ToLower();
             string _majorprefix = majorprefix;
@@ -804,7 +804,7 @@ namespace BELVOVEX.Ini
                 // returned as a detached Section whose Title is the value.
                 if (!sectionContainer.ContainsKey(key))
                 {
-                    KeyValue keyvalue = GetkeyValue(key);
+                    KeyValue keyvalue = GetKeyValue(key);
                     if (!String.IsNullOrEmpty((string)keyvalue))
                         return new Section(keyvalue.Value);
 
@@ -839,7 +839,7 @@ namespace BELVOVEX.Ini
         {
             get
             {
-                var v = GetkeyValue(key);
+                var v = GetKeyValue(key);
                 // Empty and missing values both give the default; otherwise a bad number format
                 // throws from the conversion.
                 if (String.IsNullOrEmpty(v.Value))
@@ -857,7 +857,7 @@ namespace BELVOVEX.Ini
         {
             get
             {
-                var v = GetkeyValue(key);
+                var v = GetKeyValue(key);
                 if (String.IsNullOrEmpty(v.Value))
                     return defaultvalue;
                 else
@@ -873,7 +873,7 @@ namespace BELVOVEX.Ini
         {
             get
             {
-                var v = GetkeyValue(key);
+                var v = GetKeyValue(key);
                 if (String.IsNullOrEmpty(v.Value))
                     return defaultvalue;
                 else
@@ -889,7 +889,7 @@ namespace BELVOVEX.Ini
         {
             get
             {
-                var v = GetkeyValue(key);
+                var v = GetKeyValue(key);
                 if (String.IsNullOrEmpty(v.Value))
                     return defaultvalue;
                 else
@@ -905,7 +905,7 @@ namespace BELVOVEX.Ini
         {
             get
             {
-                var v = GetkeyValue(key);
+                var v = GetKeyValue(key);
                 if (String.IsNullOrEmpty(v.Value))
                     return defaultvalue;
                 else
@@ -921,7 +921,7 @@ namespace BELVOVEX.Ini
         {
             get
             {
-                var v = GetkeyValue(key);
+                var v = GetKeyValue(key);
                 if (String.IsNullOrEmpty(v.Value))
                     return defaultvalue;
                 else

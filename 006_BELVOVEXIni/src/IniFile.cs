@@ -39,7 +39,7 @@ namespace BELVOVEX.Ini
     #endregion
 		#region Event
 
-		#region Evenarg
+		#region EventArgs
 		#region SectionChangedEventArgs
 
 		/// <summary>
@@ -106,7 +106,7 @@ namespace BELVOVEX.Ini
 		public delegate void SectionChangedEventHandler(object sender, SectionChangedEventArgs e);
 		public delegate void ValueChangedEventHandler(object sender, ValueChangedEventArgs e);
 		#endregion
-    #region evenst
+    #region Events
 		public event SectionChangedEventHandler SectionAdded;
 
 		public event SectionChangedEventHandler SectionRemoved;
@@ -1012,14 +1012,14 @@ namespace BELVOVEX.Ini
 			return false;
 		}
     #endregion
-    #region GetkeyValue
+    #region GetKeyValue
     /// <summary>
     /// Returns the first match in this order: major/minor/key, major/key, minor/key, /minor/key,
     /// key, /key. Contains probes in a different order, but it answers the same yes or no. When
     /// nothing matches, the result is a KeyValue with a null Value, and the typed indexers treat
     /// that as absent.
     /// </summary>
-    KeyValue GetkeyValue(string key)
+    KeyValue GetKeyValue(string key)
     {
       key = key.ToLower();
       string major = majorprefix;
@@ -1081,7 +1081,7 @@ namespace BELVOVEX.Ini
 
    
 
-    #region ido
+    #region Indexers
 
     #region Section
 
@@ -1130,7 +1130,7 @@ namespace BELVOVEX.Ini
 				// created and registered.
 				if (!sectionContainer.ContainsKey(key))
 				{
-					KeyValue defaultvalue = GetkeyValue(key);
+					KeyValue defaultvalue = GetKeyValue(key);
 
 					if (!string.IsNullOrEmpty(defaultvalue))
 					{
@@ -1171,7 +1171,7 @@ namespace BELVOVEX.Ini
 		{
 			get
 			{
-				KeyValue value = GetkeyValue(key);
+				KeyValue value = GetKeyValue(key);
 				// A missing value and an empty value both yield the default. Any other text goes
 				// through the KeyValue implicit conversions, which throw for text that does not
 				// parse.
@@ -1195,7 +1195,7 @@ namespace BELVOVEX.Ini
 		{
 			get
 			{
-				KeyValue value = GetkeyValue(key);
+				KeyValue value = GetKeyValue(key);
 				if (string.IsNullOrEmpty(value.Value))
 				{
 					return defaultvalue;
@@ -1215,7 +1215,7 @@ namespace BELVOVEX.Ini
 		{
 			get
 			{
-				KeyValue value = GetkeyValue(key);
+				KeyValue value = GetKeyValue(key);
 				if (string.IsNullOrEmpty(value.Value))
 				{
 					return defaultvalue;
@@ -1236,7 +1236,7 @@ namespace BELVOVEX.Ini
 		{
 			get
 			{
-				KeyValue value = GetkeyValue(key);
+				KeyValue value = GetKeyValue(key);
 				if (string.IsNullOrEmpty(value.Value))
 				{
 					return defaultvalue;
@@ -1256,7 +1256,7 @@ namespace BELVOVEX.Ini
 		{
 			get
 			{
-				KeyValue value = GetkeyValue(key);
+				KeyValue value = GetKeyValue(key);
 				if (string.IsNullOrEmpty(value.Value))
 				{
 					return defaultvalue;
@@ -1277,7 +1277,7 @@ namespace BELVOVEX.Ini
     {
       get
       {
-        KeyValue value = GetkeyValue(key);
+        KeyValue value = GetKeyValue(key);
         if (string.IsNullOrEmpty(value.Value))
         {
           return defaultvalue;
