@@ -30,14 +30,14 @@ namespace BELVOVEX.MathExtensions
 
         public static ComplexBit operator +(ComplexBit a, ComplexBit b)
         {
-            int c = (int)a.Re + (int)b.Re;
+            int c = a.Re + b.Re;
             // Sums wrap within -1..1: 1 + 1 gives -1 and -1 + -1 gives 1, like addition modulo 3
             // on the values -1, 0, 1.
             if (c > 1)
                 c = -1;
             if (c < -1)
                 c = 1;
-            int d = (int)a.Im + (int)b.Im;
+            int d = a.Im + b.Im;
             if (d > 1)
                 d = -1;
             if (d < -1)
@@ -47,12 +47,12 @@ namespace BELVOVEX.MathExtensions
 
         public static ComplexBit operator -(ComplexBit a, ComplexBit b)
         {
-            int c = (int)a.Re - (int)b.Re;
+            int c = a.Re - b.Re;
             if (c > 1)
                 c = -1;
             if (c < -1)
                 c = 1;
-            int d = (int)a.Im - (int)b.Im;
+            int d = a.Im - b.Im;
             if (d > 1)
                 d = -1;
             if (d < -1)

@@ -8,7 +8,7 @@ namespace BELVOVEX.MathExtensions
     public static class MathPlus
     {
         /// <summary>
-        /// The nearest power of 2 eqal to or less than x.
+        /// The nearest power of 2 equal to or less than x.
         /// </summary>
         public static int PowerOf2Floor(int x)
         {
@@ -549,7 +549,7 @@ namespace BELVOVEX.MathExtensions
         }
 
         /// <summary>
-        /// Greastest common divisor.
+        /// Greatest common divisor.
         /// </summary>
         public static int GCD(int a, int b)
         {
