@@ -79,7 +79,7 @@ namespace BELVOVEX.Dsp.Modules
         }
 
         /// <summary>
-        /// Resets internall buffers
+        /// Resets internal buffers
         /// </summary>
         public override void Reset()
         {
